@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Rallavio.Communication.Model
+{
+  public  class LikeModelResponse : IWebResponse
+  {
+    public LikeModelResponse () { }
+  }
+}

@@ -1,0 +1,32 @@
+using System;
+using Rallavio.UI.Popups;
+
+namespace Rallavio.UI.Popups
+{
+    public class PopupDiscardChanges : PopupBase
+    {
+        private Action callback;
+
+        public void Setup(Action callbackConfirm)
+        {
+            callback = callbackConfirm;
+        }
+
+        public void ClickConfirm()
+        {
+            if (!Ready)
+            {
+                return;
+            }
+
+            if (callback != null)
+            {
+                callback();
+                callback = null;
+            }
+
+            popupManager.CloseCurrentPopup();
+            SoundManager.PopupConfirmClick();
+        }
+    }
+}

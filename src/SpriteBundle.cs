@@ -1,0 +1,39 @@
+/*
+ * Keeps its sprite list sorted by name; OnValidate, which Unity calls after inspector edits,
+ * re-sorts it.
+ */
+using UnityEngine;
+using UnityEngine.UI;
+using System.Collections.Generic;
+
+public class SpriteBundle : MonoBehaviour {
+
+    public List<Sprite> sprites;
+
+    void Start()
+    {
+        
+    }
+
+	void Update () {
+	
+	}
+
+    internal void OnValidate()
+    {
+        sprites.Sort(SortSprites);
+    }
+
+    /// <summary>
+    /// Returns 0 when either sprite is null, so null entries are not ordered by name.
+    /// </summary>
+    internal int SortSprites(Sprite sp1, Sprite sp2)
+    {
+        if (sp1 != null && sp2 != null)
+        {
+            return sp1.name.CompareTo(sp2.name);
+        }
+
+        return 0;
+    }
+}

@@ -1,0 +1,64 @@
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.EventSystems;
+
+public class UIShelfPanel : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler
+{
+    [SerializeField] private RectTransform rectTransform;
+
+    private Vector2 offsetPosition;
+    private Rect rect;
+
+    void SetPosition()
+    {
+        float ax = Mathf.Abs(rectTransform.anchorMin.x - rectTransform.anchorMax.x);
+        float ay = Mathf.Abs(rectTransform.anchorMin.y - rectTransform.anchorMax.y);
+        float mx = (ax - 1) / ax;
+        float my = (ay - 1) / ay;
+
+        if (offsetPosition.x > 0) { offsetPosition.x = 0; }
+        if (offsetPosition.y < 0) { offsetPosition.y = 0; }
+        if (offsetPosition.x < -rect.width * mx) { offsetPosition.x = -rect.width * mx; }
+        if (offsetPosition.y > rect.height * my) { offsetPosition.y = rect.height * my; }
+
+        rectTransform.anchoredPosition = offsetPosition;
+    }
+
+    public void UpdatePosition(float zm)
+    {
+        rect = rectTransform.rect;
+        SetPosition();
+    }
+
+    public void SetDeltaOffsetPosition(Vector2 delta)
+    {
+        offsetPosition += delta / rectTransform.lossyScale.x;
+        SetPosition();
+    }
+
+    public void OnBeginDrag(PointerEventData eventData)
+    {
+        rect = rectTransform.rect;
+    }
+
+    public void OnDrag(PointerEventData eventData)
+    {
+        offsetPosition += eventData.delta / rectTransform.lossyScale.x;
+        SetPosition();
+
+    }
+
+    public void OnEndDrag(PointerEventData eventData)
+    {
+        Debug.Log("offsetPosition " + offsetPosition.ToString());
+        Debug.Log("rect " + rect.ToString());
+    }
+
+    void Start () {
+
+	}
+	
+	void Update () {
+
+	}
+}
