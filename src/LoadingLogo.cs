@@ -4,7 +4,7 @@ using DG.Tweening;
 using UnityEngine.Analytics;
 using Rallavio;
 using Rallavio.UI.DataConsent;
-using Rallavio.BuildConfig;
+using static Rallavio.BuildConfig;
 using Rallavio.UI.IAP;
 
 public class LoadingLogo : MonoBehaviour {

@@ -2,7 +2,7 @@ using DG.Tweening;
 using DG.Tweening.Core;
 using DG.Tweening.Plugins.Options;
 using Rallavio;
-using Rallavio.BuildConfig;
+using static Rallavio.BuildConfig;
 using Rallavio.UI;
 using Rallavio.UI.Gallery.Profile;
 using Rallavio.UI.Gems;

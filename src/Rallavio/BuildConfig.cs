@@ -73,7 +73,9 @@ namespace Rallavio
             Build_2,
             Build_3,
             Build_4,
-            Custom
+            Custom,
+            LIVE,
+            ONLINE_GALLERY
         }
 
         [Space(10)]
@@ -84,7 +86,8 @@ namespace Rallavio
         {
             ALWAYS_OFF,
             ALWAYS_ON,
-            ON_PARENTAL_GATE
+            ON_PARENTAL_GATE,
+            ALL_MODELS
         }
 
         [SerializeField]

@@ -52,7 +52,7 @@ namespace Rallavio.Communication {
             StartCoroutine(ExecuteCommand(cmd));
         }
 
-        internal static string GetGalleryPath(ImageData imageData) {
+        internal static string GetGalleryPath(Model.ImageData imageData) {
             return string.Format("{0}{1}", GALLERY_PATH, imageData.ImageName);
         }
 

@@ -167,7 +167,7 @@ namespace Rallavio.UI.Gallery
                     break;
 
 				case GalleryView.ItemViewMode.ONLINE_CATEGORY :
-					galleryView.LoadModelList(uploadData);
+					galleryView.LoadModelList(uploadData, true);
 					break;
 			}
 		}

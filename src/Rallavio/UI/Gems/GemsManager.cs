@@ -214,7 +214,7 @@ namespace Rallavio.UI.Gems
         internal void ShowVideoTrigger()
         {
             if (UIManager.Instance.CurrentScreen != UIManager.UIScreen.SHELF &&
-                UIManager.Instance.CurrentScreen != UIManager.UIScreen.OPENING &&
+                UIManager.Instance.CurrentScreen != UIManager.UIScreen.NONE &&
                 AdsManager.Instance.RewardBasedVideoAvailable())
             {
                 Debug.LogFormat("ShowVideoTrigger -> CurrentScreen:{0}", UIManager.Instance.CurrentScreen);
@@ -514,7 +514,7 @@ namespace Rallavio.UI.Gems
 
         public void PlayFlashAnimation()
         {
-            flashAnimation.Play();
+            flashAnimation.Play(0f);
         }
         #endregion ANIMATIONS
         

@@ -38,12 +38,12 @@ namespace Rallavio.UI.IAP
             categoryScroll.OnCategoryClick(this, true);           
         }
 
-        public void SetSelection(bool selected)
+        public void SetSelection(bool visible)
         {
-            if (this.selected == selected || !gameObject.activeSelf)
+            if (this.selected == visible || !gameObject.activeSelf)
                 return;
 
-            StartCoroutine(SetSelectionCoroutine(selected));
+            StartCoroutine(SetSelectionCoroutine(visible));
             
         }
 
@@ -107,10 +107,10 @@ namespace Rallavio.UI.IAP
             }
         }
 
-        internal bool SetActive(bool active)
+        internal bool SetActive(bool visible)
         {
             bool oldActive = gameObject.activeSelf;
-            bool newActive = active && categoryScroll.listener.GetCategoryItemsCount(Category) > 0;
+            bool newActive = visible && categoryScroll.listener.GetCategoryItemsCount(Category) > 0;
             gameObject.SetActive(newActive);
             return oldActive != newActive;
         }

@@ -640,7 +640,7 @@ namespace Rallavio.UI.IAP {
                 refreshRequested = true;
                 return;
             }
-            categoryScroll.Fade(true);
+            categoryScroll.Fade(true, 0f);
 
             if (string.IsNullOrEmpty(category)) {
                 categoryScroll.SelectFirstCategory();
@@ -726,7 +726,7 @@ namespace Rallavio.UI.IAP {
             if (oldCategory == CAT_FEATURES) {
                 ifsList.ForEach(featSlot => featSlot.FadeOut(0.15f));
             } else {
-                iapSlots.ForEach(iapSlot => iapSlot.FadeOut(0.15f));
+                iapSlots.ForEach(iapSlot => iapSlot.FadeOut(0.15f, false));
             }
 
             FadeEdges(false);
@@ -879,7 +879,7 @@ namespace Rallavio.UI.IAP {
         }
 
         void UpdateUnlockShopButtons() {
-            bool showPGButtons = !Settings.ParentalGateValidated && BuildConfig.CurrentFreeCatMode != FreeCatMode.ALL_MODELS && BuildConfig.StoreEnabled;
+            bool showPGButtons = !Settings.ParentalGateValidated && BuildConfig.CurrentFreeCatMode != BuildConfig.FreeCategoryMode.ALL_MODELS && BuildConfig.StoreEnabled;
 
             btnUnlockShop.gameObject.SetActive(false);
             btnIAPUnlockShop.SetAsLastSibling();
@@ -917,7 +917,7 @@ namespace Rallavio.UI.IAP {
             if (!Ready) {
                 return;
             }
-            if (slot.storeItem.HasPreviewFiles && BuildConfig.CurrentBuildMode == BuildMode.ONLINE_GALLERY && !Settings.ParentalGateValidated) {
+            if (slot.storeItem.HasPreviewFiles && BuildConfig.CurrentBuildMode == BuildConfig.BuildMode.ONLINE_GALLERY && !Settings.ParentalGateValidated) {
                 OnItemPreviewClick(slot.storeItem);
                 return;
             }

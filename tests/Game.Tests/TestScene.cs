@@ -1,0 +1,45 @@
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Game.Tests
+{
+    /// <summary>Each test starts on a fresh engine with an empty data folder of its own.</summary>
+    public abstract class TestScene : IDisposable
+    {
+        protected readonly string DataDir;
+
+        protected TestScene()
+        {
+            DataDir = Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(DataDir);
+            EngineHost.DataPath = DataDir;
+            EngineHost.Reset();
+        }
+
+        /// <summary>Steps the clock in fixed frames until the condition holds.</summary>
+        protected static bool RunUntil(Func<bool> condition, int maxFrames = 3000)
+        {
+            for (int i = 0; i < maxFrames; i++)
+            {
+                if (condition()) return true;
+                EngineHost.Step(1f / 30f);
+            }
+            return condition();
+        }
+
+        protected static void Frames(int count)
+        {
+            for (int i = 0; i < count; i++) EngineHost.Step(1f / 30f);
+        }
+
+        public virtual void Dispose()
+        {
+            EngineHost.Reset();
+            try { Directory.Delete(DataDir, true); } catch (IOException) { }
+        }
+    }
+}
