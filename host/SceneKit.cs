@@ -44,6 +44,49 @@ namespace Host
             throw new MissingMemberException(target.GetType().Name, member);
         }
 
+        /// <summary>
+        /// What loading a saved scene leaves in a script's serialized fields: lists, arrays and
+        /// strings are never null, [Serializable] classes are created, and each UI field the
+        /// scene would have linked (Text, Image, Button, GameObject, ...) that is still empty gets
+        /// a blank child object of its own. Links to the game's scripts are left to the caller.
+        /// </summary>
+        public static T Fill<T>(this T target) where T : Component
+        {
+            for (Type t = target.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+            {
+                const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+                foreach (FieldInfo f in t.GetFields(flags))
+                {
+                    if (f.IsStatic || f.IsInitOnly || f.IsLiteral || f.GetValue(target) != null) continue;
+                    if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
+                    if (f.GetCustomAttribute<NonSerializedAttribute>() != null) continue;
+                    object value = Blank(f.FieldType, f.Name, target.transform);
+                    if (value != null) f.SetValue(target, value);
+                }
+            }
+            return target;
+        }
+
+        static object Blank(Type type, string name, Transform parent)
+        {
+            if (type == typeof(string)) return "";
+            if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(System.Collections.Generic.List<>)) return Activator.CreateInstance(type);
+            if (type == typeof(GameObject)) return Obj(name, parent);
+            if (typeof(Component).IsAssignableFrom(type) && type.Assembly == typeof(GameObject).Assembly && !type.IsAbstract)
+            {
+                if (type == typeof(Transform) || type == typeof(RectTransform)) return Obj(name, parent).transform;
+                Component c = Obj(name, parent).AddComponent(type);
+                if (c is UnityEngine.UI.ScrollRect scroll) scroll.content = Obj("Content", c.transform).GetComponent<RectTransform>();
+                return c;
+            }
+            if (type.IsClass && !type.IsAbstract && type.IsSerializable && !typeof(UnityEngine.Object).IsAssignableFrom(type) && !typeof(Delegate).IsAssignableFrom(type) && type.GetConstructor(Type.EmptyTypes) != null)
+            {
+                return Activator.CreateInstance(type);
+            }
+            return null;
+        }
+
         /// <summary>Reads a field by name, private ones too.</summary>
         public static object Get(this object target, string member)
         {
