@@ -60,6 +60,7 @@ namespace UnityEngine
         /// <summary>Destroys the scene and resets the clock, input and PlayerPrefs' cache.</summary>
         public static void Reset()
         {
+            DG.Tweening.DOTween.KillAll();
             foreach (GameObject go in sceneObjects.ToArray()) DestroyNow(go);
             sceneObjects.Clear();
             behaviours.Clear();
@@ -97,7 +98,7 @@ namespace UnityEngine
             Lifecycle.SceneLoaded(sceneObjects);
         }
 
-        /// <summary>One frame: Start, Update, coroutines, Invoke, LateUpdate, end of frame, Destroy.</summary>
+        /// <summary>One frame: Start, Update, tweens, coroutines, Invoke, LateUpdate, end of frame, Destroy.</summary>
         public static void Step(float dt)
         {
             frame++;
@@ -114,6 +115,7 @@ namespace UnityEngine
                 Lifecycle.Send(mb, "Start");
             }
             CallAll("Update");
+            DG.Tweening.DOTween.Tick();
 
             phase = Phase.Coroutines;
             ResumeCoroutines(false);
