@@ -57,10 +57,14 @@ namespace UnityEngine
 
         public static int FrameCount { get { return frame; } }
 
-        /// <summary>Destroys the scene and resets the clock, input and PlayerPrefs' cache.</summary>
+        /// <summary>Destroys the scene and resets the clock, input, PlayerPrefs' cache and the stand-ins' state.</summary>
         public static void Reset()
         {
             DG.Tweening.DOTween.KillAll();
+            UnityEngine.Purchasing.StandInBilling.Paid = false;
+            Facebook.Unity.FB.LogOut();
+            AdinCube.Calls.Clear();
+            Rallavio.GeneralSharing.Shared.Clear();
             foreach (GameObject go in sceneObjects.ToArray()) DestroyNow(go);
             sceneObjects.Clear();
             behaviours.Clear();
@@ -184,7 +188,17 @@ namespace UnityEngine
                 actions = mainThreadQueue.ToArray();
                 mainThreadQueue.Clear();
             }
-            foreach (Action a in actions) a();
+            foreach (Action a in actions)
+            {
+                try
+                {
+                    a();
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
+            }
         }
 
         internal static void RequestScene(string name) { pendingScene = name; }
