@@ -1,0 +1,3 @@
+// Named only in using lines; nothing in it is used.
+namespace Rallavio.UI.Login {
+}
