@@ -1,0 +1,6 @@
+namespace Rallavio.UI.Popups
+{
+    public class PopupIAPShelfSlots : PopupBase
+    {
+    }
+}

@@ -1,0 +1,31 @@
+using System;
+
+namespace Rallavio.UI.Popups
+{
+    public class PopupReset : PopupBase
+    {
+        private Action callback;
+
+        public void Setup(Action callbackConfirm)
+        {
+            callback = callbackConfirm;
+        }
+
+        public void ClickConfirm()
+        {
+            if (!Ready)
+            {
+                return;
+            }
+
+            if (callback != null)
+            {
+                callback();
+                callback = null;
+            }
+
+            popupManager.CloseCurrentPopup();
+            SoundManager.PopupConfirmClick();
+        }
+    }
+}
