@@ -73,7 +73,7 @@ namespace Host
             Popup<PopupLoading>("popupWaitPrefab", "popup_wait");
 
             PopupIAPPallets pallets = Popup<PopupIAPPallets>("popupIapPalletsPrefab", "popup_iap_pallet_title", "popup_iap_pallet_desc");
-            Btn(pallets, "BtnConfirm", pallets.ClickBuy);
+            Btn(pallets, "BtnConfirm", pallets.ClickConfirm);
             Btn(pallets, "BtnClose", pallets.ClickClose);
 
             PopupIAPShelfSlots shelfSlots = Popup<PopupIAPShelfSlots>("popupIapShelfSlotsPrefab", "popup_iap_shelf_title", "popup_iap_shelf_desc");
