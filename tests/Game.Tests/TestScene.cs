@@ -31,6 +31,17 @@ namespace Game.Tests
             return condition();
         }
 
+        /// <summary>
+        /// Steps the clock until the condition holds, for waits on work done in real time (requests,
+        /// file reads on the engine's threads): bounded by a wall clock instead of a frame count.
+        /// </summary>
+        protected static bool RunUntilDone(Func<bool> condition, double seconds = 30)
+        {
+            System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!condition() && clock.Elapsed.TotalSeconds < seconds) EngineHost.Step(1f / 30f);
+            return condition();
+        }
+
         protected static void Frames(int count)
         {
             for (int i = 0; i < count; i++) EngineHost.Step(1f / 30f);

@@ -80,7 +80,7 @@ namespace Game.Tests
 
         bool Finish(int count)
         {
-            return RunUntil(() => finished.Count >= count, 1000000);
+            return RunUntilDone(() => finished.Count >= count);
         }
 
         [Fact]
