@@ -132,24 +132,5 @@ namespace Host
             PopupManager.Set(field, popup);
             return popup;
         }
-
-        static void Label(Component parent, string key)
-        {
-            SceneKit.Add<Text>(key, parent.transform).gameObject.AddComponent<AutoTranslate>();
-        }
-
-        static Button Btn(Component parent, string name, UnityAction click, bool active = true)
-        {
-            Button button = SceneKit.Add<Button>(name, parent.transform, active);
-            button.onClick.AddPersistentListener(click);
-            return button;
-        }
-
-        static Sprite Blank(string name)
-        {
-            Sprite sprite = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
-            sprite.name = name;
-            return sprite;
-        }
     }
 }
