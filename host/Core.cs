@@ -64,7 +64,9 @@ namespace Host
             ConsentPanel = Script<DataConsentPanel>("DataConsentPanel", Canvas);
             foreach (string b in new[] { "btnAge", "btnAdsYes", "btnAdsNo", "btnUnityReview", "btnUnityEnabled", "btnUnityDisabled", "btnContinue" })
             {
-                ConsentPanel.Set(b, Script<DataConsentButton>(b, ConsentPanel.transform));
+                DataConsentButton button = Script<DataConsentButton>(b, ConsentPanel.transform);
+                button.gameObject.AddComponent<Button>().onClick.AddPersistentListener(button.OnClick);
+                ConsentPanel.Set(b, button);
             }
             logo.consentPanel = ConsentPanel;
 

@@ -22,13 +22,13 @@ namespace Host
         void BuildAll()
         {
             Canvas = SceneKit.Obj("Canvas").transform;
+            BuildSettings();
             BuildCore();
             BuildPopups();
             BuildStore();
             BuildShelf();
             BuildEditor();
             BuildGallery();
-            BuildSettings();
         }
 
         /// <summary>A component on a new object, its serialized fields as a loaded scene leaves them.</summary>

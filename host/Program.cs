@@ -1,9 +1,15 @@
-// Not Unity: the start. Builds the main scene and runs the engine loop in real time until the
-// game quits or the program is stopped.
+// Not Unity: the start. Starts the server stand-in (unless --no-server), builds the main scene
+// and runs the engine loop in real time until the game quits or the program is stopped. There is
+// no screen: a line typed on the console taps a button ("tap <name>"), "buttons" lists the ones
+// that are up, and "quit" stops.
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
+using StubServer;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace Host
 {
@@ -11,18 +17,45 @@ namespace Host
     {
         public static void Main(string[] args)
         {
+            GameServer server = null;
+            if (Array.IndexOf(args, "--no-server") < 0)
+            {
+                server = new GameServer();
+                server.Start(new Uri(EngineHost.ServerUrl).Port);
+                Console.WriteLine("Server stand-in on " + server.BaseUrl);
+            }
+            Console.WriteLine("Data folder: " + EngineHost.DataPath);
             bool stop = false;
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop = true; };
-            MainScene.Build();
+            MainScene scene = MainScene.Build();
+            ConcurrentQueue<string> typed = new ConcurrentQueue<string>();
+            new Thread(() => { string line; while ((line = Console.ReadLine()) != null) typed.Enqueue(line.Trim()); }) { IsBackground = true }.Start();
             Stopwatch clock = Stopwatch.StartNew();
             double last = 0;
             while (!stop && !EngineHost.QuitRequested)
             {
                 double now = clock.Elapsed.TotalSeconds;
+                while (typed.TryDequeue(out string line)) stop |= Command(scene, line);
                 EngineHost.Step((float)(now - last));
                 last = now;
                 Thread.Sleep(16);
             }
+            server?.Stop();
+        }
+
+        /// <summary>What the touch screen does: taps the active button of that name; true to stop.</summary>
+        static bool Command(MainScene scene, string line)
+        {
+            Button[] buttons = scene.Canvas.GetComponentsInChildren<Button>().Where(b => b.interactable).ToArray();
+            if (line == "quit") return true;
+            if (line == "buttons") Console.WriteLine(string.Join(" ", buttons.Select(b => b.name).Distinct()));
+            if (line.StartsWith("tap "))
+            {
+                Button button = buttons.FirstOrDefault(b => b.name == line.Substring(4));
+                if (button != null) button.OnPointerClick(null);
+                else Console.WriteLine("No button " + line.Substring(4) + " is up.");
+            }
+            return false;
         }
     }
 }

@@ -78,6 +78,7 @@ namespace Host
                 if (type == typeof(Transform) || type == typeof(RectTransform)) return Obj(name, parent).transform;
                 Component c = Obj(name, parent).AddComponent(type);
                 if (c is UnityEngine.UI.ScrollRect scroll) scroll.content = Obj("Content", c.transform).GetComponent<RectTransform>();
+                if (c is UnityEngine.UI.Selectable selectable) selectable.targetGraphic = c.gameObject.AddComponent<UnityEngine.UI.Image>();
                 return c;
             }
             if (type.IsClass && !type.IsAbstract && type.IsSerializable && !typeof(UnityEngine.Object).IsAssignableFrom(type) && !typeof(Delegate).IsAssignableFrom(type) && type.GetConstructor(Type.EmptyTypes) != null)

@@ -11,25 +11,16 @@ using Xunit;
 
 namespace Game.Tests
 {
-    public class PopupTests : TestScene
+    public class PopupTests : GameTest
     {
         readonly PopupManager manager;
         readonly List<string> calls = new List<string>();
 
         public PopupTests()
         {
-            manager = MainScene.Build().PopupManager;
-            // Until host's core screen holds them: the config Settings reads and the sounds the buttons play.
-            if (Object.FindObjectOfType<BuildConfig>() == null) SceneKit.Add<BuildConfig>("BuildConfig").Fill();
-            if (Object.FindObjectOfType<SoundManager>() == null)
-            {
-                SoundManager sound = SceneKit.Add<SoundManager>("SoundManager").Fill();
-                sound.mixer = new UnityEngine.Audio.AudioMixer();
-                foreach (AudioSource source in sound.GetComponentsInChildren<AudioSource>()) source.clip = new AudioClip();
-            }
+            StartToStore();
+            manager = Scene.PopupManager;
             Settings.ParentalGateEnabled = true;
-            Settings.ParentalGateValidated = false;
-            Frames(1);
         }
 
         PopupBase Shown()

@@ -14,36 +14,15 @@ using Xunit;
 namespace Game.Tests
 {
     /// <summary>The game against the server stand-in: a model's download and a gallery upload.</summary>
-    public class ServerTests : TestScene
+    public class ServerTests : GameTest
     {
         const string Serial = "10-002";
-
-        readonly StubServer.GameServer server = new StubServer.GameServer();
-        readonly bool preview, hd, ld;
-        readonly IAPItemData item = App.itemData;
-        readonly SlotSaveData current = App.CurrentSaveData;
-
-        public ServerTests()
-        {
-            server.Start(0);
-            EngineHost.ServerUrl = server.BaseUrl;
-            EngineHost.BuildScene(() => SceneKit.Add<BuildConfig>("BuildConfig").Fill());
-            (preview, hd, ld) = (Settings.IsPreview, Settings.IsHD, BuildConfig.UseLD);
-        }
 
         [Fact]
         public void ADownloadedModelUnpacksAndItsFirstFramesDecode()
         {
-            MainScene.Build();
-            // Until host's core screen holds it: the sounds the loading popup plays.
-            if (UnityEngine.Object.FindObjectOfType<SoundManager>() == null)
-            {
-                SoundManager sound = SceneKit.Add<SoundManager>("SoundManager").Fill();
-                sound.mixer = new UnityEngine.Audio.AudioMixer();
-                foreach (AudioSource source in sound.GetComponentsInChildren<AudioSource>()) source.clip = new AudioClip();
-            }
-            ModelDownloader downloader = SceneKit.Add<ModelDownloader>("ModelDownloader");
-            Frames(1);
+            StartToStore();
+            ModelDownloader downloader = ModelDownloader.Instance;
             (Settings.IsPreview, Settings.IsHD, BuildConfig.UseLD) = (false, false, false);
             IAPItemData model = new IAPItemData { model = Serial };
             bool? downloaded = null;
@@ -95,6 +74,7 @@ namespace Game.Tests
         {
             EngineHost.BuildScene(() =>
             {
+                SceneKit.Add<BuildConfig>("BuildConfig").Fill();
                 SceneKit.Add<GallerySortingPanel>("Sorting").Fill();
                 SceneKit.Add<WebServices>("WebServices").Fill();
             });
@@ -121,16 +101,6 @@ namespace Game.Tests
             UploadData listed = Assert.Single(((GalleryDataResponse)answers[5].response).Data);
             Assert.Equal((id, "cat_animals", Serial, "artist", saveData, 1), (listed.UploadId, listed.Category, listed.ModelId, listed.PhoneId, listed.ModelData, listed.Likes));
             Assert.Empty(EngineHost.Exceptions);
-        }
-
-        public override void Dispose()
-        {
-            (Settings.IsPreview, Settings.IsHD, BuildConfig.UseLD) = (preview, hd, ld);
-            App.itemData = item;
-            App.CurrentSaveData = current;
-            WebCommand.PhoneID = string.Empty;
-            server.Stop();
-            base.Dispose();
         }
     }
 }

@@ -1,5 +1,9 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using Host;
 using UnityEngine;
 using Xunit;
 
@@ -7,7 +11,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>Each test starts on a fresh engine with an empty data folder of its own.</summary>
+    /// <summary>Each test starts on a fresh engine with an empty data folder of its own, as a new process would.</summary>
     public abstract class TestScene : IDisposable
     {
         protected readonly string DataDir;
@@ -18,6 +22,7 @@ namespace Game.Tests
             Directory.CreateDirectory(DataDir);
             EngineHost.DataPath = DataDir;
             EngineHost.Reset();
+            Statics.Restore();
         }
 
         /// <summary>Steps the clock in fixed frames until the condition holds.</summary>
@@ -51,6 +56,103 @@ namespace Game.Tests
         {
             EngineHost.Reset();
             try { Directory.Delete(DataDir, true); } catch (IOException) { }
+        }
+    }
+
+    /// <summary>
+    /// The game's static fields as a new process starts with them (read once after the main scene
+    /// is first built), put back before each test and before each restart.
+    /// </summary>
+    static class Statics
+    {
+        static List<(FieldInfo field, object value, bool empty)> start;
+
+        internal static void Restore()
+        {
+            if (start == null) Snapshot();
+            foreach ((FieldInfo field, object value, bool empty) in start)
+            {
+                if (field.IsInitOnly)
+                {
+                    if (empty) ((IList)field.GetValue(null))?.Clear();
+                }
+                else
+                {
+                    field.SetValue(null, empty ? Activator.CreateInstance(value.GetType()) : value);
+                }
+            }
+        }
+
+        static void Snapshot()
+        {
+            MainScene.Build();
+            start = new List<(FieldInfo, object, bool)>();
+            foreach (Type type in typeof(UIManager).Assembly.GetTypes())
+            {
+                if (type.ContainsGenericParameters || type.IsEnum) continue;
+                foreach (FieldInfo f in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (f.IsLiteral) continue;
+                    object value = f.GetValue(null);
+                    bool empty = value is ICollection c && c.Count == 0 && !(value is Array) && (!f.IsInitOnly || value is IList);
+                    if (!f.IsInitOnly || empty) start.Add((f, value, empty));
+                }
+            }
+            EngineHost.Reset();
+        }
+    }
+
+    /// <summary>A test of a job as the user runs it: the server stand-in on a free port and the host's main scene.</summary>
+    public abstract class GameTest : TestScene
+    {
+        protected readonly StubServer.GameServer Server = new StubServer.GameServer();
+        protected MainScene Scene;
+
+        protected GameTest()
+        {
+            Server.Start(0);
+            EngineHost.ServerUrl = Server.BaseUrl;
+        }
+
+        /// <summary>Starts the game from the host's scene and waits until the store has loaded.</summary>
+        protected void StartGame()
+        {
+            Scene = MainScene.Build();
+            Assert.True(RunUntilDone(() => Scene.Store.Ready));
+        }
+
+        /// <summary>Starts the game, answers the data consent panel of a first run, and waits for the store screen.</summary>
+        protected void StartToStore()
+        {
+            StartGame();
+            if (Scene.ConsentPanel.gameObject.activeSelf)
+            {
+                Click("btnAdsYes");
+                Click("btnContinue");
+            }
+            Assert.True(RunUntilDone(() => UIManager.Instance.CurrentScreen == UIManager.UIScreen.IAP));
+        }
+
+        /// <summary>Taps a data consent button once the panel has slid in.</summary>
+        protected void Click(string consentButton)
+        {
+            Rallavio.UI.DataConsent.DataConsentButton button = (Rallavio.UI.DataConsent.DataConsentButton)Scene.ConsentPanel.Get(consentButton);
+            Frames(30);
+            button.GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
+        }
+
+        /// <summary>Quits and starts again on the same data folder, as a new process would.</summary>
+        protected void Restart()
+        {
+            EngineHost.Reset();
+            Statics.Restore();
+            StartToStore();
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            Server.Stop();
         }
     }
 }

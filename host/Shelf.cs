@@ -1,0 +1,36 @@
+// Not Unity: the shelf screen and UIManager: the screens it moves, and the shelf's slots, 16 a
+// page for every page the shelf can hold, each with its image, tag and button.
+using Rallavio;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Host
+{
+    public partial class MainScene
+    {
+        public UIManager UIManager { get; private set; }
+
+        partial void BuildShelf()
+        {
+            UIManager = Script<UIManager>("UIManager", Canvas);
+            UIManager.iapScreen = Store;
+            UIManager.Set("profileManager", ProfileManager);
+            UIManager.modelDownloader = Object.FindObjectOfType<ModelDownloader>();
+            UIManager.Set("helpPanel", HelpPanel);
+            UIManager.screenIAP.Add((RectTransform)Store.transform);
+
+            RectTransform shelf = SceneKit.Obj("ShelfScreen", Canvas).GetComponent<RectTransform>();
+            UIManager.screenShelf.Add(shelf);
+            UIManager.shelfSlotParent = SceneKit.Obj("ShelfSlots", shelf).GetComponent<RectTransform>();
+            GameObject slots = SceneKit.Obj("ShelfSlotsPrefabs", shelf);
+            UIManager.Set("shelfSlotsPrefabParent", slots);
+            for (int i = 0; i < FigurmoGlobalSettings.MAX_SHELF_PAGES * 16; i++)
+            {
+                UIShelfSlot slot = Script<UIShelfSlot>("ShelfSlot" + i, slots.transform);
+                slot.ssButon = Script<ShelfSlotButton>("Button", slot.transform).Set("shelfSlot", slot).Set("containerTransform", UIManager.shelfSlotParent);
+                slot.gameObject.AddComponent<Button>().onClick.AddPersistentListener(slot.OnShelfClick);
+            }
+            Btn(shelf, "BtnBack", UIManager.BackToIapScreenClick);
+        }
+    }
+}
