@@ -84,9 +84,18 @@ namespace Host
                 .Set("flashAnimation", Script<GemFlashAnimation>("GemFlash", GemsManager.transform));
 
             ProfileManager = Script<ProfileManager>("ProfileManager", Canvas);
-            ProfileManager.Set("profileIconPrefab", Script<ProfileIcon>("ProfileIcon", ProfileManager.transform, false))
-                .Set("userInfoView", Script<UserInfoView>("UserInfo", ProfileManager.transform))
-                .Set("selection", Script<SpriteFollower>("Selection", ProfileManager.transform));
+            Transform content = (Transform)ProfileManager.Get("rtContent");
+            ProfileIcon icon = Script<ProfileIcon>("ProfileIcon", content, false).Set("manager", ProfileManager);
+            icon.gameObject.AddComponent<Button>().onClick.AddPersistentListener(icon.OnClick);
+            ProfileManager.Set("profileIconPrefab", icon)
+                .Set("userInfoView", Script<UserInfoView>("UserInfo", content))
+                .Set("selection", Script<SpriteFollower>("Selection", content));
+            Btn(content, "BtnAdjective", ProfileManager.OnClickRandomAdjective);
+            Btn(content, "BtnNoun", ProfileManager.OnClickRandomNoun);
+            Btn(content, "BtnNumber", ProfileManager.OnClickRandomNumber);
+            Btn(content, "BtnOk", ProfileManager.OnClickOk);
+            Btn(content, "BtnCancel", ProfileManager.OnClickCancel);
+            Btn(content, "BtnFacebook", ProfileManager.OnSignInWithFBClick);
 
             ProPanel = Script<IAPMyScript>("IAPMyScript", Canvas);
             ProPanel.myIAPPanel.SetActive(false);
