@@ -66,12 +66,12 @@ namespace Game.Tests
 
         List<GalleryViewItem> Items { get { return (List<GalleryViewItem>)Gallery.Get("items"); } }
 
-        /// <summary>Steps until no request is queued, no loading popup is up and every item has its image.</summary>
+        /// <summary>Steps until no request is queued, no loading popup is up or queued and every item has its image.</summary>
         void Settle()
         {
             WebServices web = WebServices.Instance;
             int quiet = 0;
-            Func<bool> idle = () => Gallery.Get("popupLoading") == null && !(bool)Gallery.pagingManager.Get("busy") && !(bool)web.Get("busy") && ((List<WebCommand>)web.Get("cmdQueue")).Count == 0
+            Func<bool> idle = () => Gallery.Get("popupLoading") == null && Scene.PopupManager.GetComponentsInChildren<PopupLoading>().Length == 0 && !(bool)Gallery.pagingManager.Get("busy") && !(bool)web.Get("busy") && ((List<WebCommand>)web.Get("cmdQueue")).Count == 0
                 && Items.All(i => i is GalleryEmptyItem || (Sprite)i.Get("sprite") != null);
             Assert.True(RunUntilDone(() => (quiet = idle() ? quiet + 1 : 0) > 5));
         }
@@ -206,6 +206,156 @@ namespace Game.Tests
             Tap(list, "BtnBack");
             Assert.False(list.gameObject.activeSelf);
             Assert.True(FullScreen.gameObject.activeSelf);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        /// <summary>
+        /// A model downloaded, opened and a slot saved once, as the store, the shelf and the editor
+        /// leave it: its files, its .sav and the gallery folder (only a slot save creates that one
+        /// where the device's picture folder is out of reach, as it is for a data folder here).
+        /// </summary>
+        void HaveModel(string serial)
+        {
+            bool? done = null;
+            ModelDownloader.Instance.StartDownload(IAPManager.Instance.GetStoreItemByModelSerial(serial), (ok, data) => done = ok);
+            Assert.True(RunUntilDone(() => done != null) && done == true);
+            List<SlotSaveData> slots = Enumerable.Range(0, FigurmoGlobalSettings.MAX_SHELF_PAGES * 16).Select(i => new SlotSaveData()).ToList();
+            slots.ForEach(slot => slot.SetupDefaultBackground());
+            File.WriteAllText(FileUtils.SaveFileSavePath(serial), JsonHelper.Serialize(slots));
+            FileUtils.CheckGalleryDirectory();
+            Directory.CreateDirectory(FileUtils.GalleryPathFS);
+        }
+
+        [Fact]
+        public void J26_CopyAColouringIntoMySlot()
+        {
+            StartToStore();
+            HaveModel("10-001");
+            SlotSaveData colouring = new SlotSaveData { slotName = "Stripes", filterName = "Sepia" };
+            colouring.SetColor("Body", new Color(1f, 0f, 0f));
+            Upload theirs = PutUpload("artist", "10-001", "cat_animals");
+            theirs.ModelData = JsonHelper.Serialize(colouring);
+            OpenModel("CAT_ANIMALS", theirs);
+            Tap(Gallery, "ONLINE_MODEL - " + theirs.UploadId);
+            Tap(FullScreen, "BtnDownload");
+            Component selector = (Component)Gallery.Get("slotSelector");
+            Tap(selector, "Slot3");
+            Assert.True(RunUntil(() => !selector.gameObject.activeSelf));
+            Settle();
+
+            List<SlotSaveData> saved = JsonHelper.Deserialize<List<SlotSaveData>>(File.ReadAllText(FileUtils.SaveFilePathFS("10-001")));
+            Assert.Equal(FigurmoGlobalSettings.MAX_SHELF_PAGES * 16, saved.Count);
+            Assert.Equal(("Sepia", new Color(1f, 0f, 0f), ""), (saved[3].filterName, saved[3].GetColor("Body"), saved[3].slotName));
+            Assert.True(File.Exists(saved[3].image));
+            Assert.Null(saved[2].image);
+            lock (Server) Assert.Equal(new[] { WebCommand.PhoneID }, theirs.DownloadedBy);
+            Assert.Equal("1", ((Text)FullScreen.Get("txtDownloads")).text);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        /// <summary>
+        /// What saving slot 0 of the model leaves (J16): the colouring in App and in the .sav, its
+        /// thumbnail, and the screenshot the share popup is given. Returns the screenshot's path.
+        /// </summary>
+        string SavedSlot(string serial, SlotSaveData colouring)
+        {
+            HaveModel(serial);
+            App.itemData = IAPManager.Instance.GetStoreItemByModelSerial(serial).iapItemData;
+            App.currentSaveSlotIndex = 0;
+            App.CurrentSaveData = colouring;
+            Directory.CreateDirectory(FileUtils.PersistentDataPathFS + serial);
+            colouring.image = FileUtils.PersistentDataPathFS + serial + "/0.jpg";
+            File.WriteAllBytes(colouring.image, new Texture2D(8, 8).EncodeToJPG());
+            List<SlotSaveData> slots = JsonHelper.Deserialize<List<SlotSaveData>>(File.ReadAllText(FileUtils.SaveFilePathFS(serial)));
+            slots[0] = colouring;
+            File.WriteAllText(FileUtils.SaveFileSavePath(serial), JsonHelper.Serialize(slots));
+            string shot = FileUtils.GalleryPathFS + "slot_save.png";
+            File.WriteAllBytes(shot, new Texture2D(64, 48).EncodeToPNG());
+            return shot;
+        }
+
+        /// <summary>After a save the editor offers the gallery: the share popup, as AppScreenshotControl shows it.</summary>
+        PopupShareInGallery OfferToShare(string shot)
+        {
+            System.Collections.IEnumerator offer = (System.Collections.IEnumerator)typeof(AppScreenshotControl)
+                .GetMethod("ShowShareInGalleryPopup", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(Scene.App.screenshotControl, new object[] { shot });
+            Scene.App.screenshotControl.StartCoroutine(offer);
+            Assert.True(RunUntil(() => Scene.PopupManager.currentPopup is PopupShareInGallery));
+            return (PopupShareInGallery)Popup();
+        }
+
+        /// <summary>The popup up front, once it has come in and takes taps.</summary>
+        PopupBase Popup()
+        {
+            Assert.True(RunUntil(() => Scene.PopupManager.currentPopup != null && Scene.PopupManager.currentPopup.Ready));
+            return Scene.PopupManager.currentPopup;
+        }
+
+        PortifolioData Portfolio(int index = 0)
+        {
+            GSD database = JsonHelper.Deserialize<GSD>(File.ReadAllText(Path.Combine(DataDir, "gallery.json")));
+            return database.portifolioDataList.Values.ElementAtOrDefault(index);
+        }
+
+        [Fact]
+        public void J27_Publish()
+        {
+            StartToStore();
+            PlayerPrefs.SetInt("IAP", 1);
+            SlotSaveData colouring = new SlotSaveData { filterName = "Sepia" };
+            string shot = SavedSlot("10-001", colouring);
+            Tap(OfferToShare(shot), "BtnConfirm");
+            Tap(Popup(), "BtnClose");
+            Settle();
+
+            PortifolioData entry = Portfolio();
+            Assert.True(File.Exists(entry.imagePathFS));
+            Upload up;
+            lock (Server) up = Assert.Single(Server.Uploads);
+            Assert.Equal((entry.uploadData.UploadId, WebCommand.PhoneID, "10-001", "cat_animals", true), (up.UploadId, up.PhoneId, up.ModelId, up.Category, up.Public));
+            Assert.Equal("Sepia", JsonHelper.Deserialize<SlotSaveData>(up.ModelData).filterName);
+            Assert.Equal(File.ReadAllBytes(entry.imagePathFS), up.Image);
+
+            // Private (after a confirmation), public again, deleted online, deleted from the portfolio.
+            OpenGallery();
+            Shown();
+            Tap(Gallery, "MY_PORTIFOLIO - " + entry.id);
+            Tap(FullScreen, "BtnEnable");
+            Tap(Popup(), "BtnConfirm");
+            Settle();
+            Assert.Equal((false, UploadData.STATUS_PRIVATE), (up.Public, Portfolio().uploadData.GalleryStatus));
+            Tap(FullScreen, "BtnEnable");
+            Settle();
+            Assert.Equal((true, UploadData.STATUS_PUBLIC), (up.Public, Portfolio().uploadData.GalleryStatus));
+            Tap(FullScreen, "BtnUpload");
+            Settle();
+            lock (Server) Assert.Empty(Server.Uploads);
+            Assert.Null(Portfolio().uploadData);
+            Tap(FullScreen, "BtnDelete");
+            Tap(Popup(), "BtnConfirm");
+            Settle();
+            Assert.Null(Portfolio());
+            Assert.False(File.Exists(entry.imagePathFS));
+            Assert.False(FullScreen.gameObject.activeSelf);
+            Assert.Equal(new[] { "-", "-", "-", "-", "-" }, Shown());
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void J28_MyPortfolio()
+        {
+            Upload kitty = PutUpload(SystemInfo.deviceUniqueIdentifier, "10-001", "cat_animals", likes: 1);
+            Upload puppy = PutUpload(SystemInfo.deviceUniqueIdentifier, "10-002", "cat_animals");
+            PutUpload("artist", "10-003", "cat_animals");
+            StartToStore();
+            OpenGallery();
+            Assert.Equal(new[] { "-", "-", "-", kitty.UploadId, puppy.UploadId }, Shown().OrderBy(id => id));
+
+            PortifolioData[] entries = new[] { Portfolio(0), Portfolio(1) }.OrderBy(e => e.uploadData.UploadId).ToArray();
+            Assert.Equal(new[] { kitty, puppy }.Select(u => (u.UploadId, u.ModelId, u.ModelData)), entries.Select(e => (e.uploadData.UploadId, e.model, e.saveData)));
+            Assert.Equal(new[] { kitty.Image, puppy.Image }, entries.Select(e => File.ReadAllBytes(e.imagePathFS)));
+            Assert.Equal(1, entries[0].uploadData.Likes);
             Assert.Empty(EngineHost.Exceptions);
         }
     }
