@@ -23,6 +23,8 @@ namespace Host
             Transform items = ((ScrollRect)Gallery.Get("itemsScroll")).content;
             GalleryViewItem item = Script<GalleryViewItem>("GalleryItem", items, false);
             item.gameObject.AddComponent<Button>().onClick.AddPersistentListener(item.OnClick);
+            item.Set("sptLikeOn", Blank("like_on")).Set("sptLikeOff", Blank("like_off"))
+                .Set("sptDownloadOn", Blank("download_on")).Set("sptDownloadOff", Blank("download_off"));
             Btn((Transform)Gallery.Get("btnBuySlot"), "BtnBuySlot", Gallery.OnClickBuySlot);
             Gallery.Set("itemPrefab", item)
                 .Set("emptySlotPrefab", Script<GalleryEmptyItem>("EmptyItem", items, false))
@@ -59,7 +61,8 @@ namespace Host
         GalleryViewFullScreen FullScreen()
         {
             GalleryViewFullScreen full = Script<GalleryViewFullScreen>("FullScreen", Gallery.transform);
-            full.Set("profileView", UserInfo("Author", full.transform, v => full.OnClickUsersProfile));
+            full.Set("profileView", UserInfo("Author", full.transform, v => full.OnClickUsersProfile))
+                .Set("sptShareOn", Blank("share_on")).Set("sptShareOff", Blank("share_off"));
             Component buttons = (Component)full.Get("buttonsContainer");
             Btn(buttons, "BtnClose", full.OnClickHide);
             Btn(buttons, "BtnLike", full.OnClickLike);
@@ -111,7 +114,8 @@ namespace Host
         UsersListHeaderView UsersHeader()
         {
             UsersListHeaderView header = Script<UsersListHeaderView>("UsersListHeader", Gallery.transform);
-            header.Set("userInfoView", UserInfo("User", header.transform, null));
+            header.Set("userInfoView", UserInfo("User", header.transform, null))
+                .Set("sptLikeOn", Blank("like_on")).Set("sptLikeOff", Blank("like_off"));
             ((Image)header.Get("imgBtnLike")).gameObject.AddComponent<Button>().onClick.AddPersistentListener(header.OnClickLike);
             Btn(header, "BtnClose", header.OnClickClose);
             return header;

@@ -23,9 +23,12 @@ namespace Game.Tests
     {
         GalleryView Gallery { get { return Scene.Gallery; } }
 
+        readonly string fbUser = Facebook.Unity.FB.LocalUserName;
+
         public override void Dispose()
         {
             Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
+            Facebook.Unity.FB.LocalUserName = fbUser;
             base.Dispose();
         }
 
@@ -356,6 +359,176 @@ namespace Game.Tests
             Assert.Equal(new[] { kitty, puppy }.Select(u => (u.UploadId, u.ModelId, u.ModelData)), entries.Select(e => (e.uploadData.UploadId, e.model, e.saveData)));
             Assert.Equal(new[] { kitty.Image, puppy.Image }, entries.Select(e => File.ReadAllBytes(e.imagePathFS)));
             Assert.Equal(1, entries[0].uploadData.Likes);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        User Me()
+        {
+            lock (Server) return Server.Users.Single(u => u.PhoneId == WebCommand.PhoneID);
+        }
+
+        int SlotsOnServer()
+        {
+            lock (Server) return JsonHelper.Deserialize<UserDataExtra>(Me().Data).PortifolioSlots?.Count ?? 0;
+        }
+
+        /// <summary>The slot popup as the share path opens it when the portfolio is full; what it answered.</summary>
+        List<bool> BuySlotPopup(out PopupBase popup)
+        {
+            List<bool> answers = new List<bool>();
+            Gallery.ShowPopupBuySlot(answers.Add);
+            popup = Popup();
+            Assert.IsType<PopupBuyPortifolioSlot>(popup);
+            return answers;
+        }
+
+        [Fact]
+        public void J29_BuyAPortfolioSlot()
+        {
+            StartToStore();
+            Assert.True(RunUntilDone(() => Me().Coins == 10 && Rallavio.UI.Gems.GemsManager.Gems == 10));
+            OpenGallery();
+            Assert.Equal(5, Shown().Length);
+
+            // The portfolio's buy button: a slot for 5 gems.
+            Tap(Gallery, "BtnBuySlot");
+            Assert.Equal(6, Shown().Length);
+            Assert.True(RunUntilDone(() => SlotsOnServer() == 1 && Me().Coins == 5));
+
+            // Money: the billing stand-in answers unpaid, no slot.
+            PopupBase popup;
+            List<bool> answers = BuySlotPopup(out popup);
+            Tap(popup, "BtnIAP");
+            Assert.True(RunUntil(() => answers.Count == 1));
+            Assert.Equal(new[] { false }, answers);
+            Assert.Equal(6, ProfileManager.LocalUser.NumPortifolioSlots);
+
+            // Gems through the popup: the last 5.
+            answers = BuySlotPopup(out popup);
+            Tap(popup, "BtnGems");
+            Assert.True(RunUntilDone(() => answers.Count == 1));
+            Assert.Equal(new[] { true }, answers);
+            Assert.Equal(7, Shown().Length);
+            Assert.True(RunUntilDone(() => SlotsOnServer() == 2 && Me().Coins == 0));
+            Assert.Equal(0, Rallavio.UI.Gems.GemsManager.Gems);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        /// <summary>The names on the ranking list's rows, in order.</summary>
+        string[] RankingRows()
+        {
+            Settle();
+            Component list = (Component)Gallery.Get("userRankingList");
+            return list.GetComponentsInChildren<UserInfoView>().Select(row => ((Text)row.Get("txtName")).text).ToArray();
+        }
+
+        [Fact]
+        public void J30_Rankings()
+        {
+            StartToStore();
+            PutUser("star", "Sunny");
+            PutUser("fan", "Gentle");
+            Upload starred = PutUpload("star", "10-001", "cat_animals", likes: 2);
+            PutUpload("star", "10-002", "cat_fantasy");
+            OpenGallery();
+            Shown();
+            Tap(Gallery, "CAT_RANKING");
+            string[] rows = RankingRows();
+            Assert.Equal(new[] { "SunnyFox7", "GentleFox7", ProfileManager.LocalUser.Name }, rows);
+
+            // A row opens that user's uploads, under a header with their name.
+            Component list = (Component)Gallery.Get("userRankingList");
+            list.GetComponentsInChildren<UserInfoView>()[0].GetComponent<Button>().OnPointerClick(null);
+            Assert.Equal(new[] { starred.UploadId, "up2" }, Shown());
+            Assert.Equal(GalleryView.ItemViewMode.ONLINE_USER_LIST, Gallery.Get("CurrentMode"));
+            UsersListHeaderView header = Gallery.usersListHeader;
+            Assert.Equal("SunnyFox7", ((Text)((UserInfoView)header.Get("userInfoView")).Get("txtName")).text);
+
+            // Liked once.
+            Tap(header, "imgBtnLike");
+            Settle();
+            Tap(header, "imgBtnLike");
+            Settle();
+            lock (Server) Assert.Equal(new[] { WebCommand.PhoneID }, Server.Users.Single(u => u.PhoneId == "star").LikedBy.Keys);
+            Assert.Same(header.Get("sptLikeOn"), ((Image)header.Get("imgBtnLike")).sprite);
+
+            // Back to the ranking.
+            Tap(header, "BtnClose");
+            Assert.Equal(rows, RankingRows());
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        /// <summary>The profile as the server and user_data.json hold it: name and icon.</summary>
+        (string, string, string, string) SavedProfile()
+        {
+            UserDataExtra online;
+            lock (Server) online = JsonHelper.Deserialize<UserDataExtra>(Me().Data);
+            UserData local = Newtonsoft.Json.JsonConvert.DeserializeObject<UserData>(File.ReadAllText(FileUtils.PersistentDataPathFS + "user_data.json"));
+            return (online.NameAdjective + online.NameNoun + online.NameNumber, online.Icon, local.Name, local.Icon);
+        }
+
+        [Fact]
+        public void J31_Profile()
+        {
+            StartToStore();
+            UserData user = ProfileManager.LocalUser;
+            Assert.True(user.HasProfile);
+            Assert.True(RunUntilDone(() => SavedProfile() == (user.Name, user.Icon, user.Name, user.Icon)));
+            Restart();
+            Assert.Equal((user.Name, user.Icon), (ProfileManager.LocalUser.Name, ProfileManager.LocalUser.Icon));
+            lock (Server) Assert.Single(Server.Users);
+
+            // Edit: another number and icon_03, saved on OK.
+            OpenGallery();
+            Shown();
+            Tap(Gallery, "BtnEditProfile");
+            Component profile = Scene.ProfileManager;
+            string before = ProfileManager.LocalUser.Name;
+            for (int i = 0; i < 20 && ProfileManager.LocalUser.Name == before; i++) Tap(profile, "BtnNumber");
+            Tap(profile, "icon_03");
+            string name = ProfileManager.LocalUser.Name;
+            Assert.NotEqual(before, name);
+            Assert.Equal(name, ((Text)((UserInfoView)profile.Get("userInfoView")).Get("txtName")).text);
+            Tap(profile, "BtnOk");
+            Assert.True(RunUntilDone(() => SavedProfile() == (name, "icon_03", name, "icon_03")));
+            Assert.True(RunUntil(() => !profile.gameObject.activeSelf));
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void J32_FacebookLogIn()
+        {
+            Facebook.Unity.FB.LocalUserName = "Ana Lima";
+            string fbId = (string)typeof(Facebook.Unity.FB).GetMethod("UserId", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, new object[] { "Ana Lima" });
+            User account = PutUser("old-phone", "Brave");
+            account.FbId = fbId;
+            StartToStore();
+            string myName = ProfileManager.LocalUser.Name;
+            Component profile = Scene.ProfileManager;
+
+            // The account linked to Facebook on another phone, taken over.
+            OpenGallery();
+            Shown();
+            Tap(Gallery, "BtnEditProfile");
+            Tap(profile, "BtnFacebook");
+            PopupOverrideUserData popup = Assert.IsType<PopupOverrideUserData>(Popup());
+            Assert.Equal("BraveFox7", ((Text)((UserInfoView)popup.Get("userInfoView")).Get("txtName")).text);
+            Tap(popup, "BtnConfirm");
+            Assert.True(RunUntilDone(() => JsonHelper.Deserialize<UserDataExtra>(account.Data).LinkedDevices?.ContainsKey(SystemInfo.deviceUniqueIdentifier) == true));
+            Assert.Equal(("BraveFox7", "old-phone", "Connected as Ana"), (ProfileManager.LocalUser.Name, WebCommand.PhoneID, ((Text)profile.Get("txtFacebookButton")).text));
+
+            // Still that account after a restart.
+            Restart();
+            Settle();
+            Assert.Equal(("BraveFox7", "old-phone"), (ProfileManager.LocalUser.Name, WebCommand.PhoneID));
+
+            // Log out: this phone's own profile again.
+            OpenGallery();
+            Shown();
+            Tap(Gallery, "BtnEditProfile");
+            Tap(profile = Scene.ProfileManager, "BtnFacebook");
+            Assert.True(RunUntilDone(() => ProfileManager.LocalUser.Name == myName));
+            Assert.Equal((SystemInfo.deviceUniqueIdentifier, "", "Connect with Facebook"), (WebCommand.PhoneID, WebCommand.FacebookID, ((Text)profile.Get("txtFacebookButton")).text));
             Assert.Empty(EngineHost.Exceptions);
         }
     }

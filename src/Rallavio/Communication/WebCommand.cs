@@ -30,13 +30,15 @@ namespace Rallavio.Communication {
         const string PREFS_FACEBOOK_ID = "WEB_FACEBOOK_ID";
         const string PREFS_FACEBOOK_NAME = "WEB_FACEBOOK_NAME";
         const string PREFS_GOOGLE_ID = "WEB_GOOGLE_ID";
+        const string PREFS_PHONE_ID = "WEB_PHONE_ID";
 
-        private static string phoneId;
-
-        /// <summary>The device's id unless an account linked from another phone set its own.</summary>
+        /// <summary>The device's id unless an account linked from another phone set its own (kept until log out).</summary>
         public static string PhoneID {
-            get { return string.IsNullOrEmpty(phoneId) ? SystemInfo.deviceUniqueIdentifier : phoneId; }
-            set { phoneId = value; }
+            get {
+                string phoneId = PlayerPrefs.GetString(PREFS_PHONE_ID, string.Empty);
+                return string.IsNullOrEmpty(phoneId) ? SystemInfo.deviceUniqueIdentifier : phoneId;
+            }
+            set { PlayerPrefs.SetString(PREFS_PHONE_ID, value); }
         }
 
         public static string FacebookID {

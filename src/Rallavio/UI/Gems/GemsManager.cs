@@ -359,6 +359,8 @@ namespace Rallavio.UI.Gems
                     callback(true);
                 }
             };
+
+            WebServices.Instance.SpendCoins(ProfileManager.LocalUser.UserIdRelated, amount, item, subItem, spendCoinsCallback);
         }
 
         private void CheckLocalGems(System.Action callback)
@@ -527,6 +529,7 @@ namespace Rallavio.UI.Gems
             );
 
             ProfileManager.Instance.SaveOnlineUserData();
+            RemoveGems(PRICE_PORTIFOLIO_SLOT, ITEM_PORTFOLIO_SLOT, string.Empty, callback);
         }
 
         internal void PurchaseItem(IAPItemData itemData, System.Action<bool> purchaseCallback)
