@@ -531,5 +531,103 @@ namespace Game.Tests
             Assert.Equal((SystemInfo.deviceUniqueIdentifier, "", "Connect with Facebook"), (WebCommand.PhoneID, WebCommand.FacebookID, ((Text)profile.Get("txtFacebookButton")).text));
             Assert.Empty(EngineHost.Exceptions);
         }
+
+        // Rules and error paths the jobs rest on.
+
+        [Fact]
+        public void ASlotPopupRefusesGemsShortOfThePriceAndAPaidSlotIsKept()
+        {
+            StartToStore();
+            Assert.True(RunUntilDone(() => Me().Coins == 10));
+            OpenGallery();
+            Shown();
+            Tap(Gallery, "BtnBuySlot");
+            Shown();
+            Tap(Gallery, "BtnBuySlot");
+            Assert.Equal(7, Shown().Length);
+            Assert.True(RunUntilDone(() => Rallavio.UI.Gems.GemsManager.Gems == 0 && SlotsOnServer() == 2));
+
+            PopupBase popup;
+            List<bool> answers = BuySlotPopup(out popup);
+            Tap(popup, "BtnGems");
+            Frames(60);
+            Assert.Empty(answers);
+            Assert.Equal((0, 7), (Rallavio.UI.Gems.GemsManager.Gems, ProfileManager.LocalUser.NumPortifolioSlots));
+
+            UnityEngine.Purchasing.StandInBilling.Paid = true;
+            Tap(popup, "BtnIAP");
+            Assert.True(RunUntil(() => answers.Count == 1));
+            Assert.Equal(new[] { true }, answers);
+            Assert.Equal(8, Shown().Length);
+            Assert.True(RunUntilDone(() => SlotsOnServer() == 3));
+            lock (Server) Assert.Equal(GallerySlotReceipt.Currency.IAP, JsonHelper.Deserialize<UserDataExtra>(Me().Data).PortifolioSlots[2].CurrencyUsed);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void ACopyNeedsTheModelAndAFailedUploadStaysInThePortfolio()
+        {
+            StartToStore();
+            Upload theirs = PutUpload("artist", "10-002", "cat_animals");
+            OpenModel("CAT_ANIMALS", theirs);
+            Tap(Gallery, "ONLINE_MODEL - " + theirs.UploadId);
+            Tap(FullScreen, "BtnDownload");
+            PopupMessage message = Assert.IsType<PopupMessage>(Popup());
+            Assert.Equal("Can't copy", message.txtTitle.text);
+            Tap(message, "BtnConfirm");
+            Assert.False(((Component)Gallery.Get("slotSelector")).gameObject.activeSelf);
+            Tap(FullScreen, "BtnClose");
+            Scene.Store.topButtonStudio.GetComponent<Button>().OnPointerClick(null);
+
+            PlayerPrefs.SetInt("IAP", 1);
+            string shot = SavedSlot("10-001", new SlotSaveData());
+            Server.Stop();
+            Tap(OfferToShare(shot), "BtnConfirm");
+            Tap(Popup(), "BtnClose");
+            Settle();
+            PortifolioData entry = Portfolio();
+            Assert.True(File.Exists(entry.imagePathFS));
+            Assert.Null(entry.uploadData);
+            Assert.False(Gallery.Busy);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void AReinstallTakesItsProfileFromTheServer()
+        {
+            User mine = PutUser(SystemInfo.deviceUniqueIdentifier, "Clever");
+            StartToStore();
+            Assert.Equal(("CleverFox7", "icon_02"), (ProfileManager.LocalUser.Name, ProfileManager.LocalUser.Icon));
+            Assert.True(RunUntilDone(() => SavedProfile() == ("CleverFox7", "icon_02", "CleverFox7", "icon_02")));
+            lock (Server) Assert.Same(mine, Server.Users.Single());
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void CachedImagesUnusedForTheCachesDaysAreDeleted()
+        {
+            Upload kitty = PutUpload("artist", "10-001", "cat_animals");
+            Upload unicorn = PutUpload("artist", "10-005", "cat_fantasy");
+            StartToStore();
+            OpenGallery();
+            Shown();
+            Tap(Gallery, "CAT_ANIMALS");
+            Shown();
+            string cacheFile = Path.Combine(DataDir, "gallery_cache.json");
+            Dictionary<string, ImageLoaderCacheData> cache = JsonHelper.Deserialize<Dictionary<string, ImageLoaderCacheData>>(File.ReadAllText(cacheFile));
+            string kittyFile = Path.Combine(DataDir, "cache", kitty.ImageName);
+            Assert.True(File.Exists(kittyFile));
+            foreach (ImageLoaderCacheData entry in cache.Values) entry.lastAccess = DateTime.Now.AddDays(-4).Ticks;
+            File.WriteAllText(cacheFile, JsonHelper.Serialize(cache));
+
+            Restart();
+            OpenGallery();
+            Shown();
+            Tap(Gallery, "CAT_FANTASY");
+            Assert.Equal(new[] { unicorn.UploadId }, Shown());
+            Assert.False(File.Exists(kittyFile));
+            Assert.Equal(new[] { unicorn.ImageName }, JsonHelper.Deserialize<Dictionary<string, ImageLoaderCacheData>>(File.ReadAllText(cacheFile)).Keys.Select(Path.GetFileName));
+            Assert.Empty(EngineHost.Exceptions);
+        }
     }
 }

@@ -212,9 +212,10 @@ namespace Rallavio.UI.Gallery
 				var diff = DateTime.Now - new DateTime(cachedata.lastAccess);
 				if (diff.Days >= BuildConfig.GalleryDaysInCache)
 				{
-					if (File.Exists(cachedata.CachedImagePath))
+					var cachedFile = cachedata.CachedImagePath.Replace("file://", string.Empty);
+					if (File.Exists(cachedFile))
                     {
-						File.Delete(cachedata.CachedImagePath);
+						File.Delete(cachedFile);
                     }
 
 					Cache.Remove(key);

@@ -29,7 +29,7 @@ namespace Rallavio.UI.Popups
 
         public void OnClickBuyWithGems()
         {
-            if (GemsManager.Instance.CanPurchase(0))
+            if (GemsManager.Instance.CanPurchase(GemsManager.PRICE_PORTIFOLIO_SLOT))
             {
                 SoundManager.SfxButton();
 
