@@ -1,6 +1,7 @@
 // Not Unity: the scene's singletons and services: BuildConfig with the build's config, the
 // loading logo, sound, ads, billing, the web services, the model downloader, Facebook, profile,
-// gems, the data consent and gems panels, as the code finds them (FindObjectOfType, Instance).
+// gems, the data consent and gems panels, the Pro panel with its buttons, as the code finds them
+// (FindObjectOfType, Instance).
 using Rallavio;
 using Rallavio.Ads;
 using Rallavio.Communication;
@@ -27,6 +28,7 @@ namespace Host
         public DataConsentPanel ConsentPanel { get; private set; }
         public PurchaseGemsPanel GemsPanel { get; private set; }
         public IAPMyScript ProPanel { get; private set; }
+        public FeaturesScript Features { get; private set; }
         public HelpPanel HelpPanel { get; private set; }
 
         partial void BuildCore()
@@ -77,6 +79,7 @@ namespace Host
                 button.gameObject.AddComponent<Button>().onClick.AddPersistentListener(button.myClick);
                 GemsPanel.Set(b, button);
             }
+            Btn(GemsPanel, "BtnClose", GemsPanel.OnClickHide);
             logo.purchaseGemsPanel = GemsPanel;
 
             GemsManager = Script<GemsManager>("GemsManager", Canvas);
@@ -90,7 +93,11 @@ namespace Host
 
             ProPanel = Script<IAPMyScript>("IAPMyScript", Canvas);
             ProPanel.myIAPPanel.SetActive(false);
-            Script<FeaturesScript>("FeaturesScript", Canvas).material = new Material(Shader.Find("UI/Default"));
+            Btn(ProPanel.myIAPPanel.transform, "BtnPurchase", ProPanel.PurchaseClick);
+            Btn(ProPanel.myIAPPanel.transform, "BtnRestore", ProPanel.RestoreButtonClick);
+            Btn(ProPanel.myIAPPanel.transform, "BtnClose", ProPanel.ClosePanel);
+            Features = Script<FeaturesScript>("FeaturesScript", Canvas);
+            Features.material = new Material(Shader.Find("UI/Default"));
 
             HelpPanel = Script<HelpPanel>("HelpPanel", Canvas);
             Script<ColorButtonSlider>("ColorButtonSlider", Canvas);

@@ -29,6 +29,7 @@ namespace Host
 
             GalleryViewFullScreen full = Script<GalleryViewFullScreen>("FullScreen", Gallery.transform);
             Gallery.Set("viewFullScreen", full);
+            Gallery.userInfo = Script<UserInfoView>("UserInfo", Gallery.transform);
 
             SlotSelector selector = SceneKit.Add<ScrollRect>("SlotSelector", Gallery.transform).gameObject.AddComponent<SlotSelector>().Fill();
             selector.GetComponent<ScrollRect>().content = SceneKit.Add<GridLayoutGroup>("Content", selector.transform).GetComponent<RectTransform>();

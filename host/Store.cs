@@ -1,5 +1,6 @@
-// Not Unity: the store screen: IAPScreen with its top buttons, category scroll, slot prefab,
-// feature slots and the model's item screen with its buttons, and the Pro panel's purchase.
+// Not Unity: the store screen: IAPScreen with its top buttons (gallery, studio, gems), category
+// scroll, slot prefab, feature slots (a tap opens the Pro panel through FeaturesScript) and the
+// model's item screen with its buttons.
 using Rallavio.UI.Gallery.Sorting;
 using Rallavio.UI.IAP;
 using UnityEngine;
@@ -16,6 +17,7 @@ namespace Host
             Store = Script<IAPScreen>("IAPScreen", Canvas);
             Store.topButtonGallery = TopButton("TopGallery", Store.OnClickGallery);
             Store.topButtonStudio = TopButton("TopStudio", Store.OnClickStudio);
+            Store.topButtonGems = TopButton("TopGems", GemsPanel.OnClickShow);
             Store.topSortingPanel = Script<GallerySortingPanel>("SortingPanel", Store.topButtonsContainer);
             Btn((Transform)Store.Get("btnUnlockShop"), "Unlock", Store.OnBtnUnlockStoreClick);
             Btn((Transform)Store.Get("btnIAPUnlockShop"), "Unlock", Store.OnBtnUnlockStoreClick);
@@ -36,6 +38,9 @@ namespace Host
             {
                 IAPFeatureSlot feature = Script<IAPFeatureSlot>(f, Store.transform);
                 feature.storeItem.modelSerial = "";
+                Button button = feature.gameObject.AddComponent<Button>();
+                button.onClick.AddPersistentListener(feature.OnClick);
+                button.onClick.AddPersistentListener(Features.ClickFeatures);
                 Store.Set(f, feature);
             }
         }

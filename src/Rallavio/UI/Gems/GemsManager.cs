@@ -359,6 +359,8 @@ namespace Rallavio.UI.Gems
                     callback(true);
                 }
             };
+
+            WebServices.Instance.SpendCoins(ProfileManager.LocalUser.UserIdRelated, amount, item, subItem, spendCoinsCallback);
         }
 
         private void CheckLocalGems(System.Action callback)
@@ -626,7 +628,7 @@ namespace Rallavio.UI.Gems
             if (pid.Equals(IAPManager.SELF_SLOTS_32_PID))
                 return PRICE_SHELF_SLOTS_32;
             if (pid.Equals(IAPManager.DESIGNER_MODE_PID))
-                return PRICE_SHELF_SLOTS_32;
+                return PRICE_EXTRA_PALLETS;
             return 100;
         }
 
