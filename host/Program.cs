@@ -1,7 +1,8 @@
 // Not Unity: the start. Starts the server stand-in (unless --no-server), builds the main scene
 // and runs the engine loop in real time until the game quits or the program is stopped. There is
 // no screen: a line typed on the console taps a button ("tap <name>"), "buttons" lists the ones
-// that are up, and "quit" stops.
+// that are up, "read <name>" shows a text, "type <name> <text>" fills an input field, and
+// "quit" stops.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -43,7 +44,7 @@ namespace Host
             server?.Stop();
         }
 
-        /// <summary>What the touch screen does: taps the active button of that name; true to stop.</summary>
+        /// <summary>What the touch screen does: taps the active button of that name, reads a text, fills an input field; true to stop.</summary>
         static bool Command(MainScene scene, string line)
         {
             Button[] buttons = scene.Canvas.GetComponentsInChildren<Button>().Where(b => b.interactable).ToArray();
@@ -54,6 +55,12 @@ namespace Host
                 Button button = buttons.FirstOrDefault(b => b.name == line.Substring(4));
                 if (button != null) button.OnPointerClick(null);
                 else Console.WriteLine("No button " + line.Substring(4) + " is up.");
+            }
+            if (line.StartsWith("read ")) Console.WriteLine(string.Join(" | ", scene.Canvas.GetComponentsInChildren<Text>().Where(t => t.name == line.Substring(5)).Select(t => t.text)));
+            string[] words = line.Split(' ', 3);
+            if (words[0] == "type" && words.Length == 3)
+            {
+                foreach (InputField field in scene.Canvas.GetComponentsInChildren<InputField>().Where(f => f.name == words[1])) field.text = words[2];
             }
             return false;
         }

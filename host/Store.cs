@@ -1,6 +1,6 @@
 // Not Unity: the store screen: IAPScreen with its top buttons (gallery, studio, gems), category
-// scroll, slot prefab, feature slots (a tap opens the Pro panel through FeaturesScript) and the
-// model's item screen with its buttons.
+// scroll, slot prefab, feature slots (a tap opens the Pro panel through FeaturesScript, their gems
+// button buys the feature with gems) and the model's item screen with its buttons.
 using Rallavio.UI.Gallery.Sorting;
 using Rallavio.UI.IAP;
 using UnityEngine;
@@ -41,6 +41,7 @@ namespace Host
                 Button button = feature.gameObject.AddComponent<Button>();
                 button.onClick.AddPersistentListener(feature.OnClick);
                 button.onClick.AddPersistentListener(Features.ClickFeatures);
+                Btn(feature, "BtnGems", () => Store.OnIAPFeatureClick(feature.ItemID));
                 Store.Set(f, feature);
             }
         }

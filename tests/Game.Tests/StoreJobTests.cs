@@ -177,11 +177,11 @@ namespace Game.Tests
             Tap(Store.itemScreen, "BtnClose");
 
             TapCategory("cat_features");
-            Store.OnIAPFeatureClick(IAPManager.DESIGNER_MODE_PID);
+            IAPFeatureSlot designer = (IAPFeatureSlot)Store.Get("iapFeatureDesignerMode");
+            Tap(designer, "BtnGems");
             PopupBuyFeatures feature = Shown<PopupBuyFeatures>();
             Assert.Equal("20", ((Text)feature.Get("txtPrice")).text);
             Tap(feature, "BtnConfirm");
-            IAPFeatureSlot designer = (IAPFeatureSlot)Store.Get("iapFeatureDesignerMode");
             Assert.True(RunUntilDone(() => designer.Unlocked));
             Assert.Equal(0, Coins());
             Assert.True(Settings.HasDesignerMode);
