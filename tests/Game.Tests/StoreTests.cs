@@ -4,6 +4,7 @@ using Host;
 using Rallavio;
 using Rallavio.UI.IAP;
 using UnityEngine;
+using UnityEngine.Purchasing;
 using UnityEngine.UI;
 using Xunit;
 
@@ -45,6 +46,25 @@ namespace Game.Tests
             Store.OnCategoryClick("cat_free");
             Settled("cat_free");
             Assert.Equal(new[] { "Kitty" }, Names());
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void AModelBoughtWithMoneyComesBeforeTheOthersAfterTheFeaturedOnes()
+        {
+            StartToStore();
+            TapCategory("cat_fantasy");
+            StandInBilling.Paid = true;
+            OpenItem("Unicorn");
+            Tap(ItemButton("btnBuy"));
+            PassGate();
+            Assert.True(RunUntil(() => Store.btnPlay.gameObject.activeSelf));
+            Assert.Contains("10_005", Receipts());
+            Tap(Store.itemScreen, "BtnClose");
+
+            TapCategory("cat_vehicles");
+            TapCategory("cat_fantasy");
+            Assert.Equal(new[] { "Dragon", "Unicorn", "Robot" }, Names());
             Assert.Empty(EngineHost.Exceptions);
         }
 
