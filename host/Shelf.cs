@@ -21,8 +21,9 @@ namespace Host
 
             RectTransform shelf = SceneKit.Obj("ShelfScreen", Canvas).GetComponent<RectTransform>();
             UIManager.screenShelf.Add(shelf);
-            UIManager.shelfSlotParent = SceneKit.Obj("ShelfSlots", shelf).GetComponent<RectTransform>();
-            GameObject slots = SceneKit.Obj("ShelfSlotsPrefabs", shelf);
+            // The slots' panel comes and goes on its own; their prefabs wait outside the screen until CreateShelfSlot moves them in.
+            UIManager.shelfSlotParent = SceneKit.Obj("ShelfSlots", SceneKit.Obj("ShelfPanel", shelf).transform).GetComponent<RectTransform>();
+            GameObject slots = SceneKit.Obj("ShelfSlotsPrefabs", Canvas);
             UIManager.Set("shelfSlotsPrefabParent", slots);
             for (int i = 0; i < FigurmoGlobalSettings.MAX_SHELF_PAGES * 16; i++)
             {

@@ -192,7 +192,7 @@ public class RamBufferRTC : MonoBehaviour {
 
             for (int i = 0; i < nbgpuframe; i++)
             {
-                gpuFrameIds.Add(-1);
+                gpuFrameIds.Add(0);
             }
 
             // The compressed input buffer is made larger than the biggest decoded part by a fixed

@@ -258,6 +258,8 @@ namespace UnityEngine.UI
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public int characterLimit { get; set; }
+        /// <summary>The label that shows the text.</summary>
+        public Text textComponent { get; set; }
 
         public string text
         {
@@ -268,6 +270,7 @@ namespace UnityEngine.UI
                 if (characterLimit > 0 && v.Length > characterLimit) v = v.Substring(0, characterLimit);
                 if (current == v) return;
                 current = v;
+                if (textComponent != null) textComponent.text = v;
                 onValueChanged.Invoke(v);
             }
         }
