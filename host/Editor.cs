@@ -37,6 +37,8 @@ namespace Host
             App.globalPanel = new[] { SceneKit.Add<Animator>("GlobalPanel", go.transform) };
             App.Fill();
             preview.imgFrameScreenshot.Add(App.imgFrameScreenshot);
+            preview.leftBottom.anchoredPosition = new Vector2(-400, -400);
+            preview.rightTop.anchoredPosition = new Vector2(400, 600);
             preview.inputSlotName.textComponent = preview.textSlotName;
             preview.inputSlotName.onValueChanged.AddPersistentListener(s => preview.OnEnterText());
             App.colorButtonsParent = App.scrollViewColors.content.gameObject;
@@ -84,7 +86,7 @@ namespace Host
             HelpPanel.Set("textImages", pages).Set("containers", containers);
 
             App.filterControl.Set("app", App).Set("filterButtonScroll", App.scrollViewFilters).Set("filterButtonsParent", App.scrollViewFilters.content.gameObject).Fill();
-            UIFilterButton filterButton = SceneKit.Add<Image>("FilterButton", App.scrollViewFilters.content, false).gameObject.AddComponent<UIFilterButton>().Fill();
+            UIFilterButton filterButton = SceneKit.Add<Image>("FilterButton", App.scrollViewFilters.content).gameObject.AddComponent<UIFilterButton>().Fill();
             App.filterControl.Set("filterButtonPrefab", filterButton).Set("amplifyColor", go.AddComponent<AmplifyColorEffect>());
             SetSlider((Slider)App.filterControl.Get("filterIntensitySlider"), 0, 1, false, v => App.filterControl.UpdateFilterIntensity());
             Btn(go.transform, "BtnFilters", App.SetFilterSelectMode);
@@ -137,6 +139,8 @@ namespace Host
             ((Component)App.Get("palletContent")).gameObject.AddComponent<GridLayoutGroup>();
             App.Set("scrollButtonsMask", Script<SpriteTransformMimicker>("ScrollButtonsMask", go.transform));
             ((Component)App.Get("scrollButtonsMask")).gameObject.AddComponent<RawImage>();
+            App.autoToggleSpriteOn = Blank("auto_on");
+            App.autoToggleSpriteOff = Blank("auto_off");
             App.backgroundSprites = new[] { Blank("bg_0"), Blank("bg_1"), Blank("bg_2") };
             App.Set("uiPalletModeButtons", new[] { Blank("pallet_mode_0"), Blank("pallet_mode_1") });
         }

@@ -164,6 +164,7 @@ namespace Rallavio
 
 			new List<PartImage>(partsMap.Values)
 				.ForEach(pi => pi.Reset());
+			slaveParts.Clear();
 			slaveToggleParts.Clear();
 
 			ramBuffer.Unload();

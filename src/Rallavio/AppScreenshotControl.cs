@@ -57,8 +57,6 @@ namespace Rallavio
         private IEnumerator CaptureTransparentScreenshot()
         {
             ChangeBackgroundMode(true);
-            // close popups without delegate
-            PopupManager.Instance.CloseCurrentPopup(false);
             // wait popup close
             yield return new WaitForSeconds(.5f);
 
@@ -167,8 +165,6 @@ namespace Rallavio
         {
             //change this cameraTransparent to false, make cube has background
             ChangeBackgroundMode(false);
-            // close popups without delegate
-            PopupManager.Instance.CloseCurrentPopup(false);
             // wait popup close
             yield return new WaitForSeconds(.5f);
 
