@@ -487,8 +487,8 @@ namespace Rallavio
             SlotSaveData userSaveSlot = App.CurrentSaveData;
             userSaveSlot.image = thumbnailPath;
             userSaveSlot.slotName = GetComponent<PreviewPanel>().textSlotName.text;
-            userSaveSlot.SetColor(this.app.activePart.name, this.app.backgroundColor.color);
-            userSaveSlot.SetSliderValue(this.app.activePart.name, this.app.bgSliderValue);
+            userSaveSlot.SetColor("Background", this.app.backgroundColor.color);
+            userSaveSlot.SetSliderValue("Background", this.app.bgSliderValue);
             foreach (var key in this.app.partsMap.Keys)
             {
                 userSaveSlot.SetColor(key.name, this.app.partsMap[key].GetColor());

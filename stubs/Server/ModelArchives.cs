@@ -176,7 +176,7 @@ namespace StubServer
                         r = Math.Round((i * 7 + p * 3) % COLORS / (COLORS - 1f), 3),
                         g = Math.Round((i * 13 + p * 5) % COLORS / (COLORS - 1f), 3),
                         b = Math.Round((i * 29 + p * 7) % COLORS / (COLORS - 1f), 3),
-                    }),
+                    }).ToArray(),
                 });
             }
 

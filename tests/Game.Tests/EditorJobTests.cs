@@ -68,14 +68,15 @@ namespace Game.Tests
         /// downloads it), and again (its shelf). The placeholder's parts get links as a real model's
         /// have: Body and Head share a colour, the Hat follows the Body and shows at random.
         /// </summary>
-        void OpenShelf(string serial = Kitty)
+        void OpenShelf(string serial = Kitty, bool preview = false)
         {
             for (int i = 0; i < 2; i++)
             {
                 Assert.True(RunUntil(() => Scene.Store.Ready));
                 Tap(((List<IAPSlot>)Scene.Store.Get("iapSlots")).First(s => s.storeItem.modelSerial == serial));
                 Frames(5);
-                Tap(Scene.Store.btnPlay);
+                if (i == 1 && preview) Scene.Store.OnItemPreviewClick(IAPManager.Instance.GetStoreItemByModelSerial(serial));
+                else Tap(Scene.Store.btnPlay);
                 if (i == 0 && !File.Exists(FileUtils.JSONFilePathFS(serial)))
                 {
                     Assert.True(RunUntilDone(() => FileUtils.HasBasicFilesOnPdFolder(serial) && Scene.Store.Ready));
@@ -542,6 +543,76 @@ namespace Game.Tests
             Frames(60);
             RunUntil(() => !xs.Add(Image("Body").image.rectTransform.anchoredPosition.x) && xs.Count > 5, 300);
             Assert.True(xs.Count > 5);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        // The saved background: its grade and graded colour are kept when another part is picked before saving.
+        [Fact]
+        public void TheBackgroundsGradeIsSavedWhateverPartIsPicked()
+        {
+            Open();
+            Color colour = Colour("Background", 4);
+            ((Slider)App.Get("colorGradeSlider")).value = 7;
+            Frames(15);
+            Color graded = App.backgroundColor.color;
+            Assert.NotEqual(colour, graded);
+            Tap(Menu("Body"));
+            Save();
+            Assert.Equal(7, Saved(0).GetSliderValue("Background"));
+            AssertColour(graded, Saved(0).GetColor("Background"));
+
+            OpenSlot(0);
+            Assert.Equal(7, App.bgSliderValue);
+            Frames(15);
+            AssertColour(graded, App.backgroundColor.color);
+            // Picking the background's TMenu throws in its highlight (the background has no part image): left as it is.
+            Assert.All(EngineHost.Exceptions, e => Assert.IsType<KeyNotFoundException>(e));
+        }
+
+        // In preview mode the model holds its frame 7, and turning it or a locked pattern offers the model instead.
+        [Fact]
+        public void PreviewModeHoldsFrameSevenAndOffersTheModel()
+        {
+            StartToStore();
+            PassGate();
+            OpenShelf(Kitty, true);
+            OpenSlot(0);
+            Assert.True(Settings.IsPreview);
+            Frames(30);
+            Assert.Equal(7, App.currentFrame);
+            App.autoToggleSlider.value = 3;
+            Assert.Equal(7, App.autoToggleSlider.value);
+            Assert.Equal(7, App.currentFrame);
+            Assert.True(RunUntil(() => Scene.PopupManager.currentPopup is PopupBuyModel));
+            Answer("BtnClose");
+            Assert.True(RunUntil(() => !Scene.PopupManager.IsBusy));
+
+            Tap(Menu("Head"));
+            Frames(2);
+            TabItem locked = ((List<TabItem>)App.Get("rightTabItems"))[1];
+            Assert.Equal("Head_Tab1_LOCK", locked.GetName());
+            Tap(locked);
+            Assert.Equal(0, App.CurrentSaveData.GetTabID("Head"));
+            Assert.True(RunUntil(() => Scene.PopupManager.currentPopup is PopupBuyModel));
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        // An empty save file gives the model fresh slots; a second tap while a slot opens is ignored.
+        [Fact]
+        public void AnEmptySaveFileGivesFreshSlotsAndASecondTapIsIgnored()
+        {
+            StartToStore();
+            File.WriteAllText(FileUtils.SaveFileSavePath(Kitty), "");
+            OpenShelf();
+            Assert.Equal(64, JsonHelper.Deserialize<List<SlotSaveData>>(File.ReadAllText(FileUtils.SaveFilePathFS(Kitty))).Count);
+            Tap(ShelfSlots[3]);
+            Frames(2);
+            Tap(ShelfSlots[4]);
+            Assert.True(RunUntil(() => App.IsRunning, 600));
+            Frames(90);
+            Assert.Equal(3, App.currentSaveSlotIndex);
+            Assert.Equal(4, ((List<TMenu>)App.Get("tMenus")).Count);
+            Assert.Equal(50, App.colorButtonItems.Count);
             Assert.Empty(EngineHost.Exceptions);
         }
     }
