@@ -164,6 +164,49 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J04_DownloadAndOpenModel()
+        {
+            StartToStore();
+            Settled("cat_animals");
+            Assert.False(FileUtils.HasBasicFiles("10-001"));
+            OpenShelf("Kitty");
+            Assert.True(File.Exists(Path.Combine(DataDir, "10-001.rallavio")));
+            Assert.True(File.Exists(Path.Combine(DataDir, "10-001.sav")));
+            Assert.Equal("10-001", UIManager.Instance.itemData.model);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void J05_BuyAModelWithMoney()
+        {
+            StartToStore();
+            GemsOnServer(15);
+            TapCategory("cat_vehicles");
+            OpenItem("Car");
+            Tap(ItemButton("btnBuy"));
+            PassGate();
+            Frames(10);
+            Assert.True(ItemButton("btnBuy").gameObject.activeSelf);
+            Assert.DoesNotContain("10_007", Receipts());
+
+            Tap(ItemButton("btnBuyGems"));
+            Assert.True(RunUntilDone(() => Store.btnPlay.gameObject.activeSelf));
+            Tap(Store.itemScreen, "BtnClose");
+            OpenShelf("Car");
+            Tap(Scene.UIManager.shelfSlotParent.GetComponentsInChildren<UIShelfSlot>()[0]);
+            Assert.True(RunUntil(() => UIManager.Instance.CurrentScreen == UIManager.UIScreen.EDIT));
+            StandInBilling.Paid = true;
+            Scene.App.OnClickLockedFeature();
+            PopupBuyModel buy = Shown<PopupBuyModel>();
+            Assert.Contains("$2.99", buy.txtTitle.text);
+            Tap(buy, "BtnConfirm");
+            Assert.Equal("Car", Shown<PopupModelBought>().txtName.text);
+            Assert.Contains("10_007", Receipts());
+            Assert.Equal(1, Settings.PurchaseCount);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
         public void J06_UnlockWithGems()
         {
             StartToStore();
