@@ -25,6 +25,13 @@ namespace Game.Tests
 
         readonly string fbUser = Facebook.Unity.FB.LocalUserName;
 
+        public GalleryJobTests()
+        {
+            // As on a phone: the data folder is <storage>/Android/data/<app>/files, the pictures <storage>/Pictures.
+            EngineHost.DataPath = Path.Combine(DataDir, "storage", "Android", "data", "app", "files");
+            Directory.CreateDirectory(EngineHost.DataPath);
+        }
+
         public override void Dispose()
         {
             Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
@@ -36,7 +43,7 @@ namespace Game.Tests
         static void Tap(Component under, string name)
         {
             Func<Button> find = () => under.GetComponentsInChildren<Button>().FirstOrDefault(b => b.name == name && b.interactable);
-            Assert.True(RunUntil(() => find() != null, 60), "no active button " + name);
+            Assert.True(RunUntil(() => find() != null, 150), "no active button " + name);
             find().OnPointerClick(null);
         }
 
@@ -212,21 +219,31 @@ namespace Game.Tests
             Assert.Empty(EngineHost.Exceptions);
         }
 
-        /// <summary>
-        /// A model downloaded, opened and a slot saved once, as the store, the shelf and the editor
-        /// leave it: its files, its .sav and the gallery folder (only a slot save creates that one
-        /// where the device's picture folder is out of reach, as it is for a data folder here).
-        /// </summary>
+        /// <summary>From the store as the user goes: the model's slot and Play, which downloads it the first time, then opens its shelf (writing its .sav).</summary>
+        void OpenShelf(string serial)
+        {
+            if (!FileUtils.HasBasicFilesOnPdFolder(serial))
+            {
+                Play(serial);
+                Assert.True(RunUntilDone(() => FileUtils.HasBasicFilesOnPdFolder(serial)));
+            }
+            Play(serial);
+            Assert.True(RunUntilDone(() => Scene.UIManager.ShelfScreenReady));
+        }
+
+        void Play(string serial)
+        {
+            Assert.True(RunUntilDone(() => Scene.Store.Ready && IAPScreen.TopButtonsVisible));
+            ((List<IAPSlot>)Scene.Store.Get("iapSlots")).First(s => s.storeItem.modelSerial == serial).GetComponent<Button>().OnPointerClick(null);
+            Tap(Scene.Store.btnPlay, "btnPlay");
+        }
+
+        /// <summary>A model downloaded and its shelf opened once, back in the store.</summary>
         void HaveModel(string serial)
         {
-            bool? done = null;
-            ModelDownloader.Instance.StartDownload(IAPManager.Instance.GetStoreItemByModelSerial(serial), (ok, data) => done = ok);
-            Assert.True(RunUntilDone(() => done != null) && done == true);
-            List<SlotSaveData> slots = Enumerable.Range(0, FigurmoGlobalSettings.MAX_SHELF_PAGES * 16).Select(i => new SlotSaveData()).ToList();
-            slots.ForEach(slot => slot.SetupDefaultBackground());
-            File.WriteAllText(FileUtils.SaveFileSavePath(serial), JsonHelper.Serialize(slots));
-            FileUtils.CheckGalleryDirectory();
-            Directory.CreateDirectory(FileUtils.GalleryPathFS);
+            OpenShelf(serial);
+            Tap(Scene.UIManager.screenShelf[0], "BtnBack");
+            Assert.True(RunUntilDone(() => UIManager.Instance.CurrentScreen == UIManager.UIScreen.IAP));
         }
 
         [Fact]
@@ -256,48 +273,51 @@ namespace Game.Tests
             Assert.Empty(EngineHost.Exceptions);
         }
 
-        /// <summary>
-        /// What saving slot 0 of the model leaves (J16): the colouring in App and in the .sav, its
-        /// thumbnail, and the screenshot the share popup is given. Returns the screenshot's path.
-        /// </summary>
-        string SavedSlot(string serial, SlotSaveData colouring)
+        /// <summary>Pro bought with money (the billing stand-in set to paid for it): the gallery offer after a save is Pro's.</summary>
+        void BecomePro()
         {
-            HaveModel(serial);
-            App.itemData = IAPManager.Instance.GetStoreItemByModelSerial(serial).iapItemData;
-            App.currentSaveSlotIndex = 0;
-            App.CurrentSaveData = colouring;
-            Directory.CreateDirectory(FileUtils.PersistentDataPathFS + serial);
-            colouring.image = FileUtils.PersistentDataPathFS + serial + "/0.jpg";
-            File.WriteAllBytes(colouring.image, new Texture2D(8, 8).EncodeToJPG());
-            List<SlotSaveData> slots = JsonHelper.Deserialize<List<SlotSaveData>>(File.ReadAllText(FileUtils.SaveFilePathFS(serial)));
-            slots[0] = colouring;
-            File.WriteAllText(FileUtils.SaveFileSavePath(serial), JsonHelper.Serialize(slots));
-            string shot = FileUtils.GalleryPathFS + "slot_save.png";
-            File.WriteAllBytes(shot, new Texture2D(64, 48).EncodeToPNG());
-            return shot;
+            UnityEngine.Purchasing.StandInBilling.Paid = true;
+            Scene.ProPanel.OpenPanel();
+            Tap(Scene.ProPanel.myIAPPanel.transform, "BtnPurchase");
+            Assert.True(RunUntil(() => PlayerPrefs.GetInt("IAP") == 1 && !Scene.ProPanel.myIAPPanel.activeSelf));
+            UnityEngine.Purchasing.StandInBilling.Paid = false;
         }
 
-        /// <summary>After a save the editor offers the gallery: the share popup, as AppScreenshotControl shows it.</summary>
-        PopupShareInGallery OfferToShare(string shot)
+        /// <summary>The model's first slot opened and saved as it is (J16); the gallery's offer that follows, accepted.</summary>
+        void SaveAndShare(string serial, string slotName)
         {
-            System.Collections.IEnumerator offer = (System.Collections.IEnumerator)typeof(AppScreenshotControl)
-                .GetMethod("ShowShareInGalleryPopup", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .Invoke(Scene.App.screenshotControl, new object[] { shot });
-            Scene.App.screenshotControl.StartCoroutine(offer);
-            Assert.True(RunUntil(() => Scene.PopupManager.currentPopup is PopupShareInGallery));
-            return (PopupShareInGallery)Popup();
+            OpenShelf(serial);
+            Scene.UIManager.shelfSlotParent.GetComponentsInChildren<UIShelfSlot>(true)[0].GetComponent<Button>().OnPointerClick(null);
+            Assert.True(RunUntil(() => UIManager.Instance.CurrentScreen == UIManager.UIScreen.EDIT && App.IsRunning, 600));
+            Frames(75);
+            Assert.True(RunUntil(() => !Scene.HelpPanel.IsBusy && !Scene.PopupManager.IsBusy, 900));
+            Scene.App.GetComponent<PreviewPanel>().inputSlotName.text = slotName;
+            Tap(Scene.App, "BtnSave");
+            Tap(Scene.App.savePanel.transform, "BtnConfirm");
+            Tap(Popup<PopupShareInGallery>(), "BtnConfirm");
+            // The gems the game offers next, behind the parental gate: closed.
+            Tap(Popup<PopupParentalGate>(), "BtnClose");
+            Settle();
+            Assert.True(RunUntil(() => Scene.UIManager.ShelfScreenReady && !App.IsRunning, 900));
+            Tap(Scene.UIManager.screenShelf[0], "BtnBack");
+            Assert.True(RunUntilDone(() => UIManager.Instance.CurrentScreen == UIManager.UIScreen.IAP));
         }
 
-        /// <summary>The popup up front, once it has come in and takes taps.</summary>
+        /// <summary>The popup up front (of that type), once it has come in and takes taps.</summary>
+        PopupBase Popup<T>() where T : PopupBase
+        {
+            Assert.True(RunUntil(() => Scene.PopupManager.currentPopup is T && Scene.PopupManager.currentPopup.Ready));
+            return Scene.PopupManager.currentPopup;
+        }
+
         PopupBase Popup()
         {
-            Assert.True(RunUntil(() => Scene.PopupManager.currentPopup != null && Scene.PopupManager.currentPopup.Ready));
-            return Scene.PopupManager.currentPopup;
+            return Popup<PopupBase>();
         }
 
         PortifolioData Portfolio(int index = 0)
         {
-            GSD database = JsonHelper.Deserialize<GSD>(File.ReadAllText(Path.Combine(DataDir, "gallery.json")));
+            GSD database = JsonHelper.Deserialize<GSD>(File.ReadAllText(FileUtils.PersistentDataPathFS + "gallery.json"));
             return database.portifolioDataList.Values.ElementAtOrDefault(index);
         }
 
@@ -305,19 +325,15 @@ namespace Game.Tests
         public void J27_Publish()
         {
             StartToStore();
-            PlayerPrefs.SetInt("IAP", 1);
-            SlotSaveData colouring = new SlotSaveData { filterName = "Sepia" };
-            string shot = SavedSlot("10-001", colouring);
-            Tap(OfferToShare(shot), "BtnConfirm");
-            Tap(Popup(), "BtnClose");
-            Settle();
+            BecomePro();
+            SaveAndShare("10-001", "Mine");
 
             PortifolioData entry = Portfolio();
             Assert.True(File.Exists(entry.imagePathFS));
             Upload up;
             lock (Server) up = Assert.Single(Server.Uploads);
             Assert.Equal((entry.uploadData.UploadId, WebCommand.PhoneID, "10-001", "cat_animals", true), (up.UploadId, up.PhoneId, up.ModelId, up.Category, up.Public));
-            Assert.Equal("Sepia", JsonHelper.Deserialize<SlotSaveData>(up.ModelData).filterName);
+            Assert.Equal("Mine", JsonHelper.Deserialize<SlotSaveData>(up.ModelData).slotName);
             Assert.Equal(File.ReadAllBytes(entry.imagePathFS), up.Image);
 
             // Private (after a confirmation), public again, deleted online, deleted from the portfolio.
@@ -579,12 +595,10 @@ namespace Game.Tests
             Tap(FullScreen, "BtnClose");
             Scene.Store.topButtonStudio.GetComponent<Button>().OnPointerClick(null);
 
-            PlayerPrefs.SetInt("IAP", 1);
-            string shot = SavedSlot("10-001", new SlotSaveData());
+            BecomePro();
+            HaveModel("10-001");
             Server.Stop();
-            Tap(OfferToShare(shot), "BtnConfirm");
-            Tap(Popup(), "BtnClose");
-            Settle();
+            SaveAndShare("10-001", "Mine");
             PortifolioData entry = Portfolio();
             Assert.True(File.Exists(entry.imagePathFS));
             Assert.Null(entry.uploadData);
@@ -613,9 +627,9 @@ namespace Game.Tests
             Shown();
             Tap(Gallery, "CAT_ANIMALS");
             Shown();
-            string cacheFile = Path.Combine(DataDir, "gallery_cache.json");
+            string cacheFile = FileUtils.PersistentDataPathFS + "gallery_cache.json";
             Dictionary<string, ImageLoaderCacheData> cache = JsonHelper.Deserialize<Dictionary<string, ImageLoaderCacheData>>(File.ReadAllText(cacheFile));
-            string kittyFile = Path.Combine(DataDir, "cache", kitty.ImageName);
+            string kittyFile = FileUtils.PersistentDataPathFS + "cache/" + kitty.ImageName;
             Assert.True(File.Exists(kittyFile));
             foreach (ImageLoaderCacheData entry in cache.Values) entry.lastAccess = DateTime.Now.AddDays(-4).Ticks;
             File.WriteAllText(cacheFile, JsonHelper.Serialize(cache));
