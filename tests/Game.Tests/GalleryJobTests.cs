@@ -81,7 +81,8 @@ namespace Game.Tests
         {
             WebServices web = WebServices.Instance;
             int quiet = 0;
-            Func<bool> idle = () => Gallery.Get("popupLoading") == null && Scene.PopupManager.GetComponentsInChildren<PopupLoading>().Length == 0 && !(bool)Gallery.pagingManager.Get("busy") && !(bool)web.Get("busy") && ((List<WebCommand>)web.Get("cmdQueue")).Count == 0
+            Func<bool> idle = () => Gallery.Get("popupLoading") == null && Scene.PopupManager.GetComponentsInChildren<PopupLoading>().Length == 0
+                && !(bool)Gallery.pagingManager.Get("busy") && !(bool)web.Get("busy") && ((List<WebCommand>)web.Get("cmdQueue")).Count == 0
                 && Items.All(i => i is GalleryEmptyItem || (Sprite)i.Get("sprite") != null);
             Assert.True(RunUntilDone(() => (quiet = idle() ? quiet + 1 : 0) > 5));
         }
@@ -135,9 +136,8 @@ namespace Game.Tests
             Scene.Store.topButtonStudio.GetComponent<Button>().OnPointerClick(null);
             Application.internetReachability = NetworkReachability.NotReachable;
             OpenGallery(false);
-            PopupMessage message = Assert.IsType<PopupMessage>(Scene.PopupManager.currentPopup);
+            PopupMessage message = (PopupMessage)Popup<PopupMessage>();
             Assert.Equal("No connection", message.txtTitle.text);
-            Assert.True(RunUntil(() => message.Ready));
             Tap(message, "BtnConfirm");
             Assert.True(RunUntil(() => message == null));
             Assert.False(Gallery.gameObject.activeSelf);
@@ -343,10 +343,10 @@ namespace Game.Tests
             Tap(FullScreen, "BtnEnable");
             Tap(Popup(), "BtnConfirm");
             Settle();
-            Assert.Equal((false, UploadData.STATUS_PRIVATE), (up.Public, Portfolio().uploadData.GalleryStatus));
+            lock (Server) Assert.Equal((false, UploadData.STATUS_PRIVATE), (up.Public, Portfolio().uploadData.GalleryStatus));
             Tap(FullScreen, "BtnEnable");
             Settle();
-            Assert.Equal((true, UploadData.STATUS_PUBLIC), (up.Public, Portfolio().uploadData.GalleryStatus));
+            lock (Server) Assert.Equal((true, UploadData.STATUS_PUBLIC), (up.Public, Portfolio().uploadData.GalleryStatus));
             Tap(FullScreen, "BtnUpload");
             Settle();
             lock (Server) Assert.Empty(Server.Uploads);
@@ -388,14 +388,12 @@ namespace Game.Tests
             lock (Server) return JsonHelper.Deserialize<UserDataExtra>(Me().Data).PortifolioSlots?.Count ?? 0;
         }
 
-        /// <summary>The slot popup as the share path opens it when the portfolio is full; what it answered.</summary>
-        List<bool> BuySlotPopup(out PopupBase popup)
+        /// <summary>The slot popup, as the share path opens it when the portfolio is full; its answers are collected.</summary>
+        PopupBase BuySlotPopup(List<bool> answers)
         {
-            List<bool> answers = new List<bool>();
+            answers.Clear();
             Gallery.ShowPopupBuySlot(answers.Add);
-            popup = Popup();
-            Assert.IsType<PopupBuyPortifolioSlot>(popup);
-            return answers;
+            return Popup<PopupBuyPortifolioSlot>();
         }
 
         [Fact]
@@ -412,16 +410,14 @@ namespace Game.Tests
             Assert.True(RunUntilDone(() => SlotsOnServer() == 1 && Me().Coins == 5));
 
             // Money: the billing stand-in answers unpaid, no slot.
-            PopupBase popup;
-            List<bool> answers = BuySlotPopup(out popup);
-            Tap(popup, "BtnIAP");
+            List<bool> answers = new List<bool>();
+            Tap(BuySlotPopup(answers), "BtnIAP");
             Assert.True(RunUntil(() => answers.Count == 1));
             Assert.Equal(new[] { false }, answers);
             Assert.Equal(6, ProfileManager.LocalUser.NumPortifolioSlots);
 
             // Gems through the popup: the last 5.
-            answers = BuySlotPopup(out popup);
-            Tap(popup, "BtnGems");
+            Tap(BuySlotPopup(answers), "BtnGems");
             Assert.True(RunUntilDone(() => answers.Count == 1));
             Assert.Equal(new[] { true }, answers);
             Assert.Equal(7, Shown().Length);
@@ -445,7 +441,7 @@ namespace Game.Tests
             PutUser("star", "Sunny");
             PutUser("fan", "Gentle");
             Upload starred = PutUpload("star", "10-001", "cat_animals", likes: 2);
-            PutUpload("star", "10-002", "cat_fantasy");
+            Upload other = PutUpload("star", "10-002", "cat_fantasy");
             OpenGallery();
             Shown();
             Tap(Gallery, "CAT_RANKING");
@@ -455,7 +451,7 @@ namespace Game.Tests
             // A row opens that user's uploads, under a header with their name.
             Component list = (Component)Gallery.Get("userRankingList");
             list.GetComponentsInChildren<UserInfoView>()[0].GetComponent<Button>().OnPointerClick(null);
-            Assert.Equal(new[] { starred.UploadId, "up2" }, Shown());
+            Assert.Equal(new[] { starred.UploadId, other.UploadId }, Shown());
             Assert.Equal(GalleryView.ItemViewMode.ONLINE_USER_LIST, Gallery.Get("CurrentMode"));
             UsersListHeaderView header = Gallery.usersListHeader;
             Assert.Equal("SunnyFox7", ((Text)((UserInfoView)header.Get("userInfoView")).Get("txtName")).text);
@@ -527,10 +523,10 @@ namespace Game.Tests
             Shown();
             Tap(Gallery, "BtnEditProfile");
             Tap(profile, "BtnFacebook");
-            PopupOverrideUserData popup = Assert.IsType<PopupOverrideUserData>(Popup());
+            PopupBase popup = Popup<PopupOverrideUserData>();
             Assert.Equal("BraveFox7", ((Text)((UserInfoView)popup.Get("userInfoView")).Get("txtName")).text);
             Tap(popup, "BtnConfirm");
-            Assert.True(RunUntilDone(() => JsonHelper.Deserialize<UserDataExtra>(account.Data).LinkedDevices?.ContainsKey(SystemInfo.deviceUniqueIdentifier) == true));
+            Assert.True(RunUntilDone(() => { lock (Server) return JsonHelper.Deserialize<UserDataExtra>(account.Data).LinkedDevices?.ContainsKey(SystemInfo.deviceUniqueIdentifier) == true; }));
             Assert.Equal(("BraveFox7", "old-phone", "Connected as Ana"), (ProfileManager.LocalUser.Name, WebCommand.PhoneID, ((Text)profile.Get("txtFacebookButton")).text));
 
             // Still that account after a restart.
@@ -563,8 +559,8 @@ namespace Game.Tests
             Assert.Equal(7, Shown().Length);
             Assert.True(RunUntilDone(() => Rallavio.UI.Gems.GemsManager.Gems == 0 && SlotsOnServer() == 2));
 
-            PopupBase popup;
-            List<bool> answers = BuySlotPopup(out popup);
+            List<bool> answers = new List<bool>();
+            PopupBase popup = BuySlotPopup(answers);
             Tap(popup, "BtnGems");
             Frames(60);
             Assert.Empty(answers);
@@ -588,7 +584,7 @@ namespace Game.Tests
             OpenModel("CAT_ANIMALS", theirs);
             Tap(Gallery, "ONLINE_MODEL - " + theirs.UploadId);
             Tap(FullScreen, "BtnDownload");
-            PopupMessage message = Assert.IsType<PopupMessage>(Popup());
+            PopupMessage message = (PopupMessage)Popup<PopupMessage>();
             Assert.Equal("Can't copy", message.txtTitle.text);
             Tap(message, "BtnConfirm");
             Assert.False(((Component)Gallery.Get("slotSelector")).gameObject.activeSelf);
