@@ -80,8 +80,11 @@ namespace Host
             logo.purchaseGemsPanel = GemsPanel;
 
             GemsManager = Script<GemsManager>("GemsManager", Canvas);
-            GemsManager.Set("gemsTutorial", Script<GemsTutorial>("GemsTutorial", GemsManager.transform))
-                .Set("flashAnimation", Script<GemFlashAnimation>("GemFlash", GemsManager.transform));
+            GemsTutorial gemsTutorial = Script<GemsTutorial>("GemsTutorial", GemsManager.transform);
+            GemsManager.Set("gemsTutorial", gemsTutorial).Set("flashAnimation", Script<GemFlashAnimation>("GemFlash", GemsManager.transform));
+            Btn((Component)GemsManager.Get("rtContainer"), "BtnGems", GemsManager.OnClick);
+            Btn(gemsTutorial, "BtnClose", gemsTutorial.OnClickClose);
+            gemsTutorial.Set("mgList", new System.Collections.Generic.List<MaskableGraphic> { SceneKit.Add<Image>("Panel", gemsTutorial.transform) });
 
             ProfileManager = Script<ProfileManager>("ProfileManager", Canvas);
             ProfileManager.Set("profileIconPrefab", Script<ProfileIcon>("ProfileIcon", ProfileManager.transform, false))

@@ -12,11 +12,26 @@ namespace Host
         /// <summary>The UI root that every screen hangs under.</summary>
         public Transform Canvas { get; private set; }
 
+        /// <summary>The scene's name in the build, as UnLoadAssets loads it.</summary>
+        public const string Name = "Portrait";
+
+        /// <summary>The scene built last: SceneManager.LoadScene(Name) builds it again.</summary>
+        public static MainScene Current { get; private set; }
+
         public static MainScene Build()
         {
-            MainScene scene = new MainScene();
-            EngineHost.BuildScene(scene.BuildAll);
-            return scene;
+            EngineHost.SceneBuilder = Load;
+            EngineHost.BuildScene(() => Load(Name));
+            return Current;
+        }
+
+        /// <summary>Builds the named scene inside a scene load; false for a scene this host does not hold.</summary>
+        static bool Load(string name)
+        {
+            if (name != Name) return false;
+            Current = new MainScene();
+            Current.BuildAll();
+            return true;
         }
 
         void BuildAll()

@@ -27,7 +27,7 @@ namespace Host
             Console.WriteLine("Data folder: " + EngineHost.DataPath);
             bool stop = false;
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop = true; };
-            MainScene scene = MainScene.Build();
+            MainScene.Build();
             ConcurrentQueue<string> typed = new ConcurrentQueue<string>();
             new Thread(() => { string line; while ((line = Console.ReadLine()) != null) typed.Enqueue(line.Trim()); }) { IsBackground = true }.Start();
             Stopwatch clock = Stopwatch.StartNew();
@@ -35,7 +35,7 @@ namespace Host
             while (!stop && !EngineHost.QuitRequested)
             {
                 double now = clock.Elapsed.TotalSeconds;
-                while (typed.TryDequeue(out string line)) stop |= Command(scene, line);
+                while (typed.TryDequeue(out string line)) stop |= Command(MainScene.Current, line);
                 EngineHost.Step((float)(now - last));
                 last = now;
                 Thread.Sleep(16);

@@ -840,6 +840,7 @@ public class UIManager : MonoBehaviour {
         yield return StartCoroutine(ShowShelfSlots());
 
         if (Settings.IsPlayingWithAds && Rallavio.Ads.AdsManager.Instance.HasMetVideoRequirements() && Rallavio.Ads.AdsManager.Instance.RewardBasedVideoAvailable()) {
+            PopupManager.Instance.ShowPopupRewardVideo(OnConfirmRewardVideo, OnCloseRewardPopup);
         }
 
         GemsManager.Instance.ShowVideoTrigger();
@@ -854,6 +855,10 @@ public class UIManager : MonoBehaviour {
     }
 
     private void OnWatchAdvertising(int amount) {
+        GemsManager.Instance.AddGems(amount, GemsManager.ITEM_GEMS, GemsManager.SUB_ITEM_ADS, (bool success) => {
+            GemsManager.Instance.AnimateGemsValue();
+            PopupManager.Instance.ShowPopupRewardGem(amount);
+        });
     }
 
     private void ResetShelfScreenPosition() {

@@ -183,7 +183,12 @@ namespace Rallavio.Ads
                 callbackWatch(1);
             }else if(currentNetwork.RVAvailable())
             {
-                
+                callbackWatchRewardVideo = callbackWatch;
+                currentNetwork.PlayRV((int amount) =>
+                {
+                    rewardedAmount = amount;
+                    invokeRewardedVidoeCallback = true;
+                });
             }
         }
 

@@ -399,6 +399,7 @@ namespace Rallavio.UI.Gems
 
         public void ShowExtraGemReward()
         {
+            PopupManager.Instance.ShowPopupRewardVideo(UIManager.Instance.OnConfirmRewardVideo, UIManager.Instance.OnCloseRewardPopup);
         }
 
         private void SequenceShow()

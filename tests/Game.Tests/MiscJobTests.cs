@@ -1,0 +1,320 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using Host;
+using Rallavio;
+using Rallavio.UI.DataConsent;
+using Rallavio.UI.Gallery.Profile;
+using Rallavio.UI.Gems;
+using Rallavio.UI.IAP;
+using Rallavio.UI.Popups;
+using Rallavio.UI.SettingsPanel;
+using UnityEngine;
+using UnityEngine.Audio;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>Gems, ads, settings, texts, scene loading, the debug behaviours and the Facebook pay example.</summary>
+    public class MiscJobTests : GameTest
+    {
+        static void Tap(Component parent, string button)
+        {
+            parent.GetComponentsInChildren<Button>(true).First(b => b.name == button).OnPointerClick(null);
+        }
+
+        string Counter()
+        {
+            return ((Text)Scene.GemsManager.Get("txtGems")).text;
+        }
+
+        bool? AddGems(int amount)
+        {
+            bool? added = null;
+            Scene.GemsManager.AddGems(amount, GemsManager.ITEM_GEMS, GemsManager.SUB_ITEM_FREE_GEM, ok => added = ok);
+            Assert.True(RunUntilDone(() => added != null));
+            return added;
+        }
+
+        int Coins()
+        {
+            lock (Server) return Server.Users.Single().Coins;
+        }
+
+        [Fact]
+        public void J33_Gems()
+        {
+            StartToStore();
+            GemsManager gems = Scene.GemsManager;
+            Assert.True(RunUntilDone(() => Coins() == 10 && GemsManager.Gems == 10));
+            gems.CheckTutorial();
+            GemsTutorial tutorial = (GemsTutorial)gems.Get("gemsTutorial");
+            Assert.True(tutorial.Visible);
+            Assert.Equal("0", Counter());
+            Assert.True(RunUntil(() => Counter() == "10"));
+            Tap(gems, "BtnGems");
+            Assert.True(RunUntil(() => !tutorial.gameObject.activeSelf && !tutorial.Visible));
+
+            Assert.True(AddGems(5));
+            Assert.Equal(15, Coins());
+            Assert.Equal(15, GemsManager.Gems);
+            gems.AnimateGemsValue();
+            Assert.True(RunUntil(() => Counter() == "15"));
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void GemsTheServerMissesAreKeptAndDeliveredWithTheNextAdd()
+        {
+            StartToStore();
+            Assert.True(RunUntilDone(() => Coins() == 10));
+            int port = Server.Port;
+            Server.Stop();
+            Assert.True(AddGems(3));
+            Assert.Equal(13, GemsManager.Gems);
+            Assert.Equal(3, GemsManager.LocalGems);
+
+            Server.Start(port);
+            Assert.True(AddGems(2));
+            Assert.Equal(15, Coins());
+            Assert.Equal(0, GemsManager.LocalGems);
+            Assert.Equal(15, GemsManager.Gems);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        /// <summary>Answers the parental gate popup that is up.</summary>
+        void PassGate()
+        {
+            PopupManager manager = Scene.PopupManager;
+            Assert.True(RunUntil(() => manager.currentPopup is PopupParentalGate && manager.currentPopup.Ready));
+            string question = manager.currentPopup.GetComponentsInChildren<Text>().First(t => t.name == "txtQuestion").text;
+            int[] numbers = Regex.Matches(question, @"\d+").Select(m => int.Parse(m.Value)).ToArray();
+            manager.currentPopup.GetComponentInChildren<InputField>().text = (numbers[0] * numbers[1]).ToString();
+            Tap(manager.currentPopup, "BtnConfirm");
+        }
+
+        [Fact]
+        public void J36_SettingsPanel()
+        {
+            StartToStore();
+            SettingsPanel panel = Scene.SettingsPanel;
+            AudioMixer mixer = Scene.SoundManager.mixer;
+            AudioSource click = (AudioSource)Scene.SoundManager.Get("sfxBtnLong");
+            float Channel(string name) { Assert.True(mixer.GetFloat(name, out float value)); return value; }
+            Assert.Equal((0f, 0f), (Channel("VolumeBGM"), Channel("VolumeSFX")));
+            UIManager.Instance.ToggleSettings();
+            Assert.True(RunUntil(() => SettingsPanel.Visible && panel.gameObject.activeSelf));
+            int clicks = click.PlayCount;
+
+            Tap(panel, "imgToggleBGM");
+            Tap(panel, "imgToggleSFX");
+            Assert.Equal((0, 0), (PlayerPrefs.GetInt("BGM"), PlayerPrefs.GetInt("SFX")));
+            Assert.Equal((-80f, -80f), (Channel("VolumeBGM"), Channel("VolumeSFX")));
+            Assert.Equal("toggle_off", ((Image)panel.Get("imgToggleBGM")).sprite.name);
+            Assert.Equal(clicks + 2, click.PlayCount);
+            Assert.True(click.isPlaying);
+            Tap(panel, "imgToggleSFX");
+            Assert.Equal(0f, Channel("VolumeSFX"));
+
+            Tap(panel, "imgToggleTIPS");
+            Tap(panel, "imgToggleFloatingSlider");
+            Assert.Equal((1, 0), (PlayerPrefs.GetInt("SHOW_START_TIP"), PlayerPrefs.GetInt("SHOW_FLOATING_SLIDER")));
+
+            Assert.True(Settings.ParentalGateEnabled);
+            Tap(panel, "imgToggleParentalGate");
+            PassGate();
+            Assert.True(RunUntil(() => !Scene.PopupManager.IsBusy));
+            Assert.Equal(0, PlayerPrefs.GetInt("FORCE_PG"));
+            Assert.Equal("toggle_off", ((Image)panel.Get("imgToggleParentalGate")).sprite.name);
+            Tap(panel, "imgToggleParentalGate");
+            Assert.Equal(1, PlayerPrefs.GetInt("FORCE_PG"));
+            Assert.False(Scene.PopupManager.IsBusy);
+
+            Tap(panel, "imgBtnRate");
+            Assert.Equal(new[] { "market://details?id=" + Application.identifier }, EngineHost.OpenedUrls);
+            Tap(panel, "BtnPrivacy");
+            Assert.True(Scene.ConsentPanel.gameObject.activeSelf);
+            Click("btnContinue");
+            Assert.True(RunUntil(() => !Scene.ConsentPanel.gameObject.activeSelf));
+
+            Tap(panel, "BtnEditProfile");
+            Assert.True(RunUntil(() => !panel.gameObject.activeSelf && Scene.ProfileManager.gameObject.activeSelf && ProfileManager.Visible));
+            Assert.False(SettingsPanel.Visible);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        bool Chosen(string consentButton)
+        {
+            return ((DataConsentButton)Scene.ConsentPanel.Get(consentButton)).visible;
+        }
+
+        [Fact]
+        public void J37_DataConsent()
+        {
+            StartGame();
+            Assert.True(Scene.ConsentPanel.gameObject.activeSelf);
+            Click("btnContinue");
+            Frames(30);
+            Assert.True(Scene.ConsentPanel.gameObject.activeSelf);
+            Assert.False(Chosen("btnContinue"));
+
+            Click("btnAdsNo");
+            Frames(1);
+            Assert.Equal(new[] { "UserConsent.SetDeclined" }, AdinCube.Calls.Where(c => c.StartsWith("UserConsent")));
+            Assert.Equal((false, true, true), (Chosen("btnAdsYes"), Chosen("btnAdsNo"), Chosen("btnContinue")));
+            Click("btnAdsYes");
+            Frames(1);
+            Assert.Equal(new[] { "UserConsent.SetDeclined", "UserConsent.Ask", "UserConsent.SetAccepted" }, AdinCube.Calls.Where(c => c.StartsWith("UserConsent")));
+            Assert.Equal((true, false), (Chosen("btnAdsYes"), Chosen("btnAdsNo")));
+
+            Click("btnUnityReview");
+            Click("btnUnityDisabled");
+            Assert.Equal(2, EngineHost.OpenedUrls.Count(u => u == "https://unity3d.com/legal/privacy-policy"));
+
+            Click("btnContinue");
+            Assert.True(RunUntilDone(() => UIManager.Instance.CurrentScreen == UIManager.UIScreen.IAP));
+            Assert.False(Scene.ConsentPanel.gameObject.activeSelf);
+            Assert.True(DataConsentPanel.Displayed);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void J38_Texts()
+        {
+            Application.systemLanguage = SystemLanguage.Spanish;
+            try
+            {
+                StartToStore();
+                Scene.Store.OnBtnUnlockStoreClick();
+                PopupBase gate = Scene.PopupManager.currentPopup;
+                Assert.True(RunUntil(() => gate.Ready));
+                Text[] texts = gate.GetComponentsInChildren<Text>();
+                Assert.Equal("Ask a grown-up", texts.First(t => t.name == "parental_gate_title").text);
+                Assert.Equal("Type the answer to continue.", texts.First(t => t.name == "txtMessage").text);
+
+                Text free = SceneKit.Add<Text>("_dyn_cat_free", Scene.Canvas, false);
+                free.gameObject.AddComponent<AutoTranslate>();
+                Text missing = SceneKit.Add<Text>("cat_unknown", Scene.Canvas);
+                missing.gameObject.AddComponent<LocalTranslator>();
+                free.gameObject.SetActive(true);
+                Assert.Equal(("Free", "#cat_unknown"), (free.text, missing.text));
+                Assert.Empty(EngineHost.Exceptions);
+            }
+            finally
+            {
+                Application.systemLanguage = SystemLanguage.English;
+            }
+        }
+
+        /// <summary>What the game logs while the action runs, until the log holds what is waited for.</summary>
+        static string Log(Action run, params string[] waitFor)
+        {
+            TextWriter console = Console.Out;
+            StringWriter log = new StringWriter();
+            Console.SetOut(log);
+            try
+            {
+                run();
+                Assert.True(RunUntilDone(() => waitFor.All(s => log.ToString().Contains(s))));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return log.ToString();
+        }
+
+        [Fact]
+        public void J39_SceneLoading()
+        {
+            StartToStore();
+            MainScene first = Scene;
+            (string scene, ScreenOrientation orientation, Action<Loader> click)[] buttons =
+            {
+                ("UI Ref", ScreenOrientation.LandscapeLeft, l => l.LoadLandscape()),
+                ("UI Ref Portrait", ScreenOrientation.Portrait, l => l.LoadPortrait()),
+                ("UI Ref Portrait2", ScreenOrientation.Portrait, l => l.LoadPortrait2()),
+                ("UI Ref Portrait3", ScreenOrientation.Portrait, l => l.LoadPortrait3()),
+            };
+            foreach ((string scene, ScreenOrientation orientation, Action<Loader> click) in buttons)
+            {
+                Loader loader = SceneKit.Add<Loader>("Loader");
+                string log = Log(() =>
+                {
+                    click(loader);
+                    Frames(1);
+                });
+                Assert.Contains("Error: Scene '" + scene + "' couldn't be loaded", log);
+                Assert.Equal(orientation, Screen.orientation);
+                Assert.True(loader == null);
+            }
+
+            SceneKit.Add<UnLoadAssets>("UnLoadAssets");
+            Frames(30);
+            Assert.Same(first, MainScene.Current);
+            Assert.True(RunUntil(() => MainScene.Current != first));
+            Scene = MainScene.Current;
+            Assert.True(RunUntilDone(() => Scene.Store.Ready && UIManager.Instance == Scene.UIManager && UIManager.Instance.CurrentScreen == UIManager.UIScreen.IAP));
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void J40_DebugTools()
+        {
+            const string Serial = "10-004_SM";
+            StartToStore();
+            UIManager.Instance.DownloadModel(IAPManager.Instance.GetStoreItemByModelSerial(Serial));
+            Assert.True(RunUntilDone(() => FileUtils.HasBasicFiles(Serial)));
+
+            // The debug behaviours as a test scene holds them.
+            GameObject debug = SceneKit.Obj("Debug", Scene.Canvas, false);
+            DebugAssetBundle bundle = debug.AddComponent<DebugAssetBundle>();
+            bundle.image = SceneKit.Add<Image>("Image", debug.transform);
+            debug.AddComponent<DebugJsonData>();
+            debug.AddComponent<DebugRallavioS3>();
+            Text fps = SceneKit.Add<Text>("FPS", debug.transform);
+            debug.AddComponent<FPS>().Set("fpsText", fps);
+            string s3;
+            using (System.Net.Http.HttpClient http = new System.Net.Http.HttpClient())
+            {
+                s3 = http.GetStringAsync(Server.BaseUrl + "example-bucket/" + Serial + ".json").Result;
+            }
+            string[] names = AssetBundle.LoadFromFile(FileUtils.PersistentDataPathFS + Serial + "-ui.unity3d").GetAllAssetNames();
+            Assert.NotEmpty(names);
+            string gameName = JsonHelper.Deserialize<GameData>(s3).gameName;
+            string log = Log(() => debug.SetActive(true), names.Select(n => n + "\n").Concat(new[] { s3, gameName + "\n" }).ToArray());
+            Assert.Contains(bundle.image.sprite.name.ToLowerInvariant() + ".png", names);
+            Assert.DoesNotContain("Failed", log);
+            Assert.Matches(@"^FPS: 30, (SD|HD|LD) \(\d+, \d+\)$", fps.text);
+
+            // The debug keys: Ctrl+Shift with O (rate popup), P (welcome tips on, popup closed), E (prefs cleared).
+            Settings.ShowTipsWelcome = false;
+            Input.SetKey(KeyCode.LeftShift, true);
+            Input.SetKey(KeyCode.LeftControl, true);
+            Input.SetKey(KeyCode.O, true);
+            Assert.True(RunUntil(() => Scene.PopupManager.currentPopup is PopupRate && Scene.PopupManager.currentPopup.Ready));
+            Input.SetKey(KeyCode.P, true);
+            Assert.True(RunUntil(() => !Scene.PopupManager.IsBusy));
+            Assert.True(Settings.ShowTipsWelcome);
+            Input.SetKey(KeyCode.E, true);
+            Frames(1);
+            Assert.False(PlayerPrefs.HasKey("DataConsentDisplayed"));
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void J41_FacebookPayExample()
+        {
+            StartToStore();
+            Facebook.Unity.Example.Pay pay = SceneKit.Add<Facebook.Unity.Example.Pay>("Pay", Scene.Canvas);
+            // What the example's "Call Pay" button runs.
+            Log(() => pay.GetType().GetMethod("CallFBPay", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(pay, null),
+                "Error Response:\nPayments are not available here.");
+            Assert.Empty(EngineHost.Exceptions);
+        }
+    }
+}
