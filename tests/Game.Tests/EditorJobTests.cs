@@ -453,6 +453,12 @@ namespace Game.Tests
                 Texture2D image = new Texture2D(2, 2);
                 Assert.True(image.LoadImage(File.ReadAllBytes(path)));
                 sizes.Add((image.width, image.height));
+                // The second share earns the offer of a video for an extra gem: declined.
+                if (sizes.Count == 2)
+                {
+                    Assert.True(RunUntil(() => Scene.PopupManager.currentPopup is PopupRewardVideo));
+                    Answer("BtnClose");
+                }
                 Assert.True(RunUntil(() => !Scene.PopupManager.IsBusy));
             }
             Assert.Equal(new[] { (1080, 1920), (540, 960), (1080, 1920), (270, 480) }, sizes);

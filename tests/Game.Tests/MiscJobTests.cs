@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using Host;
 using Rallavio;
+using Rallavio.Ads;
 using Rallavio.UI.DataConsent;
 using Rallavio.UI.Gallery.Profile;
 using Rallavio.UI.Gems;
@@ -86,6 +87,18 @@ namespace Game.Tests
             Assert.Empty(EngineHost.Exceptions);
         }
 
+        [Fact]
+        public void TheGemsTutorialIsForANewUserOnly()
+        {
+            StartToStore();
+            Assert.True(RunUntilDone(() => Coins() == 10));
+            Restart();
+            Assert.True(RunUntilDone(() => Counter() == "10"));
+            Scene.GemsManager.CheckTutorial();
+            Assert.False(((GemsTutorial)Scene.GemsManager.Get("gemsTutorial")).Visible);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
         /// <summary>Answers the parental gate popup that is up.</summary>
         void PassGate()
         {
@@ -95,6 +108,146 @@ namespace Game.Tests
             int[] numbers = Regex.Matches(question, @"\d+").Select(m => int.Parse(m.Value)).ToArray();
             manager.currentPopup.GetComponentInChildren<InputField>().text = (numbers[0] * numbers[1]).ToString();
             Tap(manager.currentPopup, "BtnConfirm");
+        }
+
+        /// <summary>Taps a button of the popup of that type once it has come in.</summary>
+        void Answer<T>(string button) where T : PopupBase
+        {
+            PopupManager popups = Scene.PopupManager;
+            Assert.True(RunUntil(() => popups.currentPopup is T && popups.currentPopup.Ready));
+            Tap(popups.currentPopup, button);
+        }
+
+        /// <summary>From the store: the model's slot and Play (the first time downloads it, the second opens its shelf), then a shelf slot.</summary>
+        void OpenEditor(string serial = "10-001")
+        {
+            for (int i = 0; i < 2 && !UIManager.Instance.ShelfScreenReady; i++)
+            {
+                Assert.True(RunUntilDone(() => Scene.Store.Ready));
+                ((List<IAPSlot>)Scene.Store.Get("iapSlots")).First(s => s.storeItem.modelSerial == serial).GetComponent<Button>().OnPointerClick(null);
+                Frames(5);
+                Scene.Store.btnPlay.GetComponent<Button>().OnPointerClick(null);
+                Assert.True(RunUntilDone(() => FileUtils.HasBasicFiles(serial) && (Scene.Store.Ready || UIManager.Instance.ShelfScreenReady)));
+            }
+            Assert.True(RunUntilDone(() => UIManager.Instance.ShelfScreenReady));
+            Scene.UIManager.shelfSlotParent.GetComponentsInChildren<UIShelfSlot>(true)[0].GetComponent<Button>().OnPointerClick(null);
+            Assert.True(RunUntil(() => UIManager.Instance.CurrentScreen == UIManager.UIScreen.EDIT && App.IsRunning, 600));
+            Assert.True(RunUntil(() => !Scene.HelpPanel.IsBusy && !Scene.PopupManager.IsBusy, 900));
+        }
+
+        /// <summary>Save mode, then Discard and its popup's confirm: the editor leaves for the shelf.</summary>
+        void Discard()
+        {
+            Tap(Scene.App, "BtnSave");
+            Assert.True(RunUntil(() => Scene.App.savePanel.activeSelf));
+            Tap(Scene.App.savePanel.transform, "BtnDiscard");
+            Answer<PopupDiscardChanges>("BtnConfirm");
+        }
+
+        [Fact]
+        public void J34_RewardedVideoForGems()
+        {
+            StartToStore();
+            Assert.True(RunUntilDone(() => Coins() == 10));
+            OpenEditor();
+            Frames((int)(BuildConfig.MinEditingTime * 30) + 1);
+            Discard();
+            Answer<PopupRewardVideo>("BtnConfirm");
+            Assert.True(RunUntilDone(() => Scene.PopupManager.currentPopup is PopupRewardGems gems && gems.Ready));
+            Assert.Equal(new[] { "Rewarded.Show" }, AdinCube.Calls.Where(c => c == "Rewarded.Show"));
+            Assert.Equal("+1", ((Text)Scene.PopupManager.currentPopup.Get("txtGems")).text);
+            Assert.Equal(11, Coins());
+            Assert.True(RunUntil(() => Counter() == "11"));
+            List<AdsManager.DeliveryLog> log = JsonHelper.Deserialize<List<AdsManager.DeliveryLog>>(File.ReadAllText(Path.Combine(DataDir, "ads_delivery_log.json")));
+            Assert.Equal(AdsManager.Today, log.Single().date);
+            Answer<PopupRewardGems>("BtnClose");
+            Assert.True(RunUntil(() => !Scene.PopupManager.IsBusy && Scene.UIManager.ShelfScreenReady));
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void NoVideoIsOfferedWhenTheEditorIsLeftBeforeTheMinimumTime()
+        {
+            StartToStore();
+            OpenEditor();
+            Discard();
+            Assert.True(RunUntil(() => Scene.UIManager.ShelfScreenReady && !App.IsRunning, 900));
+            Frames(60);
+            Assert.False(Scene.PopupManager.IsBusy);
+            Assert.DoesNotContain("Rewarded.Show", AdinCube.Calls);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        static int Interstitials()
+        {
+            return AdinCube.Calls.Count(c => c == "Interstitial.Show");
+        }
+
+        /// <summary>With an interstitial the Pro panel opens, two seconds on: closed.</summary>
+        void ClosePro(bool opened)
+        {
+            Assert.Equal(opened, Scene.ProPanel.IAPEnalbe);
+            if (!opened) return;
+            Assert.True(RunUntil(() => Scene.ProPanel.myIAPPanel.activeSelf));
+            Scene.ProPanel.ClosePanel();
+        }
+
+        /// <summary>Full-screen preview on and off again: the interstitials it showed, the Pro panel it opened closed.</summary>
+        int Preview()
+        {
+            int before = Interstitials();
+            Scene.App.previewButton.GetComponent<Button>().OnPointerClick(null);
+            Assert.True(Scene.App.isFullscreen);
+            ClosePro(Interstitials() > before);
+            // The first time, the preview's help tip comes after two seconds and holds the controls for a while.
+            Frames(90);
+            Assert.True(RunUntil(() => !Scene.App.GetComponent<PreviewPanel>().lockControls && !Scene.PopupManager.IsBusy, 300));
+            Scene.App.previewButton.GetComponent<Button>().OnPointerClick(null);
+            return Interstitials() - before;
+        }
+
+        /// <summary>Save mode and Save: the interstitials it showed; the editor leaves for the shelf.</summary>
+        int Save()
+        {
+            int before = Interstitials();
+            Tap(Scene.App, "BtnSave");
+            Assert.True(RunUntil(() => Scene.App.savePanel.activeSelf));
+            Tap(Scene.App.savePanel.transform, "BtnConfirm");
+            int shown = Interstitials() - before;
+            ClosePro(shown == 1);
+            if (PlayerPrefs.GetInt("IAP") == 1) Answer<PopupShareInGallery>("BtnClose");
+            // After a save the game offers gems behind the parental gate: closed.
+            Answer<PopupParentalGate>("BtnClose");
+            Assert.True(RunUntil(() => Scene.UIManager.ShelfScreenReady && !App.IsRunning && !Scene.PopupManager.IsBusy, 900));
+            return shown;
+        }
+
+        [Fact]
+        public void J35_InterstitialAds()
+        {
+            StartToStore();
+            OpenEditor();
+            Assert.Equal(0, Preview());
+            Application.internetReachability = NetworkReachability.NotReachable;
+            try
+            {
+                Assert.Equal(0, Preview());
+            }
+            finally
+            {
+                Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
+            }
+            Assert.Equal(1, Preview());
+            Assert.Equal(0, Save());
+            OpenEditor();
+            Assert.Equal(1, Save());
+
+            // As the Pro purchase leaves it: no more interstitials.
+            PlayerPrefs.SetInt("IAP", 1);
+            OpenEditor();
+            Assert.Equal(0, Preview());
+            Assert.Equal(0, Save());
+            Assert.Empty(EngineHost.Exceptions);
         }
 
         [Fact]
