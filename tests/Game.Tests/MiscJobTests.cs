@@ -242,8 +242,10 @@ namespace Game.Tests
             OpenEditor();
             Assert.Equal(1, Save());
 
-            // As the Pro purchase leaves it: no more interstitials.
-            PlayerPrefs.SetInt("IAP", 1);
+            // The Pro panel bought (paid): no more interstitials.
+            UnityEngine.Purchasing.StandInBilling.Paid = true;
+            Scene.ProPanel.PurchaseClick();
+            Assert.True(RunUntil(() => PlayerPrefs.GetInt("IAP") == 1));
             OpenEditor();
             Assert.Equal(0, Preview());
             Assert.Equal(0, Save());
