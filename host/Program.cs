@@ -36,7 +36,12 @@ namespace Host
             while (!stop && !EngineHost.QuitRequested)
             {
                 double now = clock.Elapsed.TotalSeconds;
-                while (typed.TryDequeue(out string line)) stop |= Command(MainScene.Current, line);
+                while (typed.TryDequeue(out string line))
+                {
+                    // As in Unity, a script's exception in a tap is logged and the loop goes on.
+                    try { stop |= Command(MainScene.Current, line); }
+                    catch (Exception e) { UnityEngine.Debug.LogException(e); }
+                }
                 EngineHost.Step((float)(now - last));
                 last = now;
                 Thread.Sleep(16);

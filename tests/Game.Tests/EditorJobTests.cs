@@ -72,8 +72,9 @@ namespace Game.Tests
         {
             for (int i = 0; i < 2; i++)
             {
-                Assert.True(RunUntil(() => Scene.Store.Ready));
-                Tap(((List<IAPSlot>)Scene.Store.Get("iapSlots")).First(s => s.storeItem.modelSerial == serial));
+                List<IAPSlot> slots = (List<IAPSlot>)Scene.Store.Get("iapSlots");
+                Assert.True(RunUntil(() => Scene.Store.Ready && !Scene.Store.IsBusy() && slots.Any(s => s.storeItem.modelSerial == serial)));
+                Tap(slots.First(s => s.storeItem.modelSerial == serial));
                 Frames(5);
                 if (i == 1 && preview) Scene.Store.OnItemPreviewClick(IAPManager.Instance.GetStoreItemByModelSerial(serial));
                 else Tap(Scene.Store.btnPlay);

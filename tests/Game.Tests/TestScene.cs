@@ -25,13 +25,24 @@ namespace Game.Tests
             Statics.Restore();
         }
 
+        /// <summary>
+        /// One frame of the simulated clock. Work on other threads (web requests, background
+        /// jobs) is waited for first, so it always lands within the frame, however loaded the machine.
+        /// </summary>
+        protected static void Step()
+        {
+            System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+            while (EngineHost.WorkInFlight > 0 && clock.Elapsed.TotalSeconds < 20) System.Threading.Thread.Yield();
+            EngineHost.Step(1f / 30f);
+        }
+
         /// <summary>Steps the clock in fixed frames until the condition holds.</summary>
         protected static bool RunUntil(Func<bool> condition, int maxFrames = 3000)
         {
             for (int i = 0; i < maxFrames; i++)
             {
                 if (condition()) return true;
-                EngineHost.Step(1f / 30f);
+                Step();
             }
             return condition();
         }
@@ -43,13 +54,13 @@ namespace Game.Tests
         protected static bool RunUntilDone(Func<bool> condition, double seconds = 30)
         {
             System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
-            while (!condition() && clock.Elapsed.TotalSeconds < seconds) EngineHost.Step(1f / 30f);
+            while (!condition() && clock.Elapsed.TotalSeconds < seconds) Step();
             return condition();
         }
 
         protected static void Frames(int count)
         {
-            for (int i = 0; i < count; i++) EngineHost.Step(1f / 30f);
+            for (int i = 0; i < count; i++) Step();
         }
 
         public virtual void Dispose()

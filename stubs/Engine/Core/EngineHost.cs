@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 
 namespace UnityEngine
 {
@@ -30,6 +31,10 @@ namespace UnityEngine
         internal static float time;
         internal static float deltaTime;
         internal static bool Loading;
+        internal static int inFlight;
+
+        /// <summary>Web requests and background jobs still running on other threads.</summary>
+        public static int WorkInFlight { get { return Volatile.Read(ref inFlight); } }
         static string pendingScene;
 
         /// <summary>Application.persistentDataPath; the setting GAME_DATA_DIR, else ./data.</summary>

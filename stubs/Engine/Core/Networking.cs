@@ -83,7 +83,18 @@ namespace UnityEngine.Networking
             if (operation != null) return operation;
             operation = new UnityWebRequestAsyncOperation { webRequest = this };
             DownloadHandler handler = downloadHandler;
-            Task.Run(() => Execute(handler));
+            Interlocked.Increment(ref EngineHost.inFlight);
+            Task.Run(async () =>
+            {
+                try
+                {
+                    await Execute(handler);
+                }
+                finally
+                {
+                    Interlocked.Decrement(ref EngineHost.inFlight);
+                }
+            });
             return operation;
         }
 

@@ -16,6 +16,7 @@ public class ThreadedJob
     public virtual void Start()
     {
         thread = new Thread(Run) { IsBackground = true };
+        Interlocked.Increment(ref EngineHost.inFlight);
         thread.Start();
     }
 
@@ -24,13 +25,16 @@ public class ThreadedJob
         try
         {
             ThreadFunction();
+            lock (m_Handle) done = true;
         }
         catch (Exception e)
         {
             Debug.LogException(e);
-            return;
         }
-        lock (m_Handle) done = true;
+        finally
+        {
+            Interlocked.Decrement(ref EngineHost.inFlight);
+        }
     }
 
     protected virtual void ThreadFunction() { }
