@@ -1,6 +1,7 @@
 // Not Unity: the game's main scene written in code. Each screen's objects are built in a file of
 // their own (a partial of this class); Build does what loading the scene does in Unity: all
 // objects and fields first, then Awake and OnEnable, then Start on the first frame.
+using System;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
@@ -20,18 +21,16 @@ namespace Host
 
         public static MainScene Build()
         {
-            EngineHost.SceneBuilder = Load;
-            EngineHost.BuildScene(() => Load(Name));
+            EngineHost.SceneBuilder = name => name == Name ? Load : (Action)null;
+            EngineHost.BuildScene(Load);
             return Current;
         }
 
-        /// <summary>Builds the named scene inside a scene load; false for a scene this host does not hold.</summary>
-        static bool Load(string name)
+        /// <summary>Builds the main scene inside a scene load.</summary>
+        static void Load()
         {
-            if (name != Name) return false;
             Current = new MainScene();
             Current.BuildAll();
-            return true;
         }
 
         void BuildAll()

@@ -405,7 +405,7 @@ namespace Game.Tests
                 });
                 Assert.Contains("Error: Scene '" + scene + "' couldn't be loaded", log);
                 Assert.Equal(orientation, Screen.orientation);
-                Assert.True(loader == null);
+                Assert.True(loader != null && UIManager.Instance == first.UIManager);
             }
 
             SceneKit.Add<UnLoadAssets>("UnLoadAssets");

@@ -49,8 +49,8 @@ namespace UnityEngine
         /// <summary>The game's fixed hosts, which all map to ServerUrl.</summary>
         public static readonly string[] MappedHosts = { "models.example", "www.models-api.example", "assets.example", "s3.amazonaws.com" };
 
-        /// <summary>Builds the named scene; false when the host does not know it.</summary>
-        public static Func<string, bool> SceneBuilder { get; set; }
+        /// <summary>What builds the named scene; null for a scene the host does not hold.</summary>
+        public static Func<string, Action> SceneBuilder { get; set; }
 
         /// <summary>URLs passed to Application.OpenURL.</summary>
         public static readonly List<string> OpenedUrls = new List<string>();
@@ -212,16 +212,17 @@ namespace UnityEngine
         {
             string name = pendingScene;
             pendingScene = null;
+            Action build = SceneBuilder?.Invoke(name);
+            if (build == null)
+            {
+                Debug.LogError("Scene '" + name + "' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
+                return;
+            }
             foreach (GameObject go in sceneObjects.ToArray())
             {
                 if (go.transform.parent == null) DestroyNow(go);
             }
-            bool known = false;
-            BuildScene(() => known = SceneBuilder != null && SceneBuilder(name));
-            if (!known)
-            {
-                Debug.LogError("Scene '" + name + "' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
-            }
+            BuildScene(build);
         }
 
         internal static void ScheduleDestroy(Object obj, float delay)
