@@ -88,11 +88,9 @@ namespace UnityEngine
         internal static float unscaled;
         public static float time { get { return EngineHost.time; } }
         public static float deltaTime { get { return EngineHost.deltaTime; } }
-        public static float unscaledDeltaTime { get { return EngineHost.deltaTime; } }
         public static float realtimeSinceStartup { get { return unscaled; } }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
-        public static int frameCount { get { return EngineHost.frame; } }
     }
 
     public static class Debug
@@ -146,13 +144,10 @@ namespace UnityEngine
         public static bool HasKey(string key) { return Values.ContainsKey(key); }
         public static int GetInt(string key) { return GetInt(key, 0); }
         public static int GetInt(string key, int defaultValue) { return Values.TryGetValue(key, out object v) && v is long l ? (int)l : Values.TryGetValue(key, out v) && v is int i ? i : defaultValue; }
-        public static float GetFloat(string key, float defaultValue = 0f) { return Values.TryGetValue(key, out object v) && (v is double || v is float) ? Convert.ToSingle(v) : defaultValue; }
         public static string GetString(string key) { return GetString(key, ""); }
         public static string GetString(string key, string defaultValue) { return Values.TryGetValue(key, out object v) && v is string s ? s : defaultValue; }
         public static void SetInt(string key, int value) { Values[key] = (long)value; Save(); }
-        public static void SetFloat(string key, float value) { Values[key] = (double)value; Save(); }
         public static void SetString(string key, string value) { Values[key] = value; Save(); }
-        public static void DeleteKey(string key) { Values.Remove(key); Save(); }
         public static void DeleteAll() { Values.Clear(); Save(); }
 
         public static void Save()
@@ -164,14 +159,9 @@ namespace UnityEngine
 
     public enum KeyCode { None = 0, E = 101, G = 103, O = 111, P = 112, Z = 122, LeftShift = 304, LeftControl = 306 }
 
-    public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
-
     public struct Touch
     {
         public Vector2 position { get; set; }
-        public Vector2 deltaPosition { get; set; }
-        public TouchPhase phase { get; set; }
-        public int fingerId { get; set; }
     }
 
     /// <summary>No device: the host or a test sets keys, the mouse and touches through the Set* calls.</summary>
@@ -209,9 +199,6 @@ namespace UnityEngine
             mouseDown = pressed && !mouseHeld;
             mouseHeld = pressed;
         }
-
-        /// <summary>Not Unity: the scroll wheel for the next frame.</summary>
-        public static void SetScroll(Vector2 delta) { mouseScrollDelta = delta; }
 
         /// <summary>Not Unity: the fingers on the screen.</summary>
         public static void SetTouches(params Vector2[] positions)
@@ -251,8 +238,6 @@ namespace UnityEngine
 
         public static float GetFloat(string key, float defaultValue) { return defaultValue; }
         public static int GetInt(string key, int defaultValue) { return defaultValue; }
-
-        internal static void RaiseUpdated() { Updated?.Invoke(); }
     }
 
     public enum FilterMode { Point, Bilinear, Trilinear }

@@ -74,16 +74,12 @@ namespace UnityEngine
             System.Runtime.InteropServices.Marshal.Copy(raw, data, 0, data.Length);
         }
 
-        public byte[] GetRawTextureData() { return data; }
-
         public Color32[] GetPixels32()
         {
             Color32[] px = new Color32[w * h];
             for (int i = 0; i < px.Length; i++) px[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
             return px;
         }
-
-        public Color[] GetPixels() { return Array.ConvertAll(GetPixels32(), c => (Color)c); }
 
         public void SetPixels32(Color32[] colors)
         {
@@ -260,7 +256,6 @@ namespace UnityEngine
         public void SetInt(string n, int value) { props[n] = value; }
         public Texture GetTexture(string n) { return Get<Texture>(n); }
         public void SetTexture(string n, Texture value) { props[n] = value; }
-        public bool HasProperty(string n) { return props.ContainsKey(n); }
     }
 
     public class TextAsset : Object
@@ -353,9 +348,7 @@ namespace UnityEngine
     {
         float startedAt = -1f;
         public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
 
         public bool isPlaying
         {

@@ -32,7 +32,6 @@ namespace UnityEngine
         public bool isDone { get { return Done(); } }
         internal virtual bool Done() { return done; }
         public virtual float progress { get { return done ? 1f : 0f; } }
-        public bool allowSceneActivation { get; set; } = true;
     }
 
     public sealed class Coroutine : YieldInstruction

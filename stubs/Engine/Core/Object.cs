@@ -329,8 +329,6 @@ namespace UnityEngine
 
         public void CancelInvoke(string methodName) { EngineHost.invokes.RemoveAll(i => i.owner == this && i.method == methodName); }
 
-        public bool IsInvoking(string methodName) { return EngineHost.invokes.Exists(i => i.owner == this && i.method == methodName); }
-
         public static void print(object message) { Debug.Log(message); }
     }
 

@@ -24,10 +24,6 @@ namespace UnityEngine.Events
             return copy;
         }
 
-        public void RemoveAllListeners() { runtime.Clear(); }
-
-        public int GetPersistentEventCount() { return persistent.Count; }
-
         protected void InvokeAll(params object[] args)
         {
             List<Delegate> all = new List<Delegate>(persistent);
@@ -107,7 +103,6 @@ namespace UnityEngine.UI
 
         public RectTransform rectTransform { get { return (RectTransform)transform; } }
         public virtual Color color { get { return m_Color; } set { m_Color = value; } }
-        public bool raycastTarget { get; set; } = true;
 
         /// <summary>The material set on it, else the shared default UI material, as in Unity.</summary>
         public virtual Material material
@@ -124,7 +119,6 @@ namespace UnityEngine.UI
         public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { CrossFadeTarget = alpha; }
         public virtual void SetLayoutDirty() { }
         public virtual void SetNativeSize() { }
-        public virtual void SetAllDirty() { }
     }
 
     public abstract class MaskableGraphic : Graphic { }
@@ -133,7 +127,6 @@ namespace UnityEngine.UI
     {
         float fill = 1f;
         public Sprite sprite { get; set; }
-        public bool preserveAspect { get; set; }
         public float fillAmount { get { return fill; } set { fill = Mathf.Clamp01(value); } }
         public override Texture mainTexture { get { return sprite != null ? sprite.texture : null; } }
 
@@ -158,7 +151,6 @@ namespace UnityEngine.UI
     public class Text : MaskableGraphic
     {
         public string text { get; set; } = "";
-        public int fontSize { get; set; } = 14;
     }
 
     public class Selectable : UIBehaviour
@@ -171,8 +163,6 @@ namespace UnityEngine.UI
             get { return targetGraphic as Image; }
             set { targetGraphic = value; }
         }
-
-        public bool IsInteractable() { return interactable; }
     }
 
     public class Button : Selectable, IPointerClickHandler
@@ -238,12 +228,6 @@ namespace UnityEngine.UI
                 onValueChanged.Invoke(v);
             }
         }
-
-        public float normalizedValue
-        {
-            get { return maxValue == minValue ? 0f : (value - minValue) / (maxValue - minValue); }
-            set { this.value = Mathf.Lerp(minValue, maxValue, value); }
-        }
     }
 
     public class InputField : Selectable
@@ -281,8 +265,6 @@ namespace UnityEngine.UI
         public RectTransform content { get; set; }
         public Vector2 velocity { get; set; }
         public bool inertia { get; set; } = true;
-        public bool horizontal { get; set; } = true;
-        public bool vertical { get; set; } = true;
 
         public virtual void StopMovement() { velocity = Vector2.zero; }
     }
@@ -304,8 +286,5 @@ namespace UnityEngine.UI
         public Vector2 spacing { get; set; }
     }
 
-    public class CanvasScaler : UIBehaviour
-    {
-        public Vector2 referenceResolution { get; set; } = new Vector2(1080f, 1920f);
-    }
+    public class CanvasScaler : UIBehaviour { }
 }
