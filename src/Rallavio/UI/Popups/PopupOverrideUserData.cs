@@ -5,47 +5,18 @@ using UnityEngine;
 
 namespace Rallavio.UI.Popups
 {
-    public class PopupOverrideUserData : PopupBase
+    /// <summary>
+    /// Shows the account found elsewhere; confirming answers the caller with that account, closing
+    /// runs its cancel callback (PopupUnlockModel's confirm and cancel).
+    /// </summary>
+    public class PopupOverrideUserData : PopupUnlockModel
     {
         [SerializeField] private UserInfoView userInfoView;
 
-        private UserData userData;
-        private Action<UserData> callbackConfirm;
-        private Action callbackCancel;
-
         public void Setup(UserData userData, Action<UserData> callbackConfirm, Action callbackCancel)
         {
-            this.userData = userData;
-            this.callbackConfirm = callbackConfirm;
-            this.callbackCancel = callbackCancel;
+            Setup(() => callbackConfirm(userData), callbackCancel);
             userInfoView.SetData(userData);
-        }
-
-        public void ClickConfirm()
-        {
-            if (!Ready)
-            {
-                return;
-            }
-
-            callbackConfirm(userData);
-            popupManager.CloseCurrentPopup();
-            SoundManager.PopupConfirmClick();
-        }
-
-        public override void ClickClose()
-        {
-            if (!Ready)
-            {
-                return;
-            }
-
-            if (callbackCancel != null)
-            {
-                callbackCancel();
-            }
-
-            base.ClickClose();
         }
     }
 }

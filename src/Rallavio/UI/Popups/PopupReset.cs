@@ -1,31 +1,10 @@
-using System;
-
 namespace Rallavio.UI.Popups
 {
-    public class PopupReset : PopupBase
+    /// <summary>
+    /// Asks before the colouring is reset: confirming runs the caller's callback and closes, as
+    /// PopupDiscardChanges does for its caller.
+    /// </summary>
+    public class PopupReset : PopupDiscardChanges
     {
-        private Action callback;
-
-        public void Setup(Action callbackConfirm)
-        {
-            callback = callbackConfirm;
-        }
-
-        public void ClickConfirm()
-        {
-            if (!Ready)
-            {
-                return;
-            }
-
-            if (callback != null)
-            {
-                callback();
-                callback = null;
-            }
-
-            popupManager.CloseCurrentPopup();
-            SoundManager.PopupConfirmClick();
-        }
     }
 }
