@@ -34,6 +34,7 @@ namespace Host
                 .Set("usersListHeader", UsersHeader())
                 .Set("userRankingList", RankingList());
             Btn((Component)Gallery.Get("userInfo"), "BtnEditProfile", Gallery.OnClickEditProfile);
+            ((System.Collections.Generic.List<UserInfoView>)ProfileManager.Get("uivList")).AddRange(new[] { (UserInfoView)Gallery.Get("userInfo"), (UserInfoView)SettingsPanel.Get("userInfoView") });
             Btn((Component)Gallery.Get("rtTitleContainer"), "BtnBack", Gallery.OnBackToCategoryClick);
             Gallery.Set("viewFullScreen", FullScreen());
             Gallery.Set("slotSelector", Selector());

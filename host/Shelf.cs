@@ -18,6 +18,7 @@ namespace Host
             UIManager.modelDownloader = Object.FindObjectOfType<ModelDownloader>();
             UIManager.Set("helpPanel", HelpPanel);
             UIManager.screenIAP.Add((RectTransform)Store.transform);
+            ((Image)UIManager.Get("buttonSettings")).gameObject.AddComponent<Button>().onClick.AddPersistentListener(UIManager.ToggleSettings);
 
             RectTransform shelf = SceneKit.Obj("ShelfScreen", Canvas).GetComponent<RectTransform>();
             UIManager.screenShelf.Add(shelf);

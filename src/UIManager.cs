@@ -118,6 +118,7 @@ public class UIManager : MonoBehaviour {
         if (isFirstRun) {
             isFirstRun = false;
             app.Prepare();
+            GemsManager.Instance.CheckTutorial();
         }
 
         iapScreen.SetScreenReady();

@@ -251,7 +251,7 @@ namespace Rallavio
         /// <summary>
         /// Sets access to true first so that GalleryPathFS resolves to the platform gallery root.
         /// If checking or creating that directory throws, access drops to false, and later
-        /// GalleryPathFS calls fall back to persistent data.
+        /// GalleryPathFS calls fall back to persistent data, where the folder is created.
         /// </summary>
         public static void CheckGalleryDirectory()
         {
@@ -266,6 +266,7 @@ namespace Rallavio
             catch (System.Exception)
             {
                 HasGalleryAccess = false;
+                Directory.CreateDirectory(GalleryPathFS);
             }
         }
 

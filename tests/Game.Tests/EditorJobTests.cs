@@ -181,6 +181,9 @@ namespace Game.Tests
             Assert.Equal(64, JsonHelper.Deserialize<List<SlotSaveData>>(File.ReadAllText(FileUtils.SaveFilePathFS(Kitty))).Count);
             Assert.Equal(64, ShelfSlots.Length);
             Assert.All(ShelfSlots, s => Assert.True(s.IsReady && s.image.texture.width == 3));
+            // A new user's gems tutorial, up since the store came in, is closed first: the shelf doesn't move under it.
+            Tap((Component)Scene.GemsManager.Get("gemsTutorial"), "BtnClose");
+            Assert.True(RunUntil(() => !Scene.GemsManager.Busy));
 
             // A swipe to the next page, unpaid, lands on the shelves' offer: the Pro panel; closing it comes back to page one.
             Input.SetMouse(new Vector3(900, 500), true);
@@ -438,6 +441,8 @@ namespace Game.Tests
         [Fact]
         public void J19_ScreenshotGifAndShare()
         {
+            // A plain data folder, as the README's ./data: the pictures go to its Pictures/Rallavio.
+            EngineHost.DataPath = DataDir;
             Open();
             Tap(App.previewButton.transform);
             // The first preview's help tip comes and goes first.
@@ -464,6 +469,7 @@ namespace Game.Tests
             }
             Assert.Equal(new[] { (1080, 1920), (540, 960), (1080, 1920), (270, 480) }, sizes);
             Assert.EndsWith(".gif", Rallavio.GeneralSharing.Shared.Last().path);
+            Assert.All(Rallavio.GeneralSharing.Shared, s => Assert.Equal(Path.Combine(DataDir, "Pictures", "Rallavio"), Path.GetDirectoryName(Path.GetFullPath(s.path))));
             Assert.Equal((1080, 1920), (Screen.width, Screen.height));
             Assert.Empty(EngineHost.Exceptions);
         }

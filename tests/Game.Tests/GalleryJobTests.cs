@@ -479,6 +479,12 @@ namespace Game.Tests
             return (online.NameAdjective + online.NameNoun + online.NameNumber, online.Icon, local.Name, local.Icon);
         }
 
+        /// <summary>The name in the gallery's header of the local user.</summary>
+        string HeaderName()
+        {
+            return ((Text)((UserInfoView)Gallery.Get("userInfo")).Get("txtName")).text;
+        }
+
         [Fact]
         public void J31_Profile()
         {
@@ -504,6 +510,7 @@ namespace Game.Tests
             Tap(profile, "BtnOk");
             Assert.True(RunUntilDone(() => SavedProfile() == (name, "icon_03", name, "icon_03")));
             Assert.True(RunUntil(() => !profile.gameObject.activeSelf));
+            Assert.Equal(name, HeaderName());
             Assert.Empty(EngineHost.Exceptions);
         }
 
@@ -541,6 +548,9 @@ namespace Game.Tests
             Tap(profile = Scene.ProfileManager, "BtnFacebook");
             Assert.True(RunUntilDone(() => ProfileManager.LocalUser.Name == myName));
             Assert.Equal((SystemInfo.deviceUniqueIdentifier, "", "Connect with Facebook"), (WebCommand.PhoneID, WebCommand.FacebookID, ((Text)profile.Get("txtFacebookButton")).text));
+            Tap(profile, "BtnOk");
+            Assert.True(RunUntil(() => !profile.gameObject.activeSelf));
+            Assert.Equal(myName, HeaderName());
             Assert.Empty(EngineHost.Exceptions);
         }
 

@@ -51,11 +51,9 @@ namespace Game.Tests
         {
             StartToStore();
             GemsManager gems = Scene.GemsManager;
-            Assert.True(RunUntilDone(() => Coins() == 10 && GemsManager.Gems == 10));
-            gems.CheckTutorial();
             GemsTutorial tutorial = (GemsTutorial)gems.Get("gemsTutorial");
-            Assert.True(tutorial.Visible);
-            Assert.Equal("0", Counter());
+            Assert.True(RunUntil(() => tutorial.Visible));
+            Assert.Equal((10, 10, "0"), (Coins(), GemsManager.Gems, Counter()));
             Assert.True(RunUntil(() => Counter() == "10"));
             Tap(gems, "BtnGems");
             Assert.True(RunUntil(() => !tutorial.gameObject.activeSelf && !tutorial.Visible));
@@ -93,8 +91,7 @@ namespace Game.Tests
             StartToStore();
             Assert.True(RunUntilDone(() => Coins() == 10));
             Restart();
-            Assert.True(RunUntilDone(() => Counter() == "10"));
-            Scene.GemsManager.CheckTutorial();
+            Assert.True(RunUntilDone(() => Counter() == "10" && IAPScreen.TopButtonsVisible));
             Assert.False(((GemsTutorial)Scene.GemsManager.Get("gemsTutorial")).Visible);
             Assert.Empty(EngineHost.Exceptions);
         }
@@ -261,7 +258,7 @@ namespace Game.Tests
             AudioSource click = (AudioSource)Scene.SoundManager.Get("sfxBtnLong");
             float Channel(string name) { Assert.True(mixer.GetFloat(name, out float value)); return value; }
             Assert.Equal((0f, 0f), (Channel("VolumeBGM"), Channel("VolumeSFX")));
-            UIManager.Instance.ToggleSettings();
+            Tap(Scene.UIManager, "buttonSettings");
             Assert.True(RunUntil(() => SettingsPanel.Visible && panel.gameObject.activeSelf));
             int clicks = click.PlayCount;
 

@@ -279,6 +279,7 @@ namespace Game.Tests
             Assert.True(RunUntil(() => PurchaseGemsPanel.Visible));
             IAPItemButton[] packs = new[] { "btnOne", "btnTwo", "btnThree" }.Select(b => (IAPItemButton)panel.Get(b)).ToArray();
             Assert.Equal(new[] { "$0.99", "$1.99", "$2.99" }, packs.Select(b => ((Text)b.Get("txtPrice")).text));
+            Assert.Equal(new[] { "25 Gems", "60 Gems", "200 Gems" }, packs.Select(b => ((Text)b.Get("txtLabel")).text));
 
             Tap(packs[0]);
             Frames(30);
@@ -311,11 +312,15 @@ namespace Game.Tests
             Frames(10);
             Assert.Null(Scene.PopupManager.currentPopup);
 
-            Scene.SettingsPanel.ToggleParentalGateClick();
+            Tap(Scene.UIManager, "buttonSettings");
+            Assert.True(RunUntil(() => Rallavio.UI.SettingsPanel.SettingsPanel.Visible));
+            Tap(Scene.SettingsPanel, "imgToggleParentalGate");
             PassGate();
             Assert.False(Settings.ParentalGateEnabled);
-            Scene.SettingsPanel.ToggleParentalGateClick();
+            Tap(Scene.SettingsPanel, "imgToggleParentalGate");
             Assert.False(Settings.ParentalGateValidated);
+            Tap(Scene.SettingsPanel, "BtnClose");
+            Assert.True(RunUntil(() => !Scene.SettingsPanel.gameObject.activeSelf));
             Tap(ItemButton("btnBuy"));
             Shown<PopupParentalGate>();
             Assert.Empty(EngineHost.Exceptions);
