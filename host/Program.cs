@@ -1,8 +1,8 @@
 // Not Unity: the start. Starts the server stand-in (unless --no-server), builds the main scene
 // and runs the engine loop in real time until the game quits or the program is stopped. There is
 // no screen: a line typed on the console taps a button ("tap <name>"), "buttons" lists the ones
-// that are up, "read <name>" shows a text, "type <name> <text>" fills an input field, and
-// "quit" stops.
+// that are up, "read <name>" shows a text, "type <name> <text>" fills an input field, "pay"
+// opens the Facebook SDK's Pay example menu (tap and type reach its labels), and "quit" stops.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -50,15 +50,18 @@ namespace Host
         }
 
         /// <summary>What the touch screen does: taps the active button of that name, reads a text, fills an input field; true to stop.</summary>
-        static bool Command(MainScene scene, string line)
+        internal static bool Command(MainScene scene, string line)
         {
             Button[] buttons = scene.Canvas.GetComponentsInChildren<Button>().Where(b => b.interactable).ToArray();
             if (line == "quit") return true;
+            if (line == "pay") SceneKit.Add<Facebook.Unity.Example.Pay>("Pay", scene.Canvas);
+            bool menu = scene.Canvas.GetComponentsInChildren<Facebook.Unity.Example.MenuBase>().Length > 0;
             if (line == "buttons") Console.WriteLine(string.Join(" ", buttons.Select(b => b.name).Distinct()));
             if (line.StartsWith("tap "))
             {
                 Button button = buttons.FirstOrDefault(b => b.name == line.Substring(4));
                 if (button != null) button.OnPointerClick(null);
+                else if (menu) Facebook.Unity.Example.ConsoleBase.Pressed = line.Substring(4);
                 else Console.WriteLine("No button " + line.Substring(4) + " is up.");
             }
             if (line.StartsWith("read ")) Console.WriteLine(string.Join(" | ", scene.Canvas.GetComponentsInChildren<Text>().Where(t => t.name == line.Substring(5)).Select(t => t.text)));
@@ -66,6 +69,7 @@ namespace Host
             if (words[0] == "type" && words.Length == 3)
             {
                 foreach (InputField field in scene.Canvas.GetComponentsInChildren<InputField>().Where(f => f.name == words[1])) field.text = words[2];
+                if (menu) Facebook.Unity.Example.ConsoleBase.Typed[words[1]] = words[2];
             }
             return false;
         }

@@ -462,10 +462,12 @@ namespace Game.Tests
         public void J41_FacebookPayExample()
         {
             StartToStore();
-            Facebook.Unity.Example.Pay pay = SceneKit.Add<Facebook.Unity.Example.Pay>("Pay", Scene.Canvas);
-            // What the example's "Call Pay" button runs.
-            Log(() => pay.GetType().GetMethod("CallFBPay", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(pay, null),
-                "Error Response:\nPayments are not available here.");
+            // The start's console: open the example menu, fill its product field, press "Call Pay".
+            Log(() =>
+            {
+                foreach (string line in new[] { "pay", "type Product: gems_pack", "tap Call Pay" }) Program.Command(Scene, line);
+            }, "Error Response:\nPayments are not available here.");
+            Assert.Equal("gems_pack", Scene.Canvas.GetComponentInChildren<Facebook.Unity.Example.Pay>(true).Get("payProduct"));
             Assert.Empty(EngineHost.Exceptions);
         }
     }

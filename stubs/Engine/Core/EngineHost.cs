@@ -68,6 +68,8 @@ namespace UnityEngine
             DG.Tweening.DOTween.KillAll();
             UnityEngine.Purchasing.StandInBilling.Paid = false;
             Facebook.Unity.FB.LogOut();
+            Facebook.Unity.Example.ConsoleBase.Pressed = null;
+            Facebook.Unity.Example.ConsoleBase.Typed.Clear();
             AdinCube.Calls.Clear();
             Rallavio.GeneralSharing.Shared.Clear();
             foreach (GameObject go in sceneObjects.ToArray()) DestroyNow(go);
@@ -107,7 +109,7 @@ namespace UnityEngine
             Lifecycle.SceneLoaded(sceneObjects);
         }
 
-        /// <summary>One frame: Start, Update, tweens, coroutines, Invoke, LateUpdate, end of frame, Destroy.</summary>
+        /// <summary>One frame: Start, Update, tweens, coroutines, Invoke, LateUpdate, OnGUI, end of frame, Destroy.</summary>
         public static void Step(float dt)
         {
             frame++;
@@ -132,6 +134,7 @@ namespace UnityEngine
 
             phase = Phase.LateUpdate;
             CallAll("LateUpdate");
+            CallAll("OnGUI");
 
             phase = Phase.EndOfFrame;
             ResumeCoroutines(true);

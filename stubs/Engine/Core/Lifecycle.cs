@@ -1,5 +1,5 @@
 // Stand-in for Unity's message calls: Awake, OnEnable, OnDisable, Start, Update, LateUpdate,
-// OnDestroy and OnApplicationFocus are found by name on the script (private ones too) and called
+// OnGUI, OnDestroy and OnApplicationFocus are found by name on the script (private ones too) and called
 // as Unity calls them. An exception in one is logged and the loop goes on, as in Unity.
 using System;
 using System.Collections;

@@ -3,7 +3,8 @@
 // GAME_FB_USER (default "Local Player"; FB.LocalUserName for tests), with a user id made from
 // that name, so the same name always gives the same id; FB.API("/me?fields=...") answers that
 // user's id and the name fields asked for; LogOut signs out. FB.Canvas.Pay never pays: it answers
-// an error. Callbacks come on the next frame of the engine loop, as the SDK's would.
+// an error. Callbacks come on the next frame of the engine loop, as the SDK's would. The SDK's
+// example menus run their GUI in the OnGUI pass; the console presses and types in them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -113,17 +114,38 @@ namespace Facebook.Unity
 
 namespace Facebook.Unity.Example
 {
-    /// <summary>The SDK example's base: no GUI is drawn here, so no button is ever pressed.</summary>
+    /// <summary>
+    /// The SDK example's base. Nothing is drawn: a label pressed from the console (Pressed) makes
+    /// Button answer true once, and text typed for a label (Typed, by the label without its
+    /// trailing spaces) fills LabelAndTextField's text once.
+    /// </summary>
     public class ConsoleBase : MonoBehaviour
     {
-        protected bool Button(string label) { return false; }
+        public static string Pressed;
+        public static readonly Dictionary<string, string> Typed = new Dictionary<string, string>();
 
-        protected void LabelAndTextField(string label, ref string text) { }
+        protected bool Button(string label)
+        {
+            if (Pressed != label) return false;
+            Pressed = null;
+            return true;
+        }
+
+        protected void LabelAndTextField(string label, ref string text)
+        {
+            if (Typed.Remove(label.Trim(), out string typed)) text = typed;
+        }
     }
 
+    /// <summary>An example menu: its GUI runs in each frame's OnGUI pass.</summary>
     public abstract class MenuBase : ConsoleBase
     {
         protected abstract void GetGui();
+
+        void OnGUI()
+        {
+            GetGui();
+        }
 
         protected void HandleResult(IResult result)
         {
