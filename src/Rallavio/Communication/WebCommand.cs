@@ -11,8 +11,7 @@ namespace Rallavio.Communication {
     [Serializable]
     public class WebCommand {
         public enum Method {
-            POST,
-            GET
+            POST
         }
 
         public enum DataType {

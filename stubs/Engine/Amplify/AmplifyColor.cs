@@ -6,7 +6,7 @@ using UnityEngine;
 namespace AmplifyColor
 {
     /// <summary>Unused here; the game names the namespace in a using line, and a namespace needs a type.</summary>
-    public enum Quality { Mobile, Standard }
+    public enum Quality { }
 }
 
 public class AmplifyColorBase : MonoBehaviour

@@ -9,11 +9,11 @@ using Newtonsoft.Json;
 
 namespace UnityEngine
 {
-    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, WebGLPlayer = 17 }
+    public enum RuntimePlatform { OSXPlayer = 1, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, WebGLPlayer = 17 }
 
     public enum SystemLanguage { English = 10, Spanish = 34, Unknown = 42 }
 
-    public enum ScreenOrientation { Unknown, Portrait, PortraitUpsideDown, LandscapeLeft, LandscapeRight, AutoRotation }
+    public enum ScreenOrientation { Portrait = 1, LandscapeLeft = 3 }
 
     public static class Application
     {
@@ -144,7 +144,6 @@ namespace UnityEngine
         public static bool HasKey(string key) { return Values.ContainsKey(key); }
         public static int GetInt(string key) { return GetInt(key, 0); }
         public static int GetInt(string key, int defaultValue) { return Values.TryGetValue(key, out object v) && v is long l ? (int)l : Values.TryGetValue(key, out v) && v is int i ? i : defaultValue; }
-        public static string GetString(string key) { return GetString(key, ""); }
         public static string GetString(string key, string defaultValue) { return Values.TryGetValue(key, out object v) && v is string s ? s : defaultValue; }
         public static void SetInt(string key, int value) { Values[key] = (long)value; Save(); }
         public static void SetString(string key, string value) { Values[key] = value; Save(); }
@@ -157,7 +156,7 @@ namespace UnityEngine
         }
     }
 
-    public enum KeyCode { None = 0, E = 101, G = 103, O = 111, P = 112, Z = 122, LeftShift = 304, LeftControl = 306 }
+    public enum KeyCode { E = 101, G = 103, O = 111, P = 112, Z = 122, LeftShift = 304, LeftControl = 306 }
 
     public struct Touch
     {
@@ -242,7 +241,7 @@ namespace UnityEngine
 
     public enum FilterMode { Point, Bilinear, Trilinear }
 
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureWrapMode { Clamp = 1 }
 
     public static class GUILayout
     {

@@ -168,16 +168,6 @@ namespace UnityEngine
             return assets.Values.FirstOrDefault(a => string.Equals(a.name, n, StringComparison.OrdinalIgnoreCase));
         }
 
-        public T LoadAsset<T>(string n) where T : Object
-        {
-            if (typeof(T) == typeof(Sprite))
-            {
-                Object asset = LoadAsset(n);
-                return asset is Texture2D tex ? (T)(Object)sprites[tex.name] : null;
-            }
-            return LoadAsset(n) as T;
-        }
-
         public T[] LoadAllAssets<T>() where T : Object
         {
             if (typeof(T) == typeof(Sprite)) return sprites.Values.Cast<T>().ToArray();

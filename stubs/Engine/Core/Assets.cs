@@ -13,7 +13,7 @@ using SixLabors.ImageSharp.Formats.Jpeg;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
 
     public class Texture : Object
     {
@@ -60,7 +60,6 @@ namespace UnityEngine
 
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         public void LoadRawTextureData(byte[] raw)
         {
@@ -246,11 +245,8 @@ namespace UnityEngine
 
         T Get<T>(string n) { return props.TryGetValue(n, out object v) && v is T t ? t : default(T); }
 
-        public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
-        public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
         public Color GetColor(string n) { return props.TryGetValue(n, out object v) && v is Color c ? c : Color.white; }
         public void SetColor(string n, Color value) { props[n] = value; }
-        public float GetFloat(string n) { return Get<float>(n); }
         public void SetFloat(string n, float value) { props[n] = value; }
         public int GetInt(string n) { return Get<int>(n); }
         public void SetInt(string n, int value) { props[n] = value; }
@@ -278,8 +274,6 @@ namespace UnityEngine
         static string Root { get { return Path.Combine(AppContext.BaseDirectory, "Resources"); } }
 
         public static T Load<T>(string path) where T : Object { return (T)Load(path, typeof(T)); }
-
-        public static Object Load(string path) { return Load(path, typeof(Object)); }
 
         public static Object Load(string path, Type type)
         {
@@ -341,7 +335,7 @@ namespace UnityEngine
         public float length { get { return samples / (float)frequency; } }
     }
 
-    public enum AudioType { UNKNOWN = 0, MPEG = 13, OGGVORBIS = 14, WAV = 20 }
+    public enum AudioType { MPEG = 13 }
 
     /// <summary>Plays nothing: a clip counts as playing from Play until Stop or until its length has passed.</summary>
     public sealed class AudioSource : Behaviour
@@ -376,7 +370,6 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         public float depth { get; set; }
-        public Color backgroundColor { get; set; } = Color.black;
     }
 
     /// <summary>Keeps the state played and the parameters set.</summary>

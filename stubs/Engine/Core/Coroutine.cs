@@ -31,7 +31,6 @@ namespace UnityEngine
         internal volatile bool done;
         public bool isDone { get { return Done(); } }
         internal virtual bool Done() { return done; }
-        public virtual float progress { get { return done ? 1f : 0f; } }
     }
 
     public sealed class Coroutine : YieldInstruction

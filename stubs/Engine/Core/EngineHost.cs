@@ -60,8 +60,6 @@ namespace UnityEngine
 
         public static bool QuitRequested { get; internal set; }
 
-        public static int FrameCount { get { return frame; } }
-
         /// <summary>Destroys the scene and resets the clock, input, PlayerPrefs' cache and the stand-ins' state.</summary>
         public static void Reset()
         {

@@ -18,7 +18,6 @@ namespace UnityEngine.Networking
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
         public UnityWebRequest webRequest { get; internal set; }
-        public override float progress { get { return webRequest.downloadProgress; } }
         internal override bool Done() { return webRequest.isDone; }
     }
 
@@ -227,23 +226,9 @@ namespace UnityEngine.Networking
     public sealed class DownloadHandlerTexture : DownloadHandler
     {
         readonly bool readable;
-        Texture2D tex;
 
         public DownloadHandlerTexture() : this(true) { }
         public DownloadHandlerTexture(bool readable) { this.readable = readable; }
-
-        public Texture2D texture
-        {
-            get
-            {
-                if (tex == null && data != null)
-                {
-                    tex = new Texture2D(2, 2);
-                    tex.LoadImage(data);
-                }
-                return tex;
-            }
-        }
     }
 
     public sealed class DownloadHandlerAssetBundle : DownloadHandler
@@ -310,7 +295,6 @@ namespace UnityEngine
         public Dictionary<string, string> headers { get; } = new Dictionary<string, string> { { "Content-Type", "application/x-www-form-urlencoded" } };
 
         public void AddField(string fieldName, string value) { fields.Add(new KeyValuePair<string, string>(fieldName, value ?? "")); }
-        public void AddField(string fieldName, int i) { AddField(fieldName, i.ToString()); }
 
         public byte[] data
         {
@@ -332,13 +316,10 @@ namespace UnityEngine
             request.SendWebRequest();
         }
 
-        public string url { get { return request.url; } }
-        public bool isDone { get { return request.isDone; } }
         public override bool keepWaiting { get { return !request.isDone; } }
         public string error { get { return request.isDone ? request.error : null; } }
         public byte[] bytes { get { return request.downloadHandler.data ?? new byte[0]; } }
         public string text { get { return request.downloadHandler.text ?? ""; } }
-        public float progress { get { return request.downloadProgress; } }
 
         AssetBundle bundle;
         public AssetBundle assetBundle
@@ -347,16 +328,6 @@ namespace UnityEngine
             {
                 if (bundle == null && request.downloadHandler.data != null) bundle = AssetBundle.FromBytes(request.downloadHandler.data);
                 return bundle;
-            }
-        }
-
-        public Texture2D texture
-        {
-            get
-            {
-                Texture2D t = new Texture2D(2, 2);
-                LoadImageIntoTexture(t);
-                return t;
             }
         }
 

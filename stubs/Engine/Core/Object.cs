@@ -80,14 +80,6 @@ namespace UnityEngine
             return copy;
         }
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            T copy = Instantiate(original);
-            GameObject go = copy as GameObject ?? (copy as Component)?.gameObject;
-            if (go != null) go.transform.SetParent(parent, false);
-            return copy;
-        }
-
         internal virtual Object CloneAsset() { return (Object)MemberwiseClone(); }
 
         public static void Destroy(Object obj) { Destroy(obj, 0f); }
@@ -184,13 +176,6 @@ namespace UnityEngine
             return default(T);
         }
 
-        public T[] GetComponents<T>()
-        {
-            return components.Where(c => !c.destroyed).OfType<T>().ToArray();
-        }
-
-        public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
-
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             T[] all = GetComponentsInChildren<T>(includeInactive);
@@ -224,17 +209,6 @@ namespace UnityEngine
                 Collect(child.gameObject, includeInactive, results);
             }
         }
-
-        public T GetComponentInParent<T>()
-        {
-            for (Transform t = rectTransform; t != null; t = t.parentTransform)
-            {
-                if (!t.gameObject.activeInHierarchy) continue;
-                T found = t.gameObject.GetComponent<T>();
-                if (found != null) return found;
-            }
-            return default(T);
-        }
     }
 
     public class Component : Object
@@ -248,13 +222,11 @@ namespace UnityEngine
         internal override void SetName(string value) { if (go != null) go.name = value; else base.SetName(value); }
 
         public T GetComponent<T>() { return go.GetComponent<T>(); }
-        public T[] GetComponents<T>() { return go.GetComponents<T>(); }
         public T GetComponentInChildren<T>() { return go.GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return go.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>() { return go.GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return go.GetComponentsInChildren<T>(includeInactive); }
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { go.GetComponentsInChildren(includeInactive, results); }
-        public T GetComponentInParent<T>() { return go.GetComponentInParent<T>(); }
     }
 
     public class Behaviour : Component
@@ -300,11 +272,6 @@ namespace UnityEngine
             {
                 if (co.owner == this && co.root == routine) co.Stop();
             }
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null && routine.owner == this) routine.Stop();
         }
 
         /// <summary>Only coroutines started by name stop this way, and none are started by name here.</summary>
