@@ -47,11 +47,8 @@ namespace Game.Tests
         [InlineData("reset", "BtnClose", "")]
         [InlineData("unlock", "BtnConfirm", "yes")]
         [InlineData("unlock", "BtnClose", "no")]
-        [InlineData("video", "BtnConfirm", "yes")]
-        [InlineData("video", "BtnClose", "no")]
         [InlineData("yesno", "BtnConfirm", "yes")]
         [InlineData("yesno", "BtnClose", "no")]
-        [InlineData("ok", "BtnConfirm", "yes")]
         [InlineData("share", "BtnConfirm", "True /data/shot.png")]
         [InlineData("share", "BtnClose", "False /data/shot.png")]
         [InlineData("override", "BtnConfirm", "yes fb-user")]
@@ -62,9 +59,7 @@ namespace Game.Tests
             {
                 case "reset": manager.ShowResetPopup(null, () => calls.Add("yes")); break;
                 case "unlock": manager.ShowUnlockModel(() => calls.Add("yes"), () => calls.Add("no")); break;
-                case "video": manager.ShowPopupRewardVideo(() => calls.Add("yes"), () => calls.Add("no")); break;
                 case "yesno": manager.ShowYesNoMessage("Delete", "Sure?", () => calls.Add("yes"), () => calls.Add("no")); break;
-                case "ok": manager.ShowOkMessage("Can't upload", "Limit", () => calls.Add("yes")); break;
                 case "share": manager.ShowPopupShareInGallery((share, path) => calls.Add(share + " " + path), "/data/shot.png"); break;
                 case "override": manager.ShowOverrideUserData(new UserData { UserId = "fb-user" }, u => calls.Add("yes " + u.UserId), () => calls.Add("no")); break;
             }

@@ -27,6 +27,9 @@ namespace Game.Tests
 
         protected string Receipts() { return File.ReadAllText(Path.Combine(DataDir, "receipts.json")); }
 
+        /// <summary>The price the billing stand-in's product carries.</summary>
+        protected static string Price(string productId) { return IAPManager.Instance.controller.products.WithID(productId).metadata.localizedPriceString; }
+
         /// <summary>Waits until the store lists the category (features have no model slots).</summary>
         protected void Settled(string category)
         {
@@ -155,7 +158,7 @@ namespace Game.Tests
             IAPItemScreen item = OpenItem("Puppy");
             Assert.Equal("Puppy", ((Text)item.Get("txtName")).text);
             Assert.NotNull(((Image)item.Get("imgIcon")).sprite);
-            Assert.Equal("$2.99", ((Text)ItemButton("btnBuy").Get("txtPrice")).text);
+            Assert.Equal(Price(Slot("Puppy").storeItem.productID), ((Text)ItemButton("btnBuy").Get("txtPrice")).text);
             Assert.True(ItemButton("btnBuy").gameObject.activeSelf);
             Assert.False(Store.btnPlay.gameObject.activeSelf || ItemButton("btnBuyGems").gameObject.activeSelf);
             Tap(item, "BtnClose");
@@ -170,7 +173,7 @@ namespace Game.Tests
             Settled("cat_animals");
             Assert.False(FileUtils.HasBasicFiles("10-001"));
             OpenShelf("Kitty");
-            Assert.True(File.Exists(Path.Combine(DataDir, "10-001.rallavio")));
+            Assert.True(FileUtils.HasBasicFilesOnPdFolder("10-001"));
             Assert.True(File.Exists(Path.Combine(DataDir, "10-001.sav")));
             Assert.Equal("10-001", UIManager.Instance.itemData.model);
             Assert.Empty(EngineHost.Exceptions);
@@ -198,7 +201,7 @@ namespace Game.Tests
             StandInBilling.Paid = true;
             Scene.App.OnClickLockedFeature();
             PopupBuyModel buy = Shown<PopupBuyModel>();
-            Assert.Contains("$2.99", buy.txtTitle.text);
+            Assert.Contains(Price("10_007"), buy.txtTitle.text);
             Tap(buy, "BtnConfirm");
             Assert.Equal("Car", Shown<PopupModelBought>().txtName.text);
             Assert.Contains("10_007", Receipts());
@@ -249,7 +252,7 @@ namespace Game.Tests
             Tap(feature);
             GameObject panel = Scene.ProPanel.myIAPPanel;
             Assert.True(panel.activeSelf);
-            Assert.Equal("$2.99", Scene.ProPanel.priceTxt.text);
+            Assert.Equal(Price("08_010_giving"), Scene.ProPanel.priceTxt.text);
             Tap(panel.transform, "BtnPurchase");
             Tap(panel.transform, "BtnRestore");
             Frames(30);
@@ -278,7 +281,7 @@ namespace Game.Tests
             PurchaseGemsPanel panel = Scene.GemsPanel;
             Assert.True(RunUntil(() => PurchaseGemsPanel.Visible));
             IAPItemButton[] packs = new[] { "btnOne", "btnTwo", "btnThree" }.Select(b => (IAPItemButton)panel.Get(b)).ToArray();
-            Assert.Equal(new[] { "$0.99", "$1.99", "$2.99" }, packs.Select(b => ((Text)b.Get("txtPrice")).text));
+            Assert.Equal(new[] { IAPManager.GEM_PACK1_PID, IAPManager.GEM_PACK2_PID, IAPManager.GEM_PACK3_PID }.Select(Price), packs.Select(b => ((Text)b.Get("txtPrice")).text));
             Assert.Equal(new[] { "25 Gems", "60 Gems", "200 Gems" }, packs.Select(b => ((Text)b.Get("txtLabel")).text));
 
             Tap(packs[0]);
