@@ -225,10 +225,8 @@ namespace UnityEngine.Networking
 
     public sealed class DownloadHandlerTexture : DownloadHandler
     {
-        readonly bool readable;
-
         public DownloadHandlerTexture() : this(true) { }
-        public DownloadHandlerTexture(bool readable) { this.readable = readable; }
+        public DownloadHandlerTexture(bool readable) { }
     }
 
     public sealed class DownloadHandlerAssetBundle : DownloadHandler
