@@ -127,12 +127,17 @@ namespace Game.Tests
             api.Status = path => path == "users/update" ? 500 : 200;
 
             web.SaveUser(new UserData(), Done("save"));
+            // An upload whose image file is gone, and a caller whose callback throws: each ends, the queue goes on.
+            web.UploadImage(new PortifolioData("p1", Path.Combine(DataDir, "gone.jpg"), "", "10-002", "cat_animals", "{}"), Done("upload"));
+            web.LikeModel(new UploadData { UploadId = "u1" }, (success, response) => throw new InvalidOperationException("caller"));
             web.LikeUser("other-phone", Done("like"));
 
-            Assert.True(Finish(2));
-            Assert.Equal(new[] { ("save", false), ("like", true) }, finished);
+            Assert.True(Finish(3));
+            Assert.Equal(new[] { ("save", false), ("upload", false), ("like", true) }, finished);
+            Assert.Equal(new[] { "users/update", "gallery/like", "users/like" }, api.Requests.Select(r => r.path));
             Assert.Equal("linked-phone", api.Requests[0].form["phone_id"].Single());
-            Assert.Equal("other-phone", api.Requests[1].form["phone_id_liked"].Single());
+            Assert.Equal("other-phone", api.Requests[2].form["phone_id_liked"].Single());
+            Assert.Equal("caller", EngineHost.Exceptions.Single().Message);
         }
 
         public override void Dispose()

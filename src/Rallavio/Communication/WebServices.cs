@@ -76,7 +76,18 @@ namespace Rallavio.Communication {
 				sb.AppendFormat("\n{0}: {1}", key, formData.data);
                 switch (formData.dataType) {
                     case WebCommand.DataType.IMAGE:
-                        form.AddField(key, Convert.ToBase64String(System.IO.File.ReadAllBytes(formData.data)));
+                        try {
+                            form.AddField(key, Convert.ToBase64String(System.IO.File.ReadAllBytes(formData.data)));
+                        } catch (Exception e) {
+                            Debug.LogErrorFormat("ExecuteCommand :: Image not read >> {0}\n{1}", formData.data, e.Message);
+                            busy = false;
+                            ExecuteNext();
+                            if (cmd.OnProcessData != null) {
+                                cmd.OnProcessData(cmd, string.Empty);
+                            }
+                            cmd.Dispose();
+                            yield break;
+                        }
                         break;
 
                     case WebCommand.DataType.ARRAY:
@@ -157,10 +168,14 @@ namespace Rallavio.Communication {
             if (cmd.OnProcessData != null) {
                 string data = string.Empty;
                 if (requestSuccess) {
-                    data = System.Text.Encoding.Default.GetString(request.downloadHandler.data);
+                    data = System.Text.Encoding.UTF8.GetString(request.downloadHandler.data);
                 }
 				Debug.LogFormat("#REQUEST RESPONSE -> {0}", data);
-                cmd.OnProcessData(cmd, data);
+                try {
+                    cmd.OnProcessData(cmd, data);
+                } catch (Exception e) {
+                    Debug.LogException(e);
+                }
             }
             cmd.Dispose();
 
@@ -443,13 +458,15 @@ namespace Rallavio.Communication {
         }
 
         private void ProcessUpdateRanking(WebCommand cmd, string strData) {
+            UpdateRankingResponse data = null;
+            bool success = false;
             try {
-                UpdateRankingResponse data = JsonConvert.DeserializeObject<UpdateRankingResponse>(strData);
-                cmd.OnFinish(data.Success, data);
+                data = JsonConvert.DeserializeObject<UpdateRankingResponse>(strData);
+                success = data.Success;
             } catch (Exception e) {
-                cmd.OnFinish(false, null);
                 Debug.LogFormat("ProcessDownloadModel Error :: {0}", e.Message);
             }
+            cmd.OnFinish(success, data);
         }
 
         internal void DeleteModel(UploadData uploadData, Action<bool, IWebResponse> callbackFinish) {
@@ -468,7 +485,7 @@ namespace Rallavio.Communication {
             } catch (Exception e) {
                 Debug.LogFormat("ProcessDeleteModel Error :: {0}\n{1}", e.Message, e.StackTrace);
             }
-            cmd.OnFinish(success, null);
+            cmd.OnFinish(success, data);
         }
 
         internal void GetRanking(int page, Action<bool, IWebResponse> callbackFinish) {
@@ -530,13 +547,15 @@ namespace Rallavio.Communication {
 
         private void ProcessHighlightModel(WebCommand cmd, string strData) {
             Debug.LogFormat("ProcessHighlightModel :: {0}", strData);
+            HighlightModelResponse data = null;
+            bool success = false;
             try {
-                HighlightModelResponse data = JsonConvert.DeserializeObject<HighlightModelResponse>(strData);
-                cmd.OnFinish(data.Success, data);
+                data = JsonConvert.DeserializeObject<HighlightModelResponse>(strData);
+                success = data.Success;
             } catch (Exception e) {
-                cmd.OnFinish(false, null);
                 Debug.LogFormat("ProcessHighlightModel Error :: {0}", e.Message);
             }
+            cmd.OnFinish(success, data);
         }
 
         internal void ProcessLikesList(WebCommand cmd, string strData) {
