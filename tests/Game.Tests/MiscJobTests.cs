@@ -158,6 +158,23 @@ namespace Game.Tests
             Assert.Equal(AdsManager.Today, log.Single().date);
             Answer<PopupRewardGems>("BtnClose");
             Assert.True(RunUntil(() => !Scene.PopupManager.IsBusy && Scene.UIManager.ShelfScreenReady));
+
+            // A video closed before its end gives nothing, and a new one is fetched for the next offer.
+            AdinCube.Rewarded.ClosedEarly = true;
+            int fetches = AdinCube.Calls.Count(c => c == "Rewarded.Fetch");
+            Scene.UIManager.OnConfirmRewardVideo();
+            Frames(30);
+            Assert.Equal(fetches + 1, AdinCube.Calls.Count(c => c == "Rewarded.Fetch"));
+            Assert.Equal((11, false), (Coins(), Scene.PopupManager.IsBusy));
+
+            // Past ten videos in a day, each still counts.
+            AdinCube.Rewarded.ClosedEarly = false;
+            for (int i = 0; i < 10; i++)
+            {
+                AdsManager.Instance.PlayRewardBasedVideo(amount => { });
+                Frames(3);
+            }
+            Assert.Equal(11, AdsManager.Instance.GetAdsDeliveryCount());
             Assert.Empty(EngineHost.Exceptions);
         }
 

@@ -231,7 +231,7 @@ namespace Rallavio.Ads
             for (int i = 0; i < AdDeliveryLogs.Count; i++)
             {
               var log = AdDeliveryLogs[i];
-              if (i >= 10)
+              if (i >= 10 && log.Date < Today)
               {
                   Debug.LogFormat("Removing Log {0} || Log Date {1} < Today {2}", i, log.Date, Today);
                   AdDeliveryLogs.Remove(log);
@@ -294,7 +294,7 @@ namespace Rallavio.Ads
 
         public int GetAdsLeft(int dayOffset = 0)
         {
-            return GetAdDailyLimit(0) - GetAdsDeliveryCount();
+            return GetAdDailyLimit(dayOffset) - GetAdsDeliveryCount();
         }
 
         private void CreateDeliveryLog()

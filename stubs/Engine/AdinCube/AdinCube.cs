@@ -1,7 +1,8 @@
 // Stand-in for the AdinCube ads plugin: the ads stand-in. No ad network is reachable. Every call
 // is recorded in AdinCube.Calls (e.g. "Rewarded.Show") for tests to read. Interstitial and
 // rewarded ads are always ready; Rewarded.Fetch raises OnAdFetched, Rewarded.Show raises OnAdShown,
-// OnAdCompleted and OnAdHidden in that order, and the consent setters raise OnAccepted/OnDeclined,
+// OnAdCompleted and OnAdHidden in that order (no OnAdCompleted while a test has set
+// Rewarded.ClosedEarly: the user closed the ad), and the consent setters raise OnAccepted/OnDeclined,
 // each on the next frame of the engine loop as a plugin's callbacks would come.
 using System;
 using System.Collections.Generic;
@@ -33,10 +34,13 @@ public static class AdinCube
 
         public static bool IsReady() { return true; }
 
+        /// <summary>Only test code sets it: the user closes each rewarded ad before its end.</summary>
+        public static bool ClosedEarly;
+
         public static void Show()
         {
             Calls.Add("Rewarded.Show");
-            EngineHost.Post(AdinCubeRewardedEventManager.Played);
+            EngineHost.Post(ClosedEarly ? AdinCubeRewardedEventManager.Closed : AdinCubeRewardedEventManager.Played);
         }
     }
 
@@ -72,6 +76,12 @@ public static class AdinCubeRewardedEventManager
     {
         OnAdShown?.Invoke();
         OnAdCompleted?.Invoke();
+        OnAdHidden?.Invoke();
+    }
+
+    internal static void Closed()
+    {
+        OnAdShown?.Invoke();
         OnAdHidden?.Invoke();
     }
 }

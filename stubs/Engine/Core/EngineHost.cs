@@ -69,6 +69,7 @@ namespace UnityEngine
             Facebook.Unity.Example.ConsoleBase.Pressed = null;
             Facebook.Unity.Example.ConsoleBase.Typed.Clear();
             AdinCube.Calls.Clear();
+            AdinCube.Rewarded.ClosedEarly = false;
             Rallavio.GeneralSharing.Shared.Clear();
             foreach (GameObject go in sceneObjects.ToArray()) DestroyNow(go);
             sceneObjects.Clear();

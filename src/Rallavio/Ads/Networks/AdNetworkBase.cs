@@ -5,7 +5,7 @@ namespace Rallavio.Ads.Networks
 {
     public class AdNetworkBase
     {
-        private Action<int> playRVCallback;
+        protected Action<int> playRVCallback;
         private Action<bool> requestRVCallback;
 
         internal virtual void Initialize()

@@ -53,6 +53,12 @@ namespace Rallavio.Ads.Networks
         private void OnRvHidden()
         {
             Debug.Log("AdinCubeBinding :: OnRvHidden()");
+            // Closed before its end: no reward, but the shown ad is used up, so a new one is fetched.
+            if (playRVCallback != null)
+            {
+                playRVCallback = null;
+                RequestRV();
+            }
         }
 
         internal override void RequestRV(Action<bool> callback = null)
