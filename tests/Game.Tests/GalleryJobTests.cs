@@ -551,6 +551,16 @@ namespace Game.Tests
             Tap(profile, "BtnOk");
             Assert.True(RunUntil(() => !profile.gameObject.activeSelf));
             Assert.Equal(myName, HeaderName());
+
+            // The account linked to three other phones within the day: refused, this phone keeps its profile.
+            UserDataExtra linked = JsonHelper.Deserialize<UserDataExtra>(account.Data);
+            linked.LinkedDevices = new[] { "phone-1", "phone-2", "phone-3" }.ToDictionary(p => p, p => DateTime.Now.Ticks);
+            lock (Server) account.Data = JsonHelper.Serialize(linked);
+            Tap(Gallery, "BtnEditProfile");
+            Tap(profile, "BtnFacebook");
+            Tap(Popup<PopupOverrideUserData>(), "BtnConfirm");
+            Assert.Equal("This account was linked to another device. Try again in 1 days.", ((PopupMessage)Popup<PopupMessage>()).txtMessage.text);
+            Assert.Equal((myName, SystemInfo.deviceUniqueIdentifier), (ProfileManager.LocalUser.Name, WebCommand.PhoneID));
             Assert.Empty(EngineHost.Exceptions);
         }
 

@@ -35,5 +35,13 @@ namespace Game.Tests
 
             Assert.False(extra.RemovePayloads());
         }
+
+        [Fact]
+        public void AProfileWithoutAdReceiptsMergesANewerName()
+        {
+            UserDataExtra mine = new UserDataExtra { NameAdjective = "Gentle", NameNoun = "Pencil", NameNumber = 3, DateModified = 1 };
+            mine.MergeData(new UserDataExtra { NameAdjective = "Brave", NameNoun = "Fox", NameNumber = 7, DateModified = 2 });
+            Assert.Equal(("Brave", "Fox", 7), (mine.NameAdjective, mine.NameNoun, mine.NameNumber));
+        }
     }
 }

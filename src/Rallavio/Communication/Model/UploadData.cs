@@ -70,7 +70,7 @@ namespace Rallavio.Communication.Model
                 "ModelData={5}..., Ip={6}, DateCreated={7}, Likes={8}, Highlight={9}, Downloads={10},\n\t\t" +
                 "Images={11} ]",
                 UploadId, PhoneId, FbId, GoogleId, Category,
-                ModelData.Substring(0, 15), Ip, DateCreated, Likes, Highlight, Downloads, string.Join(", ", strImages.ToArray()));
+                ModelData != null ? ModelData.Substring(0, Math.Min(15, ModelData.Length)) : null, Ip, DateCreated, Likes, Highlight, Downloads, string.Join(", ", strImages.ToArray()));
         }
         /// <summary>
         /// True when any one of the phone, Facebook or Google ids matches the current user's id of

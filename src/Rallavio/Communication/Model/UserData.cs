@@ -225,16 +225,16 @@ namespace Rallavio.Communication.Model
                 return true; //Can because it's already linked
             }
             int linkageCount = 0;
-            // For each registered device, the day part of the span between its stored time and now
-            // is compared with BuildConfig.FBAccountLinkingPeriod; linking is allowed while the
-            // number of matches stays at or below FBAccountLinkingFrequency.
+            // Each registered device whose stored time lies less than BuildConfig.FBAccountLinkingPeriod
+            // days back counts; linking is allowed while that number stays at or below
+            // FBAccountLinkingFrequency.
             deviceIds.ForEach(device =>
             {
                 long otherDate = Extra.LinkedDevices[device];
                 DateTime otherDateTime = new DateTime(otherDate);
-                TimeSpan elapsed = otherDateTime - DateTime.Now;
+                TimeSpan elapsed = DateTime.Now - otherDateTime;
                 Debug.LogFormat("UserData :: CanLinkNewDevice() -> Device: {0}, TimeSpan: {1}d {2}h:{3}m", device, elapsed.Days, elapsed.Hours, elapsed.Minutes);
-                if (elapsed.Days >= BuildConfig.FBAccountLinkingPeriod)
+                if (elapsed.Days < BuildConfig.FBAccountLinkingPeriod)
                 {
                     linkageCount++;
                 }
@@ -430,7 +430,7 @@ namespace Rallavio.Communication.Model
         }
         public override string ToString()
         {
-            return string.Format("[UserDataExtra( <b>Name: {0}{1}{2}, Icon: {3}, Receipts: {4}</b> )", NameAdjective, NameNoun, NameNumber, Icon, AdsReceipts.Count);
+            return string.Format("[UserDataExtra( <b>Name: {0}{1}{2}, Icon: {3}, Receipts: {4}</b> )", NameAdjective, NameNoun, NameNumber, Icon, AdsReceipts != null ? AdsReceipts.Count : 0);
         }
         internal void AddFeatureReceipt(string featureId, string receipt)
         {
