@@ -9,7 +9,7 @@ public class ModelDownloader : MonoBehaviour
 {
 	public static ModelDownloader Instance { get; private set; }
 
-	public const string dataUrl = "http://models.example/";
+	public const string dataUrl = "https://models.example/";
 
     private System.Action<bool, IAPItemData> callbackComplete;
 

@@ -8,7 +8,7 @@ namespace Rallavio
         /// <summary>
         /// Every download URL starts with this, followed by OnlineBaseFolder.
         /// </summary>
-        private const string BASE_URL = "http://models.example/";
+        private const string BASE_URL = "https://models.example/";
         /// <summary>
         /// PlayerPrefs key prefixes. The model serial is appended, giving keys such as
         /// "FILES_VERSION_" + serial.

@@ -104,16 +104,16 @@ namespace Game.Tests
             Settings.IsHD = false;
             BuildConfig.UseLD = false;
             string data = FileUtils.PersistentDataPathFS;
-            Assert.Equal("http://models.example//10-002.json", FileUtils.JSONFileURL(Serial));
+            Assert.Equal("https://models.example//10-002.json", FileUtils.JSONFileURL(Serial));
             Assert.Equal(data + "10-002.rallavio", FileUtils.RallavioFileSavePath(Serial));
             Assert.Equal(data + "10-002-ui.unity3d", FileUtils.UIFileSavePath(Serial));
             Assert.Equal(75 << 20, FileUtils.GetReservedMemorySize());
 
             Settings.IsHD = true;
-            Assert.Equal("http://models.example/00HD/10-002.rallavio", FileUtils.RallavioFileURL(Serial));
+            Assert.Equal("https://models.example/00HD/10-002.rallavio", FileUtils.RallavioFileURL(Serial));
             Assert.Equal(230 << 20, FileUtils.GetReservedMemorySize());
             BuildConfig.UseLD = true;
-            Assert.Equal("http://models.example/00LD/10-002-ui.unity3d", FileUtils.UIFileURL(Serial));
+            Assert.Equal("https://models.example/00LD/10-002-ui.unity3d", FileUtils.UIFileURL(Serial));
             Assert.Equal(45 << 20, FileUtils.GetReservedMemorySize());
 
             // The preview set carries "-2d"; the save file and the song do not.
@@ -122,7 +122,7 @@ namespace Game.Tests
             Assert.Equal(data + "10-002-2d.rallavio", FileUtils.RallavioFileSavePath(Serial));
             Assert.Equal(data + "10-002-2d-ui.unity3d", FileUtils.UIFileSavePath(Serial));
             Assert.Equal(data + "10-002.sav", FileUtils.SaveFileSavePath(Serial));
-            Assert.Equal("http://models.example/00LD/10-002_Song.mp3", FileUtils.BGMFileURL(Serial + "-2d"));
+            Assert.Equal("https://models.example/00LD/10-002_Song.mp3", FileUtils.BGMFileURL(Serial + "-2d"));
             Assert.Equal(data + "10-002_Song.mp3", FileUtils.BGMSavePath(Serial + "-2d"));
 
             // A model counts as there only with all three files of the current set; a copy in the
