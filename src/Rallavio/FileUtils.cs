@@ -221,9 +221,8 @@ namespace Rallavio
         }
 
         /// <summary>
-        /// Unlike GalleryPathFS, it ignores HasGalleryAccess and always builds on
-        /// persistentDataPath in the editor and on Android and iOS. On other platforms only the
-        /// folder part is returned.
+        /// Builds on persistentDataPath in the editor and on iOS, and on Android on the same root as
+        /// GalleryPathFS. On other platforms only the folder part is returned.
         /// </summary>
         public static string GalleryPathWWW
         {
@@ -237,7 +236,7 @@ namespace Rallavio
                     fullPath = "file://" + Application.persistentDataPath;
                 }
                 else if (Application.platform == RuntimePlatform.Android) {
-                    fullPath = "file://" + Application.persistentDataPath;
+                    fullPath = "file://" + (HasGalleryAccess ? Directory.GetParent(Application.persistentDataPath).Parent.Parent.Parent.FullName : Application.persistentDataPath);
                 }
                 else if (Application.platform == RuntimePlatform.IPhonePlayer)
                 {
