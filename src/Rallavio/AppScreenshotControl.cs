@@ -81,6 +81,7 @@ namespace Rallavio
             SoundManager.CaptureScreenshot();
 
             File.WriteAllBytes(app.shareControl.shareMediaPath, tex.EncodeToPNG());
+            Destroy(tex);
             yield return new WaitForEndOfFrame();
 
             // INFO restore state of the react-to-bounds canvas components
@@ -582,7 +583,7 @@ namespace Rallavio
             if (ImageHelper.ResizeImage(originalPath, 600, imgPath))
             {
                 Debug.LogFormat("Image path: {0}", imgPath);
-                var imageData = GalleryDatabase.AddImage(Utils.GetStringTimeStamp(), imgPath, imgPathWWW, App.itemData, JsonHelper.Serialize(App.CurrentSaveData));
+                var imageData = GalleryDatabase.AddImage(imgTimestamp, imgPath, imgPathWWW, App.itemData, JsonHelper.Serialize(App.CurrentSaveData));
                 GalleryView.Instance.OnClickUpload(imageData, (success, data) =>
                 {
                     if (success)
