@@ -396,7 +396,7 @@ namespace Rallavio
 					if (!uiSpritesTable.ContainsKey(part.tMenu)) {
 						Debug.LogErrorFormat("MISSING TMENU BG SPRITE: Part: <b>{0}</b>, TMenu: <b>{1}</b>", part.name, part.tMenu);
 					}
-					tmenu.Init(part, uiSpritesTable[part.tMenu]);
+					tmenu.Init(part, uiSpritesTable.ContainsKey(part.tMenu) ? uiSpritesTable[part.tMenu] : null);
 					tMenuPrefab.gameObject.SetActive(false);
 					tMenus.Add(tmenu);
 					tmenu.OnClick += TmenuBG_OnClick;
@@ -1118,10 +1118,12 @@ namespace Rallavio
 					Debug.Log("Missed " + tab.button.partGlossImage);
 				}
 
+				Sprite baseSprite;
+				uiSpritesTable.TryGetValue(tab.button.partBaseImage, out baseSprite);
 				if (!uiSpritesTable.ContainsKey(tab.button.partGlossImage))
-					colorButtonItems[i].Init(uiSpritesTable[tab.button.partBaseImage], null);
+					colorButtonItems[i].Init(baseSprite, null);
 				else
-					colorButtonItems[i].Init(uiSpritesTable[tab.button.partBaseImage], uiSpritesTable[tab.button.partGlossImage]);
+					colorButtonItems[i].Init(baseSprite, uiSpritesTable[tab.button.partGlossImage]);
 				colorButtonItems[i].gameObject.SetActive(true);
 			}
 
@@ -1532,10 +1534,12 @@ namespace Rallavio
 			decimal liveRound = Math.Round((decimal)(newScale % 1), 2);
 			newScale = Mathf.Floor(newScale) + (float)liveRound;
 			liveScaleText.text = "Scale Adjust: " + newScale;
-			int newX = activePart.xAdjust;
-			int newY = activePart.yAdjust;
-			Int32.TryParse(inputLivePositionX.text, out newX);
-			Int32.TryParse(inputLivePositionY.text, out newY);
+			int newX;
+			int newY;
+			if (!Int32.TryParse(inputLivePositionX.text, out newX))
+				newX = activePart.xAdjust;
+			if (!Int32.TryParse(inputLivePositionY.text, out newY))
+				newY = activePart.yAdjust;
 			foreach (Part p in partsMap.Keys) {
 				p.xAdjust = newX;
 				p.yAdjust = newY;
