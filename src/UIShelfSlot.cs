@@ -113,7 +113,11 @@ public class UIShelfSlot : MonoBehaviour
 
     private void CheckImageDimensions()
     {
-        var tex = this.image.texture as Texture2D;
+        var tex = this.image.texture;
+        if (tex == null)
+        {
+            return;
+        }
 
         var ogAspectRatio = 0.75f;
         var aspectRatio = (float)tex.width / tex.height;
