@@ -350,9 +350,9 @@ public class IAPTable
 		return 0;
 	}
 
-	public static int GetMemory()
+	public static long GetMemory()
 	{
 		// The table stores megabytes and this returns bytes, for example 512 becomes 536870912.
-		return Instance.memory * 1024 * 1024;
+		return Instance.memory * 1024L * 1024;
 	}
 }
