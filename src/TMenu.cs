@@ -22,6 +22,7 @@ public class TMenu : MonoBehaviour
     private Color startColor = Color.white;
     private Color reqColor = Color.black;
     private float increment = 0.14f;
+    private IEnumerator highLight;
 
     public void Init(Part p)
     {
@@ -78,7 +79,12 @@ public class TMenu : MonoBehaviour
             App.instance.PartSelection();
         }
 
-        StartCoroutine(HighLightPart());
+        if (highLight != null)
+        {
+            StopCoroutine(highLight);
+        }
+        highLight = HighLightPart();
+        StartCoroutine(highLight);
         RetrieveSelection(false);
     }
 
