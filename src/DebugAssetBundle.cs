@@ -39,6 +39,10 @@ public class DebugAssetBundle : MonoBehaviour
 		Debug.Log(filePath);
 
 		yield return StartCoroutine(LoadAssetBundle(filePath));
+		if(assetBundle == null)
+		{
+			yield break;
+		}
 
 		string[] allAsset = assetBundle.GetAllAssetNames();
 		for(int i = 0; i < allAsset.Length; i++)
