@@ -56,12 +56,12 @@ public class LoadingLogo : MonoBehaviour {
         Settings.UpdateSettings();
 		StringTable.Initialize();
 		Instance = this;
-		if (startFill > -1f) {
-			Instance.DoFill(startFill);
-		}
 		currentStage = -1;
 		imgFill.fillAmount = 0;
 		gameObject.SetActive(false);
+		if (startFill > -1f) {
+			Instance.DoFill(startFill);
+		}
 		imgForeground.color = imgFill.color = Color.white;
 		SetState(string.Empty);
 
