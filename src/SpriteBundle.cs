@@ -25,7 +25,7 @@ public class SpriteBundle : MonoBehaviour {
     }
 
     /// <summary>
-    /// Returns 0 when either sprite is null, so null entries are not ordered by name.
+    /// Orders by name; null entries go after every sprite.
     /// </summary>
     internal int SortSprites(Sprite sp1, Sprite sp2)
     {
@@ -34,6 +34,6 @@ public class SpriteBundle : MonoBehaviour {
             return sp1.name.CompareTo(sp2.name);
         }
 
-        return 0;
+        return (sp1 == null).CompareTo(sp2 == null);
     }
 }
