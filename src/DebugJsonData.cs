@@ -31,6 +31,8 @@ public class DebugJsonData : MonoBehaviour
 
 			Debug.Log(gameData.gameName);
 		}
+
+		www.Dispose();
 	}
 
 	private void Start()
