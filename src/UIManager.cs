@@ -341,6 +341,7 @@ public class UIManager : MonoBehaviour {
             yield return wwwList;
             yield return new WaitForSeconds(0.1f);
             buildFiles = JsonHelper.Deserialize<Dictionary<string, FileVersion>>(wwwList.text);
+            wwwList.Dispose();
         }
 
         //Create missing folders in persistent data path
