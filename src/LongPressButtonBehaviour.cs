@@ -1,5 +1,6 @@
 /*
- * Fires callback once on a click, then repeatedly while the pointer stays pressed on the element.
+ * Fires callback once on a click, or repeatedly while the pointer stays pressed on the element, in
+ * which case the release fires no click.
  * Pointer down sets the pressed and over flags, and enter and exit toggle the over flag only while
  * pressed. Update counts both timers while both flags hold, and polls raw input to clear the flags
  * on release, which also zeroes the timers.
@@ -36,6 +37,7 @@ public class LongPressButtonBehaviour : MonoBehaviour, IPointerClickHandler, IPo
 
 	[SerializeField] private bool _pressed;
 	[SerializeField] private bool _over;
+	private bool repeated;
 	public UnityEvent callback;
 
 	// Use this for initialization
@@ -59,6 +61,7 @@ public class LongPressButtonBehaviour : MonoBehaviour, IPointerClickHandler, IPo
 			if (firstClickTimer >= FIRST_CLICK_INTERVAL && repeatClickTimer >= REPEAT_INTERVAL)
 			{
 				repeatClickTimer = 0f;
+				repeated = true;
 				callback.Invoke();
 			}
 		}
@@ -73,7 +76,10 @@ public class LongPressButtonBehaviour : MonoBehaviour, IPointerClickHandler, IPo
 
 	public void OnPointerClick(PointerEventData ped)
 	{
-		callback.Invoke();
+		if (!repeated)
+		{
+			callback.Invoke();
+		}
 	}
 
 	public void OnPointerEnter(PointerEventData ped)
@@ -97,5 +103,6 @@ public class LongPressButtonBehaviour : MonoBehaviour, IPointerClickHandler, IPo
 	{
 		IsMouseDown = true;
 		IsMouseOver = true;
+		repeated = false;
 	}
 }
