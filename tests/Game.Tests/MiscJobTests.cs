@@ -311,12 +311,15 @@ namespace Game.Tests
             Click("btnContinue");
             Frames(30);
             Assert.True(Scene.ConsentPanel.gameObject.activeSelf);
-            Assert.False(Chosen("btnContinue"));
+            Assert.Equal((false, false), (Chosen("btnAge"), Chosen("btnContinue")));
 
             Click("btnAdsNo");
             Frames(1);
             Assert.Equal(new[] { "UserConsent.SetDeclined" }, AdinCube.Calls.Where(c => c.StartsWith("UserConsent")));
-            Assert.Equal((false, true, true), (Chosen("btnAdsYes"), Chosen("btnAdsNo"), Chosen("btnContinue")));
+            Assert.Equal((false, true, false), (Chosen("btnAdsYes"), Chosen("btnAdsNo"), Chosen("btnContinue")));
+            Click("btnAge");
+            Frames(1);
+            Assert.Equal((true, true), (Chosen("btnAge"), Chosen("btnContinue")));
             Click("btnAdsYes");
             Frames(1);
             Assert.Equal(new[] { "UserConsent.SetDeclined", "UserConsent.Ask", "UserConsent.SetAccepted" }, AdinCube.Calls.Where(c => c.StartsWith("UserConsent")));

@@ -19,6 +19,7 @@ namespace Game.Tests
             Assert.True(IAPManager.Initialized);
             Assert.NotNull(Scene.Store.GetIAPSprite("10-001"));
             Assert.True(Scene.ConsentPanel.gameObject.activeSelf);
+            Click("btnAge");
             Click("btnAdsYes");
             Click("btnContinue");
             Assert.True(RunUntilDone(() => UIManager.Instance.CurrentScreen == UIManager.UIScreen.IAP));

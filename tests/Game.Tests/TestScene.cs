@@ -138,6 +138,7 @@ namespace Game.Tests
             StartGame();
             if (Scene.ConsentPanel.gameObject.activeSelf)
             {
+                Click("btnAge");
                 Click("btnAdsYes");
                 Click("btnContinue");
             }

@@ -89,9 +89,8 @@ namespace Rallavio.UI.DataConsent
 				//INIT CONSENT FORM VARS FOR ADINCUBE AS ANSWERED
 				OnAnswerAdincube(true);
 			}
-			// Show(false, false) runs the fade callback at once; with no close callback queued it
-			// reaches OnConfirmAge, which collapses the button lock, so ShowLockButtons(true,
-			// false) has to follow it.
+			// Show(false, false) runs the fade callback at once; the button lock then covers the
+			// answers until the age is confirmed.
 			Show(false, false);
 			ShowLockButtons(true, false);
 			OnAnswerUnity();
@@ -136,7 +135,7 @@ namespace Rallavio.UI.DataConsent
 					closeCallback();
 					closeCallback = null;
 				}
-				else
+				else if(ageConfirmed)
 				{
 					OnConfirmAge(); // enable buttons after last opt-out
 				}
