@@ -141,6 +141,11 @@ namespace Game.Tests
             Assert.Equal(new[] { "Car" }, Names());
             Swipe(300);
             Settled("cat_fantasy");
+            // A category asked for while another is coming in follows it.
+            Tap(CategoryButton("cat_animals"));
+            Store.OnCategoryClick("cat_vehicles");
+            Settled("cat_vehicles");
+            Assert.Equal(new[] { "Car" }, Names());
 
             Assert.True(RunUntil(() => IAPScreen.TopButtonsVisible));
             Tap(Store.topButtonGallery);

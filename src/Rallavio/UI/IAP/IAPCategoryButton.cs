@@ -43,6 +43,7 @@ namespace Rallavio.UI.IAP
             if (this.selected == visible || !gameObject.activeSelf)
                 return;
 
+            selected = visible;
             StartCoroutine(SetSelectionCoroutine(visible));
             
         }

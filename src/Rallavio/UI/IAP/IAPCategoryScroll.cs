@@ -161,11 +161,11 @@ namespace Rallavio.UI.IAP
             {
                 currentIndex = idx;
                 IAPCategoryButton iAPCategoryButton = catButtons[currentIndex];
-                if (listener.GetCategoryItemsCount(iAPCategoryButton.Category) > 0)
+                if (iAPCategoryButton.gameObject.activeSelf && listener.GetCategoryItemsCount(iAPCategoryButton.Category) > 0)
                 {
                     OnCategoryClick(iAPCategoryButton);
                 }
-                else
+                else if (direction != 0 && list.Exists((int i) => listener.GetCategoryItemsCount(catButtons[i].Category) > 0))
                 {
                     UpdateCategorySelection(idx + direction, direction);
                 }

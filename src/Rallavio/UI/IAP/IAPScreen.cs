@@ -108,6 +108,7 @@ namespace Rallavio.UI.IAP {
         public IAPItemButton btnPlay;
         string currentCategory = string.Empty;
         bool refreshRequested;
+        string requestedCategory;
 
         Dictionary<string, List<string>> categoriesData = null;
         List<string> categories = null;
@@ -296,11 +297,13 @@ namespace Rallavio.UI.IAP {
             WWW wwwCat = new WWW(catPath);
             yield return wwwCat;
             strCat = wwwCat.text;
+            wwwCat.Dispose();
 
             string jsonPath = FileUtils.StreamingAssetsPathWWW + BuildConfig.AppConfig.IAPTable;
             WWW wwwJson = new WWW(jsonPath);
             yield return wwwJson;
             strJson = wwwJson.text;
+            wwwJson.Dispose();
 
             for (int i = 2; i < 6; i++) {
                 LoadingLogo.SetFill(i / 6f);
@@ -566,7 +569,12 @@ namespace Rallavio.UI.IAP {
                 sil[i].orignalIndex = i;
             }
 
-            sil.Sort(ShuffleItems);
+            for (int i = sil.Count - 1; i > 0; i--) {
+                int j = Random.Range(0, i + 1);
+                StoreItem si = sil[i];
+                sil[i] = sil[j];
+                sil[j] = si;
+            }
             sil.Sort(SortItems);
         }
 
@@ -638,6 +646,7 @@ namespace Rallavio.UI.IAP {
         public void OnCategoryClick(string category, bool resetPos) {
             if (IsBusy()) {
                 refreshRequested = true;
+                requestedCategory = category;
                 return;
             }
             categoryScroll.Fade(true, 0f);
@@ -831,7 +840,7 @@ namespace Rallavio.UI.IAP {
 
             if (refreshRequested) {
                 refreshRequested = false;
-                OnCategoryClick(cat, resetPos);
+                OnCategoryClick(requestedCategory, resetPos);
             }
 
             if (itemScreen.Ready) {

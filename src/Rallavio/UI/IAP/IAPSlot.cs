@@ -217,7 +217,7 @@ namespace Rallavio.UI.IAP
 		protected void OnFinishDownload(bool success) {
             Debug.Log("Jordan K:  " + success);
 			UpdateDisplay();   
-            Invoke("delayCall", 2);
+            if (success) Invoke("delayCall", 2);
         }
 
         private void delayCall()
