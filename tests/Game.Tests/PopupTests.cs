@@ -127,6 +127,8 @@ namespace Game.Tests
             Click(tip, "Toggle");
             Assert.False(Settings.ShowTipsWelcome);
             Click(tip, "BtnClose");
+            Step();
+            Assert.True(tip != null && tip.gameObject.activeSelf, "the tip up front fades out");
             AssertClosed(tip);
             Assert.Empty(manager.GetComponentsInChildren<TipWelcome>());
         }

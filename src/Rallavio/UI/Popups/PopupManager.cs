@@ -239,14 +239,14 @@ namespace Rallavio.UI.Popups
             {
                 if (popups != null && popups.Count > 0)
                 {
-                    popups[currentPopupIdx].Show(false, true);
+                    popups[0].Show(false, true);
                     KillLockClickTweener();
                     lockClickTweener = lockClick.DOFade(0f, .25f).OnComplete(OnClosePopups);
                 }
 
                 for (int i = 0; i < popups.Count; i++)
                 {
-                    if (i != currentPopupIdx)
+                    if (i != 0)
                     {
                         Destroy(popups[i].gameObject);
                     }
@@ -254,7 +254,7 @@ namespace Rallavio.UI.Popups
 
                 popups.Clear();
             }
-            else
+            else if (popups != null && popups.Count > 0)
             {
                 currentPopup = popups[0];
                 popups.Remove(currentPopup);
