@@ -113,6 +113,8 @@ namespace Game.Tests
             Upload puppy = PutUpload("artist", "10-002", "cat_animals", downloads: 3);
             Upload bunny = PutUpload("artist", "10-003", "cat_animals", likes: 1, downloads: 1);
             PutUpload("artist", "10-005", "cat_fantasy");
+            puppy.Image = new Texture2D(16, 8).EncodeToJPG();
+            kittyC.Image = null;
             OpenGallery();
             Assert.Equal(new[] { "-", "-", "-", "-", "-" }, Shown());
             Assert.Equal(GalleryView.ItemViewMode.MY_PORTIFOLIO, Gallery.Get("CurrentMode"));
@@ -123,12 +125,15 @@ namespace Game.Tests
             Tap(Scene.Store.topSortingPanel, "btnShow");
             Tap(Scene.Store.topSortingPanel, "Sort_downloads");
             Assert.Equal(new[] { puppy.UploadId, bunny.UploadId }, Shown());
+            Assert.Equal(new Rect(0, 0, 16, 8), ((Sprite)Items[0].Get("sprite")).rect);
             Tap(Gallery, "Center0");
             Assert.Equal(new[] { kittyA.UploadId }, Shown());
 
             // A model's uploads start on their first page.
             Tap(Gallery, "ONLINE_CATEGORY - " + kittyA.UploadId);
             Assert.Equal(new[] { kittyA.UploadId, kittyC.UploadId }, Shown());
+            // A picture the server does not have shows blank, not the picture loaded before it.
+            Assert.Equal(0, ((Sprite)Items[1].Get("sprite")).texture.width);
             Tap(Gallery, "Center0");
             Assert.Equal(new[] { kittyB.UploadId }, Shown());
 

@@ -112,7 +112,8 @@ namespace Rallavio.UI.Gallery
 			if (Cache.ContainsKey(imgPath))
 			{
 				url = Cache[imgPath].CachedImagePath;
-				var exists = File.Exists(url);
+				var exists = File.Exists(url.Replace("file://", string.Empty));
+				if (!exists) url = imgPath;
 			}
 
             var request = UnityWebRequestTexture.GetTexture(url);
@@ -168,6 +169,8 @@ namespace Rallavio.UI.Gallery
             else
             {
                 Debug.LogErrorFormat("OnDownloadImageError() =>\nImage: {0}\nCache: {1}", imgPath, url);
+                texturePool.Add(tex);
+                tex = new Texture2D(0,0);
             }
 
             request.disposeDownloadHandlerOnDispose = true;
@@ -181,11 +184,15 @@ namespace Rallavio.UI.Gallery
             if (tex != null && callbackSprite != null)
             {
                 var roundX = Mathf.Round((tex.width / 3f) * 4f);
-                var roundY = Mathf.Round((tex.height - roundX) / 2); 
+                var roundY = Mathf.Max(0, Mathf.Round((tex.height - roundX) / 2)); 
                 var texFrame = new Rect(0, roundY, tex.width, Mathf.Min(tex.height,roundX));
 
                 var spt = Sprite.Create(tex, texFrame, Vector2.zero);
                 callbackSprite(spt);
+            }
+            else
+            {
+                texturePool.Add(tex);
             }
 		}
 

@@ -211,9 +211,10 @@ namespace Rallavio.UI.Gallery
             listSaveData = null;
             uploadData = null;
 
+            Action onClose = onCloseCallback;
             Action closeCallback = () =>
             {
-                if (onCloseCallback != null) onCloseCallback();
+                if (onClose != null) onClose();
                 if (onActionCallback != null) onActionCallback(savedModel);
             };
 

@@ -41,6 +41,7 @@ namespace Rallavio.UI.Gems
         {
             mgList.ForEach((mg) =>
             {
+                mg.DOKill();
                 mg.DOFade(show ? 1f : 0f, 0.5f).OnComplete(callback);
             });
         }

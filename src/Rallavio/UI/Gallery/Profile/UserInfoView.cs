@@ -36,6 +36,7 @@ public class UserInfoView : MonoBehaviour {
 
   internal void SetRankingData(RankingData data)
   {
+    this.userData = null;
     this.rankingData = data;
     SetIcon(data.Icon);
     SetName(data.Name);
@@ -44,6 +45,8 @@ public class UserInfoView : MonoBehaviour {
 
   internal void SetLikeData(ModelLikeData like)
   {
+    this.userData = null;
+    this.rankingData = null;
     this.likeData = like;
     SetIcon(like.Icon);
     SetName(like.Name);
