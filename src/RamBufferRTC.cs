@@ -66,6 +66,7 @@ public class RamBufferRTC : MonoBehaviour {
         if (resultOutBufferLen > outBufferLen) { // fallback to unsafe type
             if (safe)
             {
+                inGCHandle.Free();
                 return -101;
             } else
             {
@@ -214,8 +215,8 @@ public class RamBufferRTC : MonoBehaviour {
             {
 
                 // The array allocated has the size that FileUtils.GetReservedMemorySize returns,
-                // not targetSize.
-                int reservedSize = FileUtils.GetReservedMemorySize();
+                // or targetSize when the model needs more.
+                int reservedSize = Math.Max(FileUtils.GetReservedMemorySize(), targetSize);
 
                 Debug.LogFormat("# ALLOCATING <b>{0}MB</b>", (reservedSize / 1024 / 1024).ToString("0.00"));
                 outBufferDecompress = new byte[reservedSize];

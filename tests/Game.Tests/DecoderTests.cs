@@ -1,6 +1,10 @@
 using System;
+using System.IO;
 using System.Linq;
+using Host;
 using K4os.Compression.LZ4;
+using Rallavio;
+using UnityEngine;
 using Xunit;
 
 namespace Game.Tests
@@ -9,7 +13,7 @@ namespace Game.Tests
     /// The frame decoders of RAMBuffer and RamBufferRTC on chunks as the model archives hold them:
     /// a raw LZ4 block followed by its decoded size, 4 bytes little-endian.
     /// </summary>
-    public class DecoderTests
+    public class DecoderTests : TestScene
     {
         static readonly byte[] Pixels = Enumerable.Range(0, 4000).Select(i => (byte)(i / 7 % 251)).ToArray();
 
@@ -59,6 +63,44 @@ namespace Game.Tests
             Assert.Equal(-101, RamBufferRTC.decompressBufferFixed(chunk, length, ref frame, region, offset));
             Assert.Equal(region, RamBufferRTC.decompressBufferFixed(chunk, length, ref frame, region, offset, false));
             Assert.All(frame.Skip(offset + region), b => Assert.Equal(0xAA, b));
+        }
+
+        /// <summary>A drawable part of one tab whose frames read these ranges of the data file.</summary>
+        static Part Part(string name, int side, params (int start, int end)[] frames)
+        {
+            Part part = new Part { name = name, imageWidth = side, imageHeight = side };
+            part.tabs.Add(new Tab());
+            part.tabs[0].image.partBaseImage = name + "_0";
+            foreach ((int start, int end) in frames)
+            {
+                part.tabs[0].image.startDataFile.Add(start);
+                part.tabs[0].image.endDataFile.Add(end);
+            }
+            return part;
+        }
+
+        static T FrameBuffer<T>() where T : Component
+        {
+            App.itemData = new IAPItemData { model = "10-001" };
+            App.CurrentSaveData = new SlotSaveData();
+            GameObject go = new GameObject();
+            return go.AddComponent<T>().Set("gpuBuffer", go.AddComponent<GPUBuffer>());
+        }
+
+        [Fact]
+        public void RamBufferRTCHoldsEveryFrameOfAModelLargerThanItsReservedMemory()
+        {
+            // 1200x1200 pixels: the 15 frames take 86 MB, more than the 75 MB reserved for a model.
+            byte[] pixels = Enumerable.Range(0, 1200 * 1200 * 4).Select(i => (byte)(i % 251)).ToArray();
+            App.rallavioPathFS = Path.Combine(DataDir, "model.rallavio");
+            File.WriteAllBytes(App.rallavioPathFS, Chunk(pixels, pixels.Length, out int length));
+            GameData model = new GameData();
+            model.parts["Body"] = Part("Body", 1200, Enumerable.Repeat((0, length), 15).ToArray());
+            RamBufferRTC ram = FrameBuffer<RamBufferRTC>();
+            ram.Init(model, 15, 1, 2048);
+            ram.WriteFrame(14);
+            byte[] frames = (byte[])ram.Get("outBufferDecompress");
+            Assert.True(frames.Length >= 15 * pixels.Length && frames.AsSpan(14 * pixels.Length, pixels.Length).SequenceEqual(pixels));
         }
     }
 }
