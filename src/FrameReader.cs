@@ -45,7 +45,7 @@ public class FrameReader : ThreadedJob
     {
         Debug.Assert(this.FileStream != null, "You need to set a file name!");
         // Frames are processed in order 0 to numFrame-1; each frame's data lands right after the
-        // previous one because ReadFrame never seeks the output stream.
+        // previous one because ReadFrame only moves the output stream forward.
         for (int i = 0; i < numFrame; i++)
         {
             // The m_Handle lock is held for one whole frame, so other code that locks the same
@@ -156,8 +156,9 @@ public class FrameReader : ThreadedJob
 
                 if (string.IsNullOrEmpty(tab.image.partBaseImage))
                 {
-                    // Parts with no base image, and parts named "tmp_Nada." whose width and height
-                    // are both zero, contribute no bytes to the frame.
+                    // Parts with no base image write nothing but keep their place in the frame, and
+                    // parts named "tmp_Nada." whose width and height are both zero have none.
+                    mainFramesFileStream.Seek(part.imageHeight * part.imageWidth * 4, SeekOrigin.Current);
                     continue;
                 }
                 else if (tab.image.partBaseImage == "tmp_Nada." && part.imageWidth == 0 && part.imageHeight == 0)
@@ -196,9 +197,10 @@ public class FrameReader : ThreadedJob
                         }
                         else
                         {
-                            // A failed chunk is logged and skipped, so every later part of the
-                            // frame is written earlier in the file than its usual position.
+                            // A failed chunk is logged and its place skipped, so every later part of
+                            // the frame still lands at its usual position.
                             Debug.Log("Could not decompress buffer");
+                            mainFramesFileStream.Seek(incountData, SeekOrigin.Current);
                         }
                     }
                 }

@@ -76,6 +76,7 @@ public class RAMBuffer : MonoBehaviour {
 		// unsafe mode clamps the size to the buffer length.
 		if (resultOutBufferLen > outBufferLen) { // fallback to unsafe type
 			if (safe) {
+				inGCHandle.Free();
 				return -101;
 			} else {
 				resultOutBufferLen = outBufferLen;
@@ -119,11 +120,14 @@ public class RAMBuffer : MonoBehaviour {
 		size_tex = texSize;
         
 		gameData = gd;
+		// The files of an earlier Init are closed first, as they are opened unshared.
+		OnDestroy();
 		fileStream = File.Open(FileUtils.PersistentDataPathFS + FileUtils.DataFile, FileMode.Open);
 
 		// FileMode.Create empties any existing file, so the main frames file is rebuilt on every
 		// Init.
 		mainFramesFileStream = File.Open(FileUtils.PersistentDataPathFS + FileUtils.DataFile + ".main", FileMode.Create);
+		optionFramesFileStream = File.Open(FileUtils.PersistentDataPathFS + FileUtils.DataFile + ".option", FileMode.Create);
 		
         gpuBuffer.Init(nbgpuframe, texSize, null, null);
 
@@ -279,6 +283,8 @@ public class RAMBuffer : MonoBehaviour {
                 // or empty, or when the name is "tmp_Nada." and the part also has zero width and
                 // height.
                 if (string.IsNullOrEmpty(tab.image.partBaseImage) || tab.image.partBaseImage == "tmp_Nada." && p.imageWidth == 0 && p.imageHeight == 0) {
+                    // Its place in the record is kept, as Init counted it.
+                    mainFramesFileStream.Seek(p.imageHeight * p.imageWidth * 4, SeekOrigin.Current);
                     continue;
                 }
 
@@ -305,6 +311,7 @@ public class RAMBuffer : MonoBehaviour {
                     else
                     {
                         Debug.Log("Could not decompress buffer");
+                        mainFramesFileStream.Seek(outBufferSize, SeekOrigin.Current);
                     }
                 }
 
@@ -436,14 +443,15 @@ public class RAMBuffer : MonoBehaviour {
     }
 
     /// <summary>
-    /// Advances the writer slot first, then copies record frameId into it; frame_Size must not be
-    /// larger than a slot's texSize*texSize*4 bytes, or the Read throws.
+    /// Advances the writer slot first, then copies record frameId into it and records its id;
+    /// frame_Size must not be larger than a slot's texSize*texSize*4 bytes, or the Read throws.
     /// </summary>
     public void WriteFrame(int frameId)
     {
         gpuBuffer.gpuUpdated = false;
 
         ramWriter = (ramWriter + 1) % gpuStreamBuffers.Count;
+        gpuFrameIds[ramWriter] = frameId;
 
         mainFramesFileStream.Seek(frameId * frame_Size, SeekOrigin.Begin);
         mainFramesFileStream.Read(gpuStreamBuffers[ramWriter], 0, frame_Size);
@@ -536,6 +544,13 @@ public class RAMBuffer : MonoBehaviour {
         {
             frameReader = null;
         }
+    }
+
+    void OnDestroy()
+    {
+        if (fileStream != null) fileStream.Dispose();
+        if (mainFramesFileStream != null) mainFramesFileStream.Dispose();
+        if (optionFramesFileStream != null) optionFramesFileStream.Dispose();
     }
 
     /// <summary>

@@ -102,5 +102,32 @@ namespace Game.Tests
             byte[] frames = (byte[])ram.Get("outBufferDecompress");
             Assert.True(frames.Length >= 15 * pixels.Length && frames.AsSpan(14 * pixels.Length, pixels.Length).SequenceEqual(pixels));
         }
+
+        [Fact]
+        public void RAMBufferKeepsEachPartsPlaceInItsFramesFileAndOpensItAgain()
+        {
+            // Two parts of 10x10; the body's first frame is corrupt.
+            byte[] body = Pixels.Take(400).ToArray(), head = Pixels.Skip(400).Take(400).ToArray();
+            byte[] good = Chunk(body, 400, out int bodyLength).Take(bodyLength).ToArray();
+            byte[] bad = good.Select((b, i) => i < bodyLength - 4 ? (byte)0xFF : b).ToArray();
+            byte[] data = good.Concat(bad).Concat(Chunk(head, 400, out int headLength).Take(headLength)).ToArray();
+            FileUtils.DataFile = "model.rallavio";
+            File.WriteAllBytes(FileUtils.PersistentDataPathFS + FileUtils.DataFile, data);
+            GameData model = new GameData();
+            model.parts["Body"] = Part("Body", 10, (bodyLength, 2 * bodyLength), (0, bodyLength));
+            model.parts["Head"] = Part("Head", 10, (2 * bodyLength, data.Length), (2 * bodyLength, data.Length));
+            RAMBuffer ram = FrameBuffer<RAMBuffer>();
+            for (int i = 0; i < 2; i++)
+            {
+                ram.Init(model, 2, 1, 16);
+                Assert.True(RunUntil(() => ram.Get("frameReader") == null));
+            }
+            ram.ReadAllPartFrames(model.parts["Head"]);
+            Assert.Equal(800, ((FileStream)ram.Get("optionFramesFileStream")).Length);
+
+            UnityEngine.Object.DestroyImmediate(ram.gameObject);
+            byte[] frames = File.ReadAllBytes(FileUtils.PersistentDataPathFS + FileUtils.DataFile + ".main");
+            Assert.Equal(head.Concat(body).Concat(head), frames.Skip(400));
+        }
     }
 }
