@@ -9,7 +9,7 @@ public class ModelDownloader : MonoBehaviour
 {
 	public static ModelDownloader Instance { get; private set; }
 
-	public const string dataUrl = "http://models.example/";
+	public const string dataUrl = "https://models.example/";
 
     private System.Action<bool, IAPItemData> callbackComplete;
 
@@ -29,11 +29,11 @@ public class ModelDownloader : MonoBehaviour
 			this.downloads.Add(storeItem.iapItemData.model);
 			// start download process
             this.callbackComplete = callback;
-			base.StartCoroutine(NewDownloadCoroutine(storeItem));
+			base.StartCoroutine(NewDownloadCoroutine(storeItem, callback));
 		}
 	}
 
-    private IEnumerator NewDownloadCoroutine(StoreItem storeItem)
+    private IEnumerator NewDownloadCoroutine(StoreItem storeItem, Action<bool, IAPItemData> callback)
 	{
 		string ext = ".SDimage";
 		if (Rallavio.BuildConfig.UseLD)
@@ -87,10 +87,18 @@ public class ModelDownloader : MonoBehaviour
 			bool ready = false;
 			System.Action saveModel = delegate
 			{
-				string path = tempDirectory + fileName;
-				File.WriteAllBytes(path, webRequest.downloadHandler.data);
-				ZipUtil.Unzip(path, Rallavio.FileUtils.PersistentDataPathFS);
-				File.Delete(path);
+				try
+				{
+					string path = tempDirectory + fileName;
+					File.WriteAllBytes(path, webRequest.downloadHandler.data);
+					ZipUtil.Unzip(path, Rallavio.FileUtils.PersistentDataPathFS);
+					File.Delete(path);
+				}
+				catch (Exception e)
+				{
+					Debug.LogException(e);
+					success = false;
+				}
 				ready = true;
 			};
             Rallavio.UI.Popups.PopupLoading popup = Rallavio.UI.Popups.PopupManager.Instance.ShowPopupLoading(saveModel);
@@ -108,7 +116,7 @@ public class ModelDownloader : MonoBehaviour
 		{
 			action2(success);
 		}
-        callbackComplete(success, storeItem.iapItemData);
+        callback(success, storeItem.iapItemData);
         downloads.Remove(storeItem.iapItemData.model);
 	}
 }

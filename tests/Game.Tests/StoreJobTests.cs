@@ -177,6 +177,21 @@ namespace Game.Tests
             Assert.True(File.Exists(Path.Combine(DataDir, "10-001.sav")));
             Assert.Equal("10-001", UIManager.Instance.itemData.model);
             Assert.Empty(EngineHost.Exceptions);
+
+            // Two downloads at once, the first a corrupt archive: each caller hears of its own
+            // model once, the corrupt one as failed, and the loading popups close.
+            Dictionary<string, byte[]> archives = (Dictionary<string, byte[]>)Server.Get("archives").Get("cache");
+            lock (Server) foreach (string ext in new[] { ".SDimage", ".HDimage", ".LDimage" }) archives["000/10-007" + ext] = new byte[] { 1, 2, 3 };
+            List<string> heard = new List<string>();
+            foreach (string serial in new[] { "10-007", "10-005" })
+            {
+                ModelDownloader.Instance.StartDownload(IAPManager.Instance.GetStoreItemByModelSerial(serial), (ok, item) => heard.Add(serial + " " + item.model + " " + ok));
+            }
+            Assert.True(RunUntilDone(() => heard.Count == 2 && !Scene.PopupManager.IsBusy));
+            Frames(30);
+            Assert.Equal(new[] { "10-005 10-005 True", "10-007 10-007 False" }, heard.OrderBy(h => h));
+            Assert.True(FileUtils.HasBasicFilesOnPdFolder("10-005"));
+            Assert.IsType<InvalidDataException>(Assert.Single(EngineHost.Exceptions));
         }
 
         [Fact]
