@@ -69,7 +69,9 @@ public class GPUBuffer : MonoBehaviour
         numGpuFrame = nbgpuframe;
         // Without widths, builds nbgpuframe square textures of texSize plus a matching frameIds
         // array; otherwise one texture per widths entry, sized from widths and heights at the same
-        // index, so heights needs at least as many entries.
+        // index, so heights needs at least as many entries. The textures of an earlier Init are
+        // destroyed first.
+        if (gpuFrames != null) foreach (Texture2D old in gpuFrames) Destroy(old);
         if (widths == null)
         {
             size_tex = texSize;

@@ -203,6 +203,7 @@ namespace Game.Tests
             Assert.Equal(50, App.colorButtonItems.Count);
             Assert.Equal(3, App.partsMap.Count);
             Assert.Equal(new[] { (256, 255), (192, 255), (128, 255) }, new[] { "Body", "Head", "Hat" }.Select(p => Shown(Image(p))));
+            Texture2D[] textures = (Texture2D[])App.GetComponent<GPUBuffer>().Get("gpuFrames");
 
             // Back to the shelf (discarding), to the store, and a second model bought and opened.
             Discard();
@@ -216,6 +217,8 @@ namespace Game.Tests
             OpenSlot(1);
             Assert.Equal(Puppy, App.itemData.model);
             Assert.Same(App.gameData.parts["Hat"], App.partsMap.Keys.Last());
+            // The first model's frame textures are gone with it.
+            Assert.All(textures, t => Assert.True(t == null));
             Assert.Empty(EngineHost.Exceptions);
         }
 
