@@ -57,9 +57,13 @@ public class PartImage : MonoBehaviour {
 
 	internal void Reset()
 	{
+		this.StopAllCoroutines();
 		this.toggles.Clear();
+		this.sequenceTextures.ForEach(tex => Destroy(tex));
 		this.sequenceTextures.Clear();
 		this.PartUpdate = null;
+		this.OnColorChange = null;
+		this.OnColorUpdate = null;
 		this.mat.SetInt("_Show", 1);
 		this.SetGlossAlpha(1f);
 		this._Show = 1;
@@ -85,6 +89,7 @@ public class PartImage : MonoBehaviour {
 
 	public void Init(Part p) {
 		PartUpdate = null;
+		StopAllCoroutines();
 
 		part = p;
 		partName = part.name;
@@ -239,6 +244,7 @@ public class PartImage : MonoBehaviour {
 				tex.SetPixels32(colors);
 				tex.Apply();
 				if (currentFrame == sequenceTextures.Count) sequenceTextures.Add(tex);
+				else Destroy(tex);
 				Debug.LogFormat("ADD SEQ TEX {0} >> Frame: {1}", this.sequenceTextures.Count, currentFrame);
 
 				if (sequenceTextures.Count == 15) {
@@ -312,6 +318,7 @@ public class PartImage : MonoBehaviour {
 			yield return new WaitForSeconds(part.dVar1);
 
 			showTimedPart = false;
+			yield return new WaitForSeconds(part.dVar1);
 		}
 	}
 

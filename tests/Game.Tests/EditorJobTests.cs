@@ -320,6 +320,12 @@ namespace Game.Tests
             int frame = App.currentFrame;
             Frames(30);
             Assert.Equal(frame, App.currentFrame);
+
+            // A part on a timed display shows for its time, then hides for as long, in turn.
+            PartImage head = Image("Head");
+            App.gameData.parts["Head"].dVar1 = 0.5f;
+            head.InitTimedDisplay(Image("Body"));
+            foreach (int show in new[] { 1, 0, 1 }) Assert.True(RunUntil(() => head.mat.GetInt("_Show") == show, 30));
             Assert.Empty(EngineHost.Exceptions);
         }
 
