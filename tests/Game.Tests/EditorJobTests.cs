@@ -203,6 +203,7 @@ namespace Game.Tests
             Assert.Equal(50, App.colorButtonItems.Count);
             Assert.Equal(3, App.partsMap.Count);
             Assert.Equal(new[] { (256, 255), (192, 255), (128, 255) }, new[] { "Body", "Head", "Hat" }.Select(p => Shown(Image(p))));
+            Texture2D[] textures = (Texture2D[])App.GetComponent<GPUBuffer>().Get("gpuFrames");
 
             // Back to the shelf (discarding), to the store, and a second model bought and opened.
             Discard();
@@ -216,6 +217,8 @@ namespace Game.Tests
             OpenSlot(1);
             Assert.Equal(Puppy, App.itemData.model);
             Assert.Same(App.gameData.parts["Hat"], App.partsMap.Keys.Last());
+            // The first model's frame textures are gone with it.
+            Assert.All(textures, t => Assert.True(t == null));
             Assert.Empty(EngineHost.Exceptions);
         }
 
@@ -317,6 +320,12 @@ namespace Game.Tests
             int frame = App.currentFrame;
             Frames(30);
             Assert.Equal(frame, App.currentFrame);
+
+            // A part on a timed display shows for its time, then hides for as long, in turn.
+            PartImage head = Image("Head");
+            App.gameData.parts["Head"].dVar1 = 0.5f;
+            head.InitTimedDisplay(Image("Body"));
+            foreach (int show in new[] { 1, 0, 1 }) Assert.True(RunUntil(() => head.mat.GetInt("_Show") == show, 30));
             Assert.Empty(EngineHost.Exceptions);
         }
 
