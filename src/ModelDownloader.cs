@@ -11,8 +11,6 @@ public class ModelDownloader : MonoBehaviour
 
 	public const string dataUrl = "https://models.example/";
 
-    private System.Action<bool, IAPItemData> callbackComplete;
-
 	[SerializeField]
 	private List<string> downloads;
 
@@ -28,7 +26,6 @@ public class ModelDownloader : MonoBehaviour
 		{
 			this.downloads.Add(storeItem.iapItemData.model);
 			// start download process
-            this.callbackComplete = callback;
 			base.StartCoroutine(NewDownloadCoroutine(storeItem, callback));
 		}
 	}

@@ -40,7 +40,7 @@ public static class AdinCube
         public static void Show()
         {
             Calls.Add("Rewarded.Show");
-            EngineHost.Post(ClosedEarly ? AdinCubeRewardedEventManager.Closed : AdinCubeRewardedEventManager.Played);
+            EngineHost.Post(AdinCubeRewardedEventManager.Played);
         }
     }
 
@@ -75,13 +75,7 @@ public static class AdinCubeRewardedEventManager
     internal static void Played()
     {
         OnAdShown?.Invoke();
-        OnAdCompleted?.Invoke();
-        OnAdHidden?.Invoke();
-    }
-
-    internal static void Closed()
-    {
-        OnAdShown?.Invoke();
+        if (!AdinCube.Rewarded.ClosedEarly) OnAdCompleted?.Invoke();
         OnAdHidden?.Invoke();
     }
 }

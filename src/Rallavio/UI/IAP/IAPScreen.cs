@@ -582,10 +582,6 @@ namespace Rallavio.UI.IAP {
             return SortItems(s1.storeItem, s2.storeItem);
         }
 
-        int ShuffleItems(StoreItem s1, StoreItem s2) {
-            return Random.Range(-100, 100);
-        }
-
         int SortItems(StoreItem s1, StoreItem s2) {
             int origSort = s1.orignalIndex.CompareTo(s2.orignalIndex);
 
