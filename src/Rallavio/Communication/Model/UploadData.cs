@@ -80,20 +80,20 @@ namespace Rallavio.Communication.Model
         {
             get
             {
-                bool flag = false;
+                bool isMine = false;
                 if (!string.IsNullOrEmpty(PhoneId))
                 {
-                    flag = flag || PhoneId == WebCommand.PhoneID;
+                    isMine = isMine || PhoneId == WebCommand.PhoneID;
                 }
                 if (!string.IsNullOrEmpty(FbId))
                 {
-                    flag = flag || FbId == WebCommand.FacebookID;
+                    isMine = isMine || FbId == WebCommand.FacebookID;
                 }
                 if (!string.IsNullOrEmpty(GoogleId))
                 {
-                    flag = flag || GoogleId == WebCommand.GoogleID;
+                    isMine = isMine || GoogleId == WebCommand.GoogleID;
                 }
-                return flag;
+                return isMine;
             }
         }
         internal string DateString
@@ -104,18 +104,18 @@ namespace Rallavio.Communication.Model
                 {
                     // Only the part of DateCreated before the first '-' is used, and it is split
                     // on '_' into year, month and day, so "2019_03_07-..." becomes 2019, 3 and 7.
-                    string[] strValue1 = DateCreated.Split('-')[0].Split('_');
+                    string[] dateParts = DateCreated.Split('-')[0].Split('_');
                     int year, month, day;
                     // Today's date is the fallback and stays in place when the stamp does not
                     // split into exactly three parts.
                     year = DateTime.Now.Year;
                     month = DateTime.Now.Month;
                     day = DateTime.Now.Day;
-                    if (strValue1.Length == 3)
+                    if (dateParts.Length == 3)
                     {
-                        int.TryParse(strValue1[0], out year);
-                        int.TryParse(strValue1[1], out month);
-                        int.TryParse(strValue1[2], out day);
+                        int.TryParse(dateParts[0], out year);
+                        int.TryParse(dateParts[1], out month);
+                        int.TryParse(dateParts[2], out day);
                     }
                     DateTime dt = new DateTime(year, month, day);
                     System.Globalization.CultureInfo ci = System.Globalization.CultureInfo.CurrentCulture;

@@ -129,10 +129,10 @@ namespace Rallavio.Communication.Model
             {
                 // Every user gets 5 base slots plus one per stored slot receipt, so two receipts
                 // give 7 slots.
-                int num = 5;
+                int slots = 5;
                 if (Extra.PortifolioSlots != null)
-                    num += Extra.PortifolioSlots.Count;
-                return num;
+                    slots += Extra.PortifolioSlots.Count;
+                return slots;
             }
         }
         internal void GetLocalData()
