@@ -29,14 +29,14 @@ namespace Rallavio.Communication.Model
         {
           if (Application.isEditor && BuildConfig.TestGalleryPaging)
           return 10;
-            return Mathf.CeilToInt((float) Count / (float)BuildConfig.GalleryItemsPerPage);
+            return Mathf.CeilToInt((float) Count / BuildConfig.GalleryItemsPerPage);
         }
 
       internal void SortData () {
-               Data.Sort (SortUsers);
+               Data.Sort (SortUploads);
 
            }
-           private  int SortUsers(UploadData x, UploadData y)
+           private  int SortUploads(UploadData x, UploadData y)
            {
              return x.DateCreated.CompareTo(y.DateCreated);
            }
