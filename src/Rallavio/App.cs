@@ -131,7 +131,7 @@ namespace Rallavio
 		internal List<ColorButton> colorButtonItems = new List<ColorButton>();
 		List<TMenu> tMenus = new List<TMenu>();
 		WaitForEndOfFrame waitForEndOfFrame = new WaitForEndOfFrame();
-		WaitForSeconds waitForEndOfFrameTick = new WaitForSeconds(1f);
+		WaitForSeconds waitForOneSecond = new WaitForSeconds(1f);
 		List<Part> slaveParts = new List<Part>();
 		List<Part> slaveToggleParts = new List<Part>();
 		public bool hasPurchase;
@@ -386,8 +386,7 @@ namespace Rallavio
 
 			foreach (string partKey in gameData.parts.Keys) {
 				Part part = gameData.parts[partKey];
-				bool isBackgroundPart = part.IsBackground;
-				if (isBackgroundPart) {
+				if (part.IsBackground) {
 					tMenuPrefab.gameObject.SetActive(true);
 					TMenu tmenu = Instantiate(tMenuPrefab);
 					tmenu.transform.SetParent(tMenusParent.transform);
@@ -418,8 +417,8 @@ namespace Rallavio
 					partsMap.Add(part, partImages[i]);
 					part.activeTabIndex = CurrentSaveData.GetTabID(part.name);
 					int colorIndex = CurrentSaveData.GetButtonIndex(part.name);
-					ColorButton color = colorButtonItems[colorIndex];
-					partImages[i].SetColor(CurrentSaveData.GetColor(part.name), color);
+					ColorButton colorButton = colorButtonItems[colorIndex];
+					partImages[i].SetColor(CurrentSaveData.GetColor(part.name), colorButton);
 					partImages[i].sliderValue = CurrentSaveData.GetSliderValue(part.name);
 					if (part.HasTMenu) {
 						tMenuPrefab.gameObject.SetActive(true);
@@ -537,19 +536,19 @@ namespace Rallavio
 				ActivatePart(activeTMenu.part, false);
 				ActivateButtonSelection(activeTMenu.part);
 				int tabIndex = CurrentSaveData.GetTabID(activeTMenu.part.name);
-				ColorButton color = colorButtonItems[CurrentSaveData.GetButtonIndex(activeTMenu.part.name)];
-				activeTMenu.colorButton = color;
+				ColorButton colorButton = colorButtonItems[CurrentSaveData.GetButtonIndex(activeTMenu.part.name)];
+				activeTMenu.colorButton = colorButton;
 
 				if (!activePart.IsBackground) {
 					if (!partsMap.ContainsKey(activeTMenu.part)) {
 						Debug.LogErrorFormat("KEY MISSING ON partsMap: {0}", activeTMenu.part);
 					}
 					colorGradeSlider.value = partsMap[activeTMenu.part].sliderValue;
-					partsMap[tMenus[i].part].ColorButton = color;
+					partsMap[tMenus[i].part].ColorButton = colorButton;
 					partsMap[tMenus[i].part].SetGlossAlpha(activePart.tabs[tabIndex].image.glossAlpha);
 				}
-				activeTMenu.SetColor(color.GetColor(), color);
-				UpdateTMenuData(color.GetColor(), color, colorGradeSlider.value);
+				activeTMenu.SetColor(colorButton.GetColor(), colorButton);
+				UpdateTMenuData(colorButton.GetColor(), colorButton, colorGradeSlider.value);
 				if (!activeTMenu.part.IsBackground) {
 					LiveTools.Instance.SetPart(activeTMenu.part, partsMap[activeTMenu.part]);
 				}
@@ -871,11 +870,11 @@ namespace Rallavio
 								if (currentFrame >= 15) {
 									currentFrame = 14;
 									frameDirection = -1;
-									yield return waitForEndOfFrameTick;
+									yield return waitForOneSecond;
 								} else if (currentFrame < 0) {
 									currentFrame = 0;
 									frameDirection = 1;
-									yield return waitForEndOfFrameTick;
+									yield return waitForOneSecond;
 								}
 								float sliderTargetValue = currentFrame;
 								if (isPlaying) {
@@ -1017,10 +1016,10 @@ namespace Rallavio
 
 		public void AutoToggleSliderValueChange(float val)
 		{
-			int val2 = (int)autoToggleSlider.value;
+			int frame = (int)autoToggleSlider.value;
 
-			if (Settings.IsPreview && val2 != 7) {
-				Debug.LogFormat("PREVIEW :: AutoToggleSliderValueChange: {0}", val2);
+			if (Settings.IsPreview && frame != 7) {
+				Debug.LogFormat("PREVIEW :: AutoToggleSliderValueChange: {0}", frame);
 				ShowPopupBuyModel();
 				autoToggleSlider.value = 7;
 				return;
