@@ -45,8 +45,6 @@ namespace Rallavio
 
         public void SetBottomOffset(bool showBanner)
         {
-            var res1 = Screen.resolutions;
-
             // phisical Height in pixels
             float height = 0;  
             if (showBanner)
@@ -54,15 +52,15 @@ namespace Rallavio
                 height = GetBannerHeight();
             }
 
-            var newPos1 = Vector2.down * height * Settings.PixelsToCanvas;
-            var newPos2 = Vector2.up * (height * Settings.PixelsToCanvas / 2f);
+            var sizeDelta = Vector2.down * height * Settings.PixelsToCanvas;
+            var anchoredPos = Vector2.up * (height * Settings.PixelsToCanvas / 2f);
             Debug.LogFormat("SetBottomOffset :: Phisical Height: {0} || Correction: {1} || SizeDelta: {2} || AnchoredPos:{3}", 
-                height, height * Settings.PixelsToCanvas, newPos1, newPos2);
+                height, height * Settings.PixelsToCanvas, sizeDelta, anchoredPos);
             for (int i = 0; i < panels.Count; i++)
             {
-                var go = panels[i];
-                go.DOSizeDelta(newPos1, 1.01f);
-                go.DOAnchorPos(newPos2, 1.01f);
+                var panel = panels[i];
+                panel.DOSizeDelta(sizeDelta, 1.01f);
+                panel.DOAnchorPos(anchoredPos, 1.01f);
             }
         }
 
