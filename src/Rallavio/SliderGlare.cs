@@ -18,11 +18,11 @@ namespace Rallavio {
         internal override void OnChangeMode(AppBloomControl.Mode appMode, bool saveData = true) {
             base.OnChangeMode(appMode, saveData);
 
-            FilterGlareButton t;
+            FilterGlareButton glareButton;
             for (int i = 0; i < glareTypeButtons.Count; i++) {
-                t = glareTypeButtons[i];
-                t.SetActive(isActive);
-                t.btn.image.DOFade((isActive) ? 1 : 0.5f, animTime).SetDelay(animDelay + (Mathf.Floor(i / 2) * 0.05f)).OnComplete(t.UpdateSelection);
+                glareButton = glareTypeButtons[i];
+                glareButton.SetActive(isActive);
+                glareButton.btn.image.DOFade((isActive) ? 1 : 0.5f, animTime).SetDelay(animDelay + (Mathf.Floor(i / 2) * 0.05f)).OnComplete(glareButton.UpdateSelection);
             }
         }
 
@@ -34,10 +34,10 @@ namespace Rallavio {
 
             bloomControl.SetGlareType(glareType, true);
 
-            FilterGlareButton t;
+            FilterGlareButton glareButton;
             for (int i = 0; i < glareTypeButtons.Count; i++) {
-                t = glareTypeButtons[i];
-                t.SetSelection(glareType == t.glareType);
+                glareButton = glareTypeButtons[i];
+                glareButton.SetSelection(glareType == glareButton.glareType);
             }
         }
     }
