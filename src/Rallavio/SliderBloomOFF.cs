@@ -12,7 +12,7 @@ namespace Rallavio {
         internal override void OnChangeMode(AppBloomControl.Mode appMode, bool saveData = true) {
             base.OnChangeMode(appMode, saveData);
 
-            if((int)appMode == 0) {
+            if(appMode == AppBloomControl.Mode.OFF) {
                 imgCPU.sprite = sptCpuOff;
             }
             else {
