@@ -23,7 +23,7 @@ namespace Rallavio.Ads
         public  bool canRequestAds;
 
         private System.Action<int> callbackWatchRewardVideo;
-        private bool              invokeRewardedVidoeCallback;
+        private bool              invokeRewardedVideoCallback;
         private int               rewardedAmount;
 
         private float bannerRequestTime = -1;
@@ -104,7 +104,7 @@ namespace Rallavio.Ads
                 }
             }
 
-            if (invokeRewardedVidoeCallback)
+            if (invokeRewardedVideoCallback)
             {
                 if(callbackWatchRewardVideo != null)
                 {
@@ -112,7 +112,7 @@ namespace Rallavio.Ads
                     callbackWatchRewardVideo = null;
                     CreateDeliveryLog();
                 }
-                invokeRewardedVidoeCallback = false;
+                invokeRewardedVideoCallback = false;
                 rewardedAmount = 0;
             }
           }
@@ -187,7 +187,7 @@ namespace Rallavio.Ads
                 currentNetwork.PlayRV((int amount) =>
                 {
                     rewardedAmount = amount;
-                    invokeRewardedVidoeCallback = true;
+                    invokeRewardedVideoCallback = true;
                 });
             }
         }
