@@ -107,7 +107,7 @@ namespace Rallavio
             image.SetNativeSize();
 
             float targetSize = 1536.0f;
-            float targetSizeY = targetSize * ((float)Screen.height / (float)Screen.width);
+            float targetSizeY = targetSize * ((float)Screen.height / Screen.width);
             float targetSizeScale = Mathf.Max(targetSize / tex.width, targetSizeY / tex.height);
             image.transform.localScale = Vector2.one * targetSizeScale;
 
