@@ -171,7 +171,7 @@ namespace Rallavio
 
         public static string IAPIconsPathWWW
         {
-            get { return GetFileLocationWWW(IAPIconsFileName); ; }
+            get { return GetFileLocationWWW(IAPIconsFileName); }
         }
 
         public static string IAPIconsPathFS
@@ -303,22 +303,19 @@ namespace Rallavio
         public static bool HasJsonFile(string modelSerial, bool checkSA = true)
         {
             string file = JSONFilePathFS(modelSerial, checkSA);
-            bool exists = File.Exists(file);
-            return exists;
+            return File.Exists(file);
         }
 
         public static bool HasVallevikFile(string modelSerial, bool checkSA = true)
         {
             string file = RallavioFilePathFS(modelSerial, checkSA);
-            bool exists = File.Exists(file);
-            return exists;
+            return File.Exists(file);
         }
 
         public static bool HasUiFile(string modelSerial, bool checkSA = true)
         {
             string file = UIFilePathFS(modelSerial, checkSA);
-            bool exists = File.Exists(file);
-            return exists;
+            return File.Exists(file);
         }
 
         public static bool HasBGMFile(string modelSerial)
