@@ -1133,8 +1133,8 @@ namespace Rallavio
 
 		void CreateButtonSEL()
 		{
-			Pallet p1 = gameData.pallets[(int)colorGradeSlider.value + 1];
-			Pallet p4 = gameData.pallets[4];
+			Pallet pallet = gameData.pallets[(int)colorGradeSlider.value + 1];
+			Pallet defaultPallet = gameData.pallets[4];
 			for (int i = 0; i < 50; i++) {
 				colorButtonPrefab.gameObject.SetActive(true);
 				ColorButton button = Instantiate(colorButtonPrefab);
@@ -1145,8 +1145,8 @@ namespace Rallavio
 				button.transform.localScale = Vector3.one;
 				button.name = string.Format("ColorButton_{0}", colorButtonItems.Count.ToString("00"));
 				colorButtonItems.Add(button);
-				button.SetColor(p1.colors[i].ToUnityColor(), true);
-				button.SetDefaultColor(p4.colors[i].ToUnityColor());
+				button.SetColor(pallet.colors[i].ToUnityColor(), true);
+				button.SetDefaultColor(defaultPallet.colors[i].ToUnityColor());
 			}
 		}
 
@@ -1452,16 +1452,16 @@ namespace Rallavio
 				}
 				ChangeButtonPallet(9 + CurrentSaveData.palletIndex);
 
-				float m = -(3400f * palletContent.GetComponent<UnityEngine.UI.GridLayoutGroup>().cellSize.x / 200);
+				float contentY = -(3400f * palletContent.GetComponent<UnityEngine.UI.GridLayoutGroup>().cellSize.x / 200);
 				if (activePart.palletSelection == 0) {
-					m = palletContent.GetComponent<UnityEngine.UI.GridLayoutGroup>().cellSize.x * 17;
+					contentY = palletContent.GetComponent<UnityEngine.UI.GridLayoutGroup>().cellSize.x * 17;
 				} else if (activePart.palletSelection == 1) {
-					m = palletContent.GetComponent<UnityEngine.UI.GridLayoutGroup>().cellSize.x * 9;
+					contentY = palletContent.GetComponent<UnityEngine.UI.GridLayoutGroup>().cellSize.x * 9;
 				} else if (activePart.palletSelection == 2) {
-					m = palletContent.GetComponent<UnityEngine.UI.GridLayoutGroup>().cellSize.x * 1;
+					contentY = palletContent.GetComponent<UnityEngine.UI.GridLayoutGroup>().cellSize.x * 1;
 				}
 
-				DOTween.To(() => palletContent.anchoredPosition, x => palletContent.anchoredPosition = x, Vector2.up * m, 1f).OnUpdate(scrollButtonsMask.OnTransformUpdate);
+				DOTween.To(() => palletContent.anchoredPosition, x => palletContent.anchoredPosition = x, Vector2.up * contentY, 1f).OnUpdate(scrollButtonsMask.OnTransformUpdate);
 			}
 		}
 
@@ -1470,12 +1470,12 @@ namespace Rallavio
 			if (gameData.pallets[0].colors.Count < 50) {
 				id++; // MOVE FORWARD SINCE PALLET 0 IS THE MASTER PALLET SET
 			}
-			Pallet p1 = gameData.pallets[id];
-			Pallet p4 = gameData.pallets[4];
+			Pallet pallet = gameData.pallets[id];
+			Pallet defaultPallet = gameData.pallets[4];
 			for (int i = 0; i < 50; i++) {
 				ColorButton btn = colorButtonItems[i];
-				btn.SetColor(p1.colors[i].ToUnityColor(), true);
-				btn.SetDefaultColor(p4.colors[i].ToUnityColor());
+				btn.SetColor(pallet.colors[i].ToUnityColor(), true);
+				btn.SetDefaultColor(defaultPallet.colors[i].ToUnityColor());
 			}
 			if (activeTMenu != null && activeTMenu.colorButton != null) {
 				Color color = activeTMenu.colorButton.GetColor();
