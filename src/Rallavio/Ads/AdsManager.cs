@@ -287,9 +287,9 @@ namespace Rallavio.Ads
         {
            CheckAdDeliveryDailyCount();
 
-           var dDay = Mathf.Min(AdDeliveryLimit.Count - 1, AdDeliveryDailyCount + dayOffset);
+           var dayIndex = Mathf.Min(AdDeliveryLimit.Count - 1, AdDeliveryDailyCount + dayOffset);
 
-           return AdDeliveryLimit[dDay];
+           return AdDeliveryLimit[dayIndex];
         }
 
         public int GetAdsLeft(int dayOffset = 0)
