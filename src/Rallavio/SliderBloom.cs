@@ -24,9 +24,9 @@ namespace Rallavio {
 
         #region Setup
 
-        internal virtual void Setup(AppBloomControl abc, AppBloomControl.Mode m) {
-            bloomControl = abc;
-            mode = m;
+        internal virtual void Setup(AppBloomControl bloomControl, AppBloomControl.Mode mode) {
+            this.bloomControl = bloomControl;
+            this.mode = mode;
         }
 
         internal void SetupMainSlider(AppBloomControl.SliderValues values, Action<float, bool> mainCallback) {
