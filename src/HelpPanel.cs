@@ -13,7 +13,6 @@ public class HelpPanel : MonoBehaviour {
 
     public GameObject content;
 
-    #region Scaffold / Help Button Issue
     [SerializeField] private Transform btnHelp;
     [SerializeField] private Image imgBtnHelp;
     [Serializable]
@@ -51,7 +50,6 @@ public class HelpPanel : MonoBehaviour {
     }
     private ContainerConfig btnHelpConfig;
     [SerializeField] private Transform btnHelpParentTutorial;
-    #endregion
 
     [SerializeField] private Transform[] textImages;
     [SerializeField] private GameObject[] containers;
