@@ -114,9 +114,9 @@ public class SlotSaveData
 		if(this.activeTabs == null)
 			activeTabs = new Dictionary<string, int>();
 		if(activeTabs.ContainsKey(key))
-			activeTabs[key] = 0;
+			activeTabs[key] = DEFAULT_BACKGROUND;
 		else
-			activeTabs.Add(key, (DEFAULT_BACKGROUND));
+			activeTabs.Add(key, DEFAULT_BACKGROUND);
 	}
 
 	/// <summary>
@@ -160,7 +160,7 @@ public class SlotSaveData
 
 	public int GetTabID (string partName)
 	{
-		var value = 0;
+		var value = DEFAULT_TAB;
 		if (activeTabs.ContainsKey (partName))
 			value = activeTabs [partName];
 
@@ -184,9 +184,9 @@ public class SlotSaveData
 		if(activeTabs.ContainsKey (partName))
 			activeTabs [partName] = index;
 		else
-			activeTabs.Add(partName, (index));
+			activeTabs.Add(partName, index);
 
-		if(index == 0)
+		if(index == DEFAULT_TAB)
 			activeTabs.Remove(partName);
 	}
 
@@ -195,7 +195,7 @@ public class SlotSaveData
 	/// </summary>
 	public int GetButtonIndex (string partName)
 	{
-		var value = 0;
+		var value = DEFAULT_BUTTON;
 
 		if (buttonsIndex.ContainsKey (partName))
 		{
@@ -220,11 +220,11 @@ public class SlotSaveData
 		if(buttonsIndex.ContainsKey (partName))
 			buttonsIndex[partName] = index;
 		else
-			buttonsIndex.Add(partName, (index));
+			buttonsIndex.Add(partName, index);
 		
 		if(index < 0) Debug.LogError("INVALID BUTTON INDEX");
 
-		if(index == 0)
+		if(index == DEFAULT_BUTTON)
 			buttonsIndex.Remove(partName);
 	}
 
