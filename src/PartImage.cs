@@ -96,9 +96,9 @@ public class PartImage : MonoBehaviour {
 
 		if (this.sequenceTextures != null && this.sequenceTextures.Count > 0)
 		{
-			for (int tex = 0; tex < this.sequenceTextures.Count; tex++)
+			for (int i = 0; i < this.sequenceTextures.Count; i++)
 			{
-				Object.DestroyImmediate(this.sequenceTextures[tex]);
+				Object.DestroyImmediate(this.sequenceTextures[i]);
 			}
 		}
 		this.sequenceTextures = new List<Texture2D>();
@@ -377,7 +377,7 @@ public class PartImage : MonoBehaviour {
 	float parallaxRange = 0;
 	public void SetupParallax() {
 		if (part.parallax > 0) {
-			parallaxMode = (float)part.parallax;
+			parallaxMode = part.parallax;
 			parallaxStart = part.pVar1;
 			parallaxRange = part.pVar2 - part.pVar1;
 
