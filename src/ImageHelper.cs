@@ -36,7 +36,7 @@ public static class ImageHelper
             sourceTex.LoadImage(File.ReadAllBytes(baseImage));
             // Example: a 1200x900 source with newWidth 600 gives ratio 0.5 and a 600x450 target.
             // The height is truncated by the int cast.
-            float ratio = ((float)newWidth / (float)sourceTex.width);
+            float ratio = ((float)newWidth / sourceTex.width);
 
             Vector2 newSize = new Vector2(newWidth, sourceTex.height * ratio);
 
@@ -61,11 +61,11 @@ public static class ImageHelper
                     {
                         // Dividing by width minus 1 maps the first column to 0 and the last to 1,
                         // so both edges of the source are sampled.
-                        float v = x * 1f / (destTex.width - 1);
-                        float u = y * 1f / (destTex.height - 1);
+                        float u = x * 1f / (destTex.width - 1);
+                        float v = y * 1f / (destTex.height - 1);
 
-                        float wu = Mathf.Pow(v, warpFactor);
-                        float wv = Mathf.Pow(u, warpFactor);
+                        float wu = Mathf.Pow(u, warpFactor);
+                        float wv = Mathf.Pow(v, warpFactor);
 
                         destPix[y * destTex.width + x] = sourceTex.GetPixelBilinear(wu, wv);
                     }
