@@ -109,8 +109,7 @@ public class RAMBuffer : MonoBehaviour {
 
 	// Takes the texture from the gpu buffer
 	public Texture2D GetGpuBuffer(int id) {
-		Texture2D t = gpuBuffer[id];
-		return t;
+		return gpuBuffer[id];
 	}
 
 
@@ -220,11 +219,11 @@ public class RAMBuffer : MonoBehaviour {
         }
     }
 
-    void GpuBuffer_ApplyFrame(Texture2D obj)
+    void GpuBuffer_ApplyFrame(Texture2D texture)
     {
         if (ApplyFrame != null)
         {
-            ApplyFrame(obj);
+            ApplyFrame(texture);
         }
         UpdateGpuFrame();
     }
@@ -325,13 +324,12 @@ public class RAMBuffer : MonoBehaviour {
     /// Writes every tab of one part for every frame, frame by frame, from the start of the option
     /// frames stream; here LZ4.decompressBuffer allocates a new output array on each call.
     /// </summary>
-    public void ReadAllPartFrames(Part p)
+    public void ReadAllPartFrames(Part part)
     {
         optionFramesFileStream.Seek(0, SeekOrigin.Begin);
 
         for (int i = 0; i < numFrame; i++) {
 
-                Part part = p;
                 for (int j = 0; j < part.tabs.Count; j++)
                 {
                 Tab tab = part.tabs[j];
