@@ -110,10 +110,10 @@ public class FrameReader : ThreadedJob
                     // source file.
                     int size = tab.image.endDataFile[frameId] - tab.image.startDataFile[frameId];
                     byte[] chunkData = inBufferDecompress;
-                    FileStream.Seek((long)(tab.image.startDataFile[frameId]), SeekOrigin.Begin);
+                    FileStream.Seek(tab.image.startDataFile[frameId], SeekOrigin.Begin);
                     FileStream.Read(chunkData, 0, size);
 
-                    int incountData = (int)(part.imageHeight * part.imageWidth * 4);
+                    int incountData = part.imageHeight * part.imageWidth * 4;
 
                     // The expected output size is the part's full RGBA size, width*height*4 bytes.
                     int result = RAMBuffer.decompressBufferFixed(chunkData, size, ref outBufferDecompress, incountData);
@@ -184,10 +184,10 @@ public class FrameReader : ThreadedJob
 
                         int size = tab.image.endDataFile[i] - tab.image.startDataFile[i];
                         byte[] chunkData = inBufferDecompress;
-                        FileStream.Seek((long)(tab.image.startDataFile[i]), SeekOrigin.Begin);
+                        FileStream.Seek(tab.image.startDataFile[i], SeekOrigin.Begin);
                         FileStream.Read(chunkData, 0, size);
 
-                        int incountData = (int)(part.imageHeight * part.imageWidth * 4);
+                        int incountData = part.imageHeight * part.imageWidth * 4;
 
                         int result = RAMBuffer.decompressBufferFixed(chunkData, size, ref outBufferDecompress, incountData);
                         if (result != -101)
