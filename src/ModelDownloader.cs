@@ -50,29 +50,17 @@ public class ModelDownloader : MonoBehaviour
 			webRequest.SetRequestHeader("Accept-Encoding", "gzip, deflate");
 			webRequest.SetRequestHeader("User-Agent", "runscope/0.1");
 		}
-		Debug.LogFormat("<b>### DOWNLOAD MODEL --> START</b> {0}", new object[] { url });
+		Debug.LogFormat("<b>### DOWNLOAD MODEL --> START</b> {0}", url);
 		webRequest.SendWebRequest();
 		while (!webRequest.isDone && string.IsNullOrEmpty(webRequest.error))
 		{
-			StoreItem progressItem = storeItem;
-			if (progressItem != null)
-			{
-				Action<float> callbackDownloadProgress = progressItem.CallbackDownloadProgress;
-				if (callbackDownloadProgress != null)
-				{
-					callbackDownloadProgress(webRequest.downloadProgress);
-				}
-			}
+			storeItem?.CallbackDownloadProgress?.Invoke(webRequest.downloadProgress);
 			yield return new WaitForSeconds(0.1f);
 		}
-		Action<float> callbackDownloadProgress2 = storeItem.CallbackDownloadProgress;
-		if (callbackDownloadProgress2 != null)
-		{
-			callbackDownloadProgress2(1f);
-		}
+		storeItem.CallbackDownloadProgress?.Invoke(1f);
 		yield return new WaitForEndOfFrame();
 		bool success = string.IsNullOrEmpty(webRequest.error) && webRequest.isDone && webRequest.responseCode.Equals(200L);
-		Debug.LogFormat("<b>### DOWNLOAD MODEL --> FINISHED</b> IsDone: {0} --> handler.isDone: {1} --> @@@@: {2}", new object[] { webRequest.isDone, webRequest.downloadHandler.isDone , webRequest.responseCode});
+		Debug.LogFormat("<b>### DOWNLOAD MODEL --> FINISHED</b> IsDone: {0} --> handler.isDone: {1} --> @@@@: {2}", webRequest.isDone, webRequest.downloadHandler.isDone, webRequest.responseCode);
 		if (success)
 		{
 			string tempDirectory = string.Format("{0}/temp/", Rallavio.FileUtils.PersistentDataPathFS);
@@ -107,12 +95,8 @@ public class ModelDownloader : MonoBehaviour
 			popup = null;
 		}
 		webRequest.Dispose();
-		Debug.LogFormat("<b>### DOWNLOAD MODEL --> DOWNLOAD FINISHED</b> {0}", new object[] { success });
-		Action<bool> action2 = storeItem.CallbackDownloadComplete;
-		if (action2 != null)
-		{
-			action2(success);
-		}
+		Debug.LogFormat("<b>### DOWNLOAD MODEL --> DOWNLOAD FINISHED</b> {0}", success);
+		storeItem.CallbackDownloadComplete?.Invoke(success);
         callback(success, storeItem.iapItemData);
         downloads.Remove(storeItem.iapItemData.model);
 	}
