@@ -117,12 +117,12 @@ public class StoreItem
 		}
 	}
 
-	public StoreItem Init(IAPItemData iapSlotData)
+	public StoreItem Init(IAPItemData itemData)
     {
-        this.iapItemData = iapSlotData;
-        this.modelSerial = iapSlotData.model;
-        this.localizedTitle = iapSlotData.model;
-        this.localizedDescription = iapSlotData.model;
+        this.iapItemData = itemData;
+        this.modelSerial = itemData.model;
+        this.localizedTitle = itemData.model;
+        this.localizedDescription = itemData.model;
 
         return this;
     }
@@ -141,12 +141,12 @@ public class StoreItem
 			this.transactionID = product.transactionID;
 			this.HasReceipt = product.hasReceipt;
 			this.receipt = product.receipt;
-			string text = product.metadata.localizedTitle;
-			if (!string.IsNullOrEmpty(text))
+			string title = product.metadata.localizedTitle;
+			if (!string.IsNullOrEmpty(title))
 			{
-				text = text.Replace(" (Rallavio Test)", string.Empty);
+				title = title.Replace(" (Rallavio Test)", string.Empty);
 			}
-			this.localizedTitle = text;
+			this.localizedTitle = title;
 			this.localizedDescription = product.metadata.localizedDescription;
 			this.localizedPrice = product.metadata.localizedPrice;
 			this.isoCurrencyCode = product.metadata.isoCurrencyCode;
