@@ -26,8 +26,8 @@ public class LocalTranslator : MonoBehaviour
         {
             this.textComponent = base.GetComponent<Text>();
         }
-        string myIDstr = gameObject.name;
+        string key = gameObject.name;
         
-        this.textComponent.text = StringTable.GetText(myIDstr);
+        this.textComponent.text = StringTable.GetText(key);
     }
 }
