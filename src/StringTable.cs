@@ -27,30 +27,30 @@ public static class StringTable
         // Resources/local/French.
         const string RESOURCE_PATH = "local/{0}";
 
-        TextAsset dbPointer = Resources.Load<TextAsset>(String.Format(RESOURCE_PATH, devLang));
+        TextAsset langFile = Resources.Load<TextAsset>(String.Format(RESOURCE_PATH, devLang));
 
-        TextAsset dbDefaultPointer = Resources.Load<TextAsset>(String.Format(RESOURCE_PATH, defaultLang));
+        TextAsset defaultLangFile = Resources.Load<TextAsset>(String.Format(RESOURCE_PATH, defaultLang));
 
-        Debug.LogFormat("# String Table Initialize: {0} >>> {1}", String.Format(RESOURCE_PATH, devLang), dbPointer != null);
+        Debug.LogFormat("# String Table Initialize: {0} >>> {1}", String.Format(RESOURCE_PATH, devLang), langFile != null);
 
         DebugPossibleLanguages();
 
         // With no file for the device language, both tables are filled from the English file.
-        if (dbPointer == null)
+        if (langFile == null)
         {
             Debug.LogWarningFormat("#Language Not Available: {0}", devLang);
 
-            dbPointer = Resources.Load<TextAsset>(String.Format(RESOURCE_PATH, SystemLanguage.English));
+            langFile = Resources.Load<TextAsset>(String.Format(RESOURCE_PATH, SystemLanguage.English));
         }
 
-        if (dbDefaultPointer != null)
+        if (defaultLangFile != null)
         {
-            strTableDefault = JsonHelper.Deserialize< Dictionary<string, string> >(dbDefaultPointer.text);
+            strTableDefault = JsonHelper.Deserialize< Dictionary<string, string> >(defaultLangFile.text);
         }
 
-        if(dbPointer != null)
+        if(langFile != null)
         {
-            strTable = JsonHelper.Deserialize< Dictionary<string, string> >(dbPointer.text);
+            strTable = JsonHelper.Deserialize< Dictionary<string, string> >(langFile.text);
 
             CheckTags();
         }
