@@ -308,7 +308,6 @@ public class UIManager : MonoBehaviour {
     private Texture2D[] defaultTexures;
 
     private IEnumerator CheckDefaultFiles() {
-        float t1 = Time.realtimeSinceStartup;
         string fileListName = "file_list.txt";
         Dictionary<string, FileVersion> buildFiles = new Dictionary<string, FileVersion>();
 
@@ -496,20 +495,19 @@ public class UIManager : MonoBehaviour {
         for (int i = 0; i < FigurmoGlobalSettings.MAX_SHELF_PAGES; i++) {
             for (int j = 0; j < 16; j++)
             {
-                UIShelfSlot uiss = shelfSlots[(i * 16) + j];
-                RectTransform rt = uiss.GetComponent<RectTransform>();
+                UIShelfSlot slot = shelfSlots[(i * 16) + j];
 
-                uiss.transform.SetParent(shelfSlotParent);
-                uiss.transform.localScale = Vector3.one;
+                slot.transform.SetParent(shelfSlotParent);
+                slot.transform.localScale = Vector3.one;
 
-                uiss.id = (i * 16) + j;
-                uiss.onClick = Uiss_onClick;
-                uiShelfSlots[i, j] = uiss;
+                slot.id = (i * 16) + j;
+                slot.onClick = OnShelfSlotClick;
+                uiShelfSlots[i, j] = slot;
             }
         }
     }
 
-    IEnumerator SetupShelfSlots(string mserial, int imin = 0, int imax = 4, int jmin = 0, int jmax = 16) {
+    IEnumerator SetupShelfSlots(string modelSerial, int imin = 0, int imax = 4, int jmin = 0, int jmax = 16) {
         yield return new WaitForEndOfFrame();
         if (defaultTexures == null) {
             defaultTexures = new Texture2D[3];
@@ -544,11 +542,11 @@ public class UIManager : MonoBehaviour {
         for (int i = imin; i < imax; i++)
         {
             for (int j = jmin; j < jmax; j++) {
-                var uiss = uiShelfSlots[i, j];
-                var ssd = App.saveDataList[(i * 16) + j];
-                uiss.userSave = ssd;
-                StartCoroutine(uiss.Init(mserial, ssd, defaultTexures));
-                slots.Add(uiss);
+                var slot = uiShelfSlots[i, j];
+                var saveData = App.saveDataList[(i * 16) + j];
+                slot.userSave = saveData;
+                StartCoroutine(slot.Init(modelSerial, saveData, defaultTexures));
+                slots.Add(slot);
             }
         }
 
@@ -564,10 +562,10 @@ public class UIManager : MonoBehaviour {
 
         HasSaveOnSecondPage = false;
         for (int i = 0; i < App.saveDataList.Count; i++) {
-            var coluumn = i % 16;
-            var ssd = App.saveDataList[i];
-            if ((coluumn >= 4 && coluumn < 8) || (coluumn >= 12 && Settings.HasExtraShelfSlots32)) {
-                if (!string.IsNullOrEmpty(ssd.image)) {
+            var column = i % 16;
+            var saveData = App.saveDataList[i];
+            if ((column >= 4 && column < 8) || (column >= 12 && Settings.HasExtraShelfSlots32)) {
+                if (!string.IsNullOrEmpty(saveData.image)) {
                     HasSaveOnSecondPage = true;
                 }
             }
@@ -581,12 +579,12 @@ public class UIManager : MonoBehaviour {
         for (int i = 0; i < FigurmoGlobalSettings.MAX_SHELF_PAGES; i++) {
             for (int j = 0; j < 16; j++) {
                 var index = (i * 16) + j;
-                UIShelfSlot uiss = shelfSlots[index];
+                UIShelfSlot slot = shelfSlots[index];
                 if (j >= firstVisibleColumn && j < (firstVisibleColumn + 4)) {
-                    uiss.FadeIn(delay + ((i + j) * 0.05f));
+                    slot.FadeIn(delay + ((i + j) * 0.05f));
                 }
                 else {
-                    uiss.Show(true);
+                    slot.Show(true);
                 }
             }
         }
@@ -603,17 +601,17 @@ public class UIManager : MonoBehaviour {
         for (int i = 0; i < FigurmoGlobalSettings.MAX_SHELF_PAGES; i++) {
             for (int j = 0; j < 16; j++) {
                 var index = (i * 16) + j;
-                UIShelfSlot uiss = shelfSlots[index];
+                UIShelfSlot slot = shelfSlots[index];
                 if (animate) {
                     if (j >= firstVisibleColumn && j < (firstVisibleColumn + 4)) {
-                        duration = uiss.FadeOut();
+                        duration = slot.FadeOut();
                     }
                     else {
-                        uiss.Show(false);
+                        slot.Show(false);
                     }
                 }
                 else {
-                    uiss.Show(false);
+                    slot.Show(false);
                 }
             }
         }
@@ -639,15 +637,15 @@ public class UIManager : MonoBehaviour {
         }
     }
 
-    private void Uiss_onClick(UIShelfSlot shelfSlot) {
+    private void OnShelfSlotClick(UIShelfSlot shelfSlot) {
         if (!ShelfScreenReady || SettingsPanel.Visible) {
             return;
         }
         SoundManager.ShelfSlotClick();
-        StartCoroutine(ESelfSlotClick(shelfSlot));
+        StartCoroutine(EShelfSlotClick(shelfSlot));
     }
 
-    private IEnumerator ESelfSlotClick(UIShelfSlot shelfSlot) {
+    private IEnumerator EShelfSlotClick(UIShelfSlot shelfSlot) {
         ShelfScreenReady = false;
         GemsManager.Instance.Show(false);
         ShowHideShelfButtons(false, .4f);
