@@ -167,7 +167,6 @@ public class PreviewPanel : MonoBehaviour {
 
     void ZoomOutComplete() {
         Vector3 vPos = Vector3.up * ((isSaveMode) ? 374 : 218);
-        RectTransform rt = rightTop.transform as RectTransform;
 
         targetZoom = zoomOutTargetZoom;
         rootPanel.transform.GetComponent<RectTransform>().anchoredPosition = vPos;
