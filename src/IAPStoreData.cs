@@ -281,10 +281,10 @@ public class IAPItemData
 						int year = int.Parse(split[2]);
 
 						Debug.LogFormat("{0}/{1}/{2} >>>>>: {3}/{4}/{5}", day - 1, month - 1, year - 1, day.ToString("00"), month.ToString("00"), year.ToString("00"));
-						var tmp = new DateTime(year, month, day);
+						var date = new DateTime(year, month, day);
 
-						dateTimeTicks = tmp.Ticks;
-						return tmp;
+						dateTimeTicks = date.Ticks;
+						return date;
 					}
 					else
 					{
