@@ -147,11 +147,11 @@ public class GPUBuffer : MonoBehaviour
             {
                 // Four bytes per pixel, so a 256x128 texture takes 131072 bytes and the next
                 // texture reads from right after them.
-                int pl = gpuFrames[i].width * gpuFrames[i].height * 4;
-                if (pl == 0) continue;
+                int byteCount = gpuFrames[i].width * gpuFrames[i].height * 4;
+                if (byteCount == 0) continue;
 
-                gpuFrames[i].LoadRawTextureData(ptr, pl);
-                ptr = new IntPtr(ptr.ToInt64() + pl);
+                gpuFrames[i].LoadRawTextureData(ptr, byteCount);
+                ptr = new IntPtr(ptr.ToInt64() + byteCount);
                 gpuFrames[i].Apply(false);
             }
         }
