@@ -16,7 +16,6 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using UnityEngine.UI;
-using Rallavio.UI.Gallery;
 
 namespace Rallavio.UI.Gallery
 {
@@ -88,7 +87,7 @@ namespace Rallavio.UI.Gallery
         private List<PortifolioData> portifolio;
         private PopupLoading popupLoading;
         private ItemViewMode _currentMode;
-        private Rallavio.Communication.Model.UploadData currentModel;
+        private UploadData currentModel;
         private string currentCategory;
         private string currentUserPhoneId;
 
@@ -395,7 +394,7 @@ namespace Rallavio.UI.Gallery
             });
         }
 
-        internal void RemoveItem(Rallavio.Communication.Model.UploadData uploadData)
+        internal void RemoveItem(UploadData uploadData)
         {
             GalleryViewItem gvi = null;
             items.ForEach(item =>
@@ -662,7 +661,7 @@ namespace Rallavio.UI.Gallery
                 }
                 else
                 {
-                    var empty = GetEmptySlot();                    
+                    GetEmptySlot();
                 }
             }
             btnBuySlot.gameObject.SetActive(true);
@@ -704,7 +703,7 @@ namespace Rallavio.UI.Gallery
         internal void LoadUserRanking()
         {
             int userPosition = ProfileManager.LocalUser.Position;
-            int maxPages = Mathf.CeilToInt((float)userPosition / 10f);
+            int maxPages = Mathf.CeilToInt(userPosition / 10f);
             ClearItems();
             rankNextPage = maxPages;
             rankData.Clear();
@@ -727,7 +726,7 @@ namespace Rallavio.UI.Gallery
             Debug.LogFormat("ON REQUEST RANK: {0}/{1} : CurrentCount: {2}", rankNextPage, pageLimit, rankData.Count);
             Action<bool, IWebResponse> onGetData = null;
             ShowPopupLoading();
-            onGetData = new Action<bool, IWebResponse>((bool success, IWebResponse data) =>
+            onGetData = (success, data) =>
             {
                 if (success)
                 {
@@ -753,7 +752,7 @@ namespace Rallavio.UI.Gallery
                     }
                 }
                 OnRankingReady();
-            });
+            };
 
             WebServices.Instance.GetRanking(rankNextPage, onGetData);
         }
@@ -785,23 +784,23 @@ namespace Rallavio.UI.Gallery
         IEnumerator LoadCategoryCoroutine(IWebResponse data)
         {
             GalleryDataResponse response = data as GalleryDataResponse;
-            int cCount = 0;
+            int loadingCount = 0;
             foreach (UploadData uploadData in response.Data)
             {
                 StoreItem storeItem = GetStoreItem(uploadData.ModelId);                
                 if (storeItem != null)
                 {
-                    cCount++;
-                    Action callback = () => { cCount--; };
+                    loadingCount++;
+                    Action callback = () => { loadingCount--; };
                     GalleryViewItem gvi = GetItem();
                     gvi.Initialize(this, null, uploadData, storeItem, ItemViewMode.ONLINE_CATEGORY, callback);
-                    while (cCount >= SIMULTANEOUS_DOWNLOADS)
+                    while (loadingCount >= SIMULTANEOUS_DOWNLOADS)
                     {
                         yield return new WaitForEndOfFrame();
                     }
                 }
             }
-            while(cCount > 0)
+            while(loadingCount > 0)
             {
                 yield return new WaitForEndOfFrame();
             }
@@ -1024,10 +1023,10 @@ namespace Rallavio.UI.Gallery
         {
             txtTitle.DOKill(true);
             imgBtnBack.DOKill(true);
-            TweenCallback cb = new TweenCallback(() =>
+            TweenCallback cb = () =>
             {
                 txtTitle.text = string.Empty;
-            });
+            };
             if (txtTitle.gameObject.activeInHierarchy)
             {
                 txtTitle.DOFade(0f, 0.3f).OnComplete(cb);
@@ -1232,7 +1231,7 @@ namespace Rallavio.UI.Gallery
         public void ShowPopupBuySlot(Action<bool> callback)
         {
             Debug.LogFormat("GalleryView : ShowPopupBuySlot() :: ShowPopup()");
-            PopupBuyPortifolioSlot popup = PopupManager.Instance.ShowPopupBuyPortifolioSlot((didPurchase) =>
+            PopupManager.Instance.ShowPopupBuyPortifolioSlot((didPurchase) =>
             {
                 Debug.LogFormat("GalleryView : ShowPopupBuySlot() :: Callback() -> DidPurchase {0} -> callback: {1}", didPurchase, callback);
                 if (didPurchase)
