@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using DG.Tweening;
-using DG.Tweening.Core;
-using DG.Tweening.Core.Enums;
-using DG.Tweening.Plugins.Options;
 using Rallavio.Communication;
 using Rallavio.Communication.Model;
 using Rallavio.UI.Gallery.Data;
@@ -268,7 +265,6 @@ namespace Rallavio.UI.Gallery
 		{
 			if (success)
 			{
-				var response = data as DeleteModelResponse;
 				var deletedUploadData = currentUploadData;
 				currentUploadData = null;
 				if (viewMode == GalleryView.ItemViewMode.ONLINE_MODEL)
@@ -372,7 +368,6 @@ namespace Rallavio.UI.Gallery
 		{
 			if (success)
 			{
-				var response = data as HighlightModelResponse;
 				currentUploadData.Highlight = (currentUploadData.Highlight + 1) % 2;
 
 				UpdateDisplay();

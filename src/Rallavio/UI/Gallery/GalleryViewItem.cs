@@ -6,9 +6,6 @@ using Rallavio.UI.Gallery.Data;
 using UnityEngine;
 using UnityEngine.UI;
 using DG.Tweening;
-using DG.Tweening.Core;
-using DG.Tweening.Core.Enums;
-using DG.Tweening.Plugins.Options;
 
 namespace Rallavio.UI.Gallery
 {
@@ -42,7 +39,7 @@ namespace Rallavio.UI.Gallery
 		StoreItem storeItem;
 
 		Action callback;
-		public void Initialize(GalleryView galleryView, PortifolioData galleryData, UploadData uploadData, StoreItem si, GalleryView.ItemViewMode viewMode, Action callback)
+		public void Initialize(GalleryView galleryView, PortifolioData galleryData, UploadData uploadData, StoreItem storeItem, GalleryView.ItemViewMode viewMode, Action callback)
 		{
 			gameObject.SetActive(true);
 
@@ -51,7 +48,7 @@ namespace Rallavio.UI.Gallery
 			this.viewMode = viewMode;
 			this.galleryData = galleryData;
 			this.uploadData = uploadData;
-			this.storeItem = si;
+			this.storeItem = storeItem;
 
 			this.galleryView = galleryView;
 

@@ -112,8 +112,7 @@ namespace Rallavio.UI.Gallery
 			if (Cache.ContainsKey(imgPath))
 			{
 				url = Cache[imgPath].CachedImagePath;
-				var exists = File.Exists(url.Replace("file://", string.Empty));
-				if (!exists) url = imgPath;
+				if (!File.Exists(url.Replace("file://", string.Empty))) url = imgPath;
 			}
 
             var request = UnityWebRequestTexture.GetTexture(url);
@@ -183,9 +182,9 @@ namespace Rallavio.UI.Gallery
 
             if (tex != null && callbackSprite != null)
             {
-                var roundX = Mathf.Round((tex.width / 3f) * 4f);
-                var roundY = Mathf.Max(0, Mathf.Round((tex.height - roundX) / 2)); 
-                var texFrame = new Rect(0, roundY, tex.width, Mathf.Min(tex.height,roundX));
+                var frameHeight = Mathf.Round((tex.width / 3f) * 4f);
+                var frameY = Mathf.Max(0, Mathf.Round((tex.height - frameHeight) / 2)); 
+                var texFrame = new Rect(0, frameY, tex.width, Mathf.Min(tex.height,frameHeight));
 
                 var spt = Sprite.Create(tex, texFrame, Vector2.zero);
                 callbackSprite(spt);
