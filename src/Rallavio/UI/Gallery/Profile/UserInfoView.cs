@@ -1,5 +1,4 @@
 using UnityEngine;
-using Rallavio.UI.Gallery.Profile;
 using Rallavio.Communication.Model;
 using UnityEngine.UI;
 
@@ -16,7 +15,7 @@ public class UserInfoView : MonoBehaviour {
   private RankingData rankingData;
   private ModelLikeData likeData;
 
-  internal void SetGalleryVeiw(GalleryView gallery)
+  internal void SetGalleryView(GalleryView gallery)
   {
     galleryView = gallery;
   }

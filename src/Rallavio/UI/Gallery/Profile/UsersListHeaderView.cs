@@ -1,6 +1,5 @@
 using UnityEngine;
 using Rallavio.Communication.Model;
-using Rallavio.UI.Gallery.Profile;
 using DG.Tweening;
 using UnityEngine.UI;
 using System;

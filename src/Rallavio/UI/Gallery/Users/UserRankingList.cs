@@ -88,7 +88,7 @@ namespace Rallavio.UI.Gallery.Users
             uploadData = uData;
             page = 1;
 
-            (gallery).GetListOfLikes(uData, page, OnGetListOfLikes);
+            gallery.GetListOfLikes(uData, page, OnGetListOfLikes);
         }
 
         private void OnGetListOfLikes(bool success, IWebResponse data)
@@ -141,7 +141,7 @@ namespace Rallavio.UI.Gallery.Users
 
             item.gameObject.SetActive(true);
 
-            item.SetGalleryVeiw(gallery);
+            item.SetGalleryView(gallery);
 
             items.Add(item);
 
@@ -172,10 +172,10 @@ namespace Rallavio.UI.Gallery.Users
 
         public void OnScrollValueChanged()
         {
-            float maxY = rtContent.GetHeight();
-            float vieporY = rtViewport.GetHeight();
+            float contentHeight = rtContent.GetHeight();
+            float viewportHeight = rtViewport.GetHeight();
 
-            if (rtContent.anchoredPosition.y >= maxY - vieporY - 120)
+            if (rtContent.anchoredPosition.y >= contentHeight - viewportHeight - 120)
             {
                 gallery.LoadRankingNextPage();
             }
