@@ -31,17 +31,17 @@ namespace Rallavio.UI.Gallery.Profile
     }
     public static bool Visible { get; private set; }
     public static bool LocalDataSavedOnline = true;
-    private ProfileData _dt;
-    private ProfileData data
+    private ProfileData _namesData;
+    private ProfileData namesData
     {
       get
       {
-        if (_dt == null)
+        if (_namesData == null)
         {
-          TextAsset dtAsset = Resources.Load<TextAsset>("names_data");
-          _dt = JsonConvert.DeserializeObject<ProfileData>(dtAsset.text);
+          TextAsset namesAsset = Resources.Load<TextAsset>("names_data");
+          _namesData = JsonConvert.DeserializeObject<ProfileData>(namesAsset.text);
         }
-        return _dt;
+        return _namesData;
       }
     }
 
@@ -119,9 +119,9 @@ namespace Rallavio.UI.Gallery.Profile
             else
             {
               Debug.LogFormat("ProfileManager :: <b>Initialize()</b> -> Load NEW USER");
-              LocalUser.Extra.NameAdjective = data.GetRandomAdjective();
-              LocalUser.Extra.NameNoun = data.GetRandomNoun();
-              LocalUser.Extra.NameNumber = data.GetRandomNumber();
+              LocalUser.Extra.NameAdjective = namesData.GetRandomAdjective();
+              LocalUser.Extra.NameNoun = namesData.GetRandomNoun();
+              LocalUser.Extra.NameNumber = namesData.GetRandomNumber();
               FacebookBinding.Instance.Logout();
               GemsManager.TutorialGemsVisualized = false;
               SaveOnlineUserData();
@@ -157,15 +157,15 @@ namespace Rallavio.UI.Gallery.Profile
     {
       if (string.IsNullOrEmpty(LocalUser.NameAdjective))
       {
-        LocalUser.Extra.NameAdjective = data.GetRandomAdjective();
+        LocalUser.Extra.NameAdjective = namesData.GetRandomAdjective();
       }
       if (string.IsNullOrEmpty(LocalUser.NameNoun))
       {
-        LocalUser.Extra.NameNoun = data.GetRandomNoun();
+        LocalUser.Extra.NameNoun = namesData.GetRandomNoun();
       }
       if (LocalUser.NameNumber <= 0)
       {
-        LocalUser.Extra.NameNumber = data.GetRandomNumber();
+        LocalUser.Extra.NameNumber = namesData.GetRandomNumber();
       }
       if (string.IsNullOrEmpty(LocalUser.Icon) && sprites.Count > 0)
       {
@@ -232,9 +232,9 @@ namespace Rallavio.UI.Gallery.Profile
         Vector2 posContent = rtContent.anchoredPosition;
         posContent.y = contentPosY;
         rtContent.anchoredPosition = posContent;
-        Color imgAlpha = imgLock.color;
-        imgAlpha.a = lockAlpha;
-        imgLock.color = imgAlpha;
+        Color lockColor = imgLock.color;
+        lockColor.a = lockAlpha;
+        imgLock.color = lockColor;
         callback();
       }
     }
@@ -303,17 +303,17 @@ namespace Rallavio.UI.Gallery.Profile
       return Resources.Load<Sprite>("UserIcons/" + iconName);
     }
 
-    internal void OnClickPicture(string spt)
+    internal void OnClickPicture(string iconName)
     {
       dataChanged = true;
-      UpdateIcon(spt);
+      UpdateIcon(iconName);
     }
 
     public void OnClickRandomAdjective()
     {
       ShakeDie(rtDieAdjective);
       dataChanged = true;
-      LocalUser.Extra.NameAdjective = data.GetRandomAdjective();
+      LocalUser.Extra.NameAdjective = namesData.GetRandomAdjective();
       UpdateName();
     }
 
@@ -321,7 +321,7 @@ namespace Rallavio.UI.Gallery.Profile
     {
       ShakeDie(rtDieNoun);
       dataChanged = true;
-      LocalUser.Extra.NameNoun = data.GetRandomNoun();
+      LocalUser.Extra.NameNoun = namesData.GetRandomNoun();
       UpdateName();
     }
 
@@ -329,7 +329,7 @@ namespace Rallavio.UI.Gallery.Profile
     {
       ShakeDie(rtDieNumber);
       dataChanged = true;
-      LocalUser.Extra.NameNumber = data.GetRandomNumber();
+      LocalUser.Extra.NameNumber = namesData.GetRandomNumber();
       UpdateName();
     }
 
@@ -401,8 +401,8 @@ namespace Rallavio.UI.Gallery.Profile
     {
       if (success)
       {
-        GetUserResponse getLocalDataRep = response as GetUserResponse;
-        getLocalDataRep.Users.ForEach(userData => 
+        GetUserResponse userResponse = response as GetUserResponse;
+        userResponse.Users.ForEach(userData => 
         {
           if (userData.PhoneId.Equals(WebCommand.PhoneID))
           {
@@ -424,7 +424,7 @@ namespace Rallavio.UI.Gallery.Profile
 
           if (GemsManager.OldGems > 0)
           {
-            GemsManager.Instance.AddGems(GemsManager.OldGems, "gems", "old_gems",
+            GemsManager.Instance.AddGems(GemsManager.OldGems, GemsManager.ITEM_GEMS, GemsManager.SUB_ITEM_OLD_GEMS,
                                   (bool addGemsSuccess) =>
                                   {
                                     if (addGemsSuccess)
@@ -486,13 +486,13 @@ namespace Rallavio.UI.Gallery.Profile
       Debug.LogFormat("OnGetFBUserData() -> Success: {0}", success);
       if (success)
       {
-        GetUserResponse getLocalDataRep = data as GetUserResponse;
-        Debug.LogFormat("OnGetFBUserData() -> Users: {0}", getLocalDataRep.Users.Count);
+        GetUserResponse userResponse = data as GetUserResponse;
+        Debug.LogFormat("OnGetFBUserData() -> Users: {0}", userResponse.Users.Count);
 
-        getLocalDataRep.SortData();
-        if (getLocalDataRep.Users.Count > 0)
+        userResponse.SortData();
+        if (userResponse.Users.Count > 0)
         {
-          UserData fbUserData = getLocalDataRep.Users[0];
+          UserData fbUserData = userResponse.Users[0];
           Debug.LogFormat("OnGetFBUserData() -> First User :: ID: {0}, FB: {1}, Name: {2}", fbUserData.PhoneId, fbUserData.FbId, fbUserData.Name);
           if (fbUserData.PhoneId != WebCommand.PhoneID)
           {
