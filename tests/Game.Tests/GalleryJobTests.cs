@@ -322,7 +322,7 @@ namespace Game.Tests
 
         PortifolioData Portfolio(int index = 0)
         {
-            GSD database = JsonHelper.Deserialize<GSD>(File.ReadAllText(FileUtils.PersistentDataPathFS + "gallery.json"));
+            GallerySaveData database = JsonHelper.Deserialize<GallerySaveData>(File.ReadAllText(FileUtils.PersistentDataPathFS + "gallery.json"));
             return database.portifolioDataList.Values.ElementAtOrDefault(index);
         }
 

@@ -51,7 +51,7 @@ namespace Rallavio.UI.Gallery.Data {
     public class GalleryDatabase : MonoBehaviour {
 
         private static GalleryDatabase _instance;
-        private GSD _dataBase;
+        private GallerySaveData _dataBase;
 
         public static GalleryDatabase Instance {
             get {
@@ -63,7 +63,7 @@ namespace Rallavio.UI.Gallery.Data {
         }
 
 
-        private GSD DataBase {
+        private GallerySaveData DataBase {
             get {
                 if(_dataBase == null) {
                     LoadDataBase();
@@ -103,19 +103,19 @@ namespace Rallavio.UI.Gallery.Data {
         private void LoadDataBase() {
             string path = GetFilePath();
             if (System.IO.File.Exists(path)) {
-                _dataBase = JsonHelper.Deserialize<GSD>(System.IO.File.ReadAllText(path));            
+                _dataBase = JsonHelper.Deserialize<GallerySaveData>(System.IO.File.ReadAllText(path));            
             }else {
-                _dataBase = new GSD();
+                _dataBase = new GallerySaveData();
                 _dataBase.portifolioDataList = new Dictionary<string, PortifolioData>();
                 _dataBase.logDataList = new List<UploadLogData>();
             }
         }
         private PortifolioData AddData(string id, string imagePathFS, string imagePathWWW, string model, string category, string saveData) {
             
-            bool alreadRegistered = DataBase.portifolioDataList.ContainsKey(id);
+            bool alreadyRegistered = DataBase.portifolioDataList.ContainsKey(id);
 
-            Debug.LogFormat("GalleryDatabase :: AddData(1) ID: {0}, Model: {1}, AlreadyRegistered: {2}", id, model, alreadRegistered);
-            if (alreadRegistered) {
+            Debug.LogFormat("GalleryDatabase :: AddData(1) ID: {0}, Model: {1}, AlreadyRegistered: {2}", id, model, alreadyRegistered);
+            if (alreadyRegistered) {
                 return DataBase.portifolioDataList[id];
             }
             PortifolioData data = new PortifolioData(id, imagePathFS, imagePathWWW, model, category, saveData);
@@ -128,10 +128,10 @@ namespace Rallavio.UI.Gallery.Data {
 
         private PortifolioData AddData(string id, string imagePathFS, string imagePathWWW, IAPItemData iapItemData, string saveData) {
 
-            bool alreadRegistered = DataBase.portifolioDataList.ContainsKey(id);
+            bool alreadyRegistered = DataBase.portifolioDataList.ContainsKey(id);
 
-            Debug.LogFormat("GalleryDatabase :: AddData(2) ID: {0}, Model: {1}, AlreadyRegistered: {2}", id, iapItemData.model, alreadRegistered);
-            if (alreadRegistered) {
+            Debug.LogFormat("GalleryDatabase :: AddData(2) ID: {0}, Model: {1}, AlreadyRegistered: {2}", id, iapItemData.model, alreadyRegistered);
+            if (alreadyRegistered) {
                 return DataBase.portifolioDataList[id];
             }
             PortifolioData data = new PortifolioData(id, imagePathFS, imagePathWWW, iapItemData.model, iapItemData.Category, saveData);
@@ -169,7 +169,6 @@ namespace Rallavio.UI.Gallery.Data {
         }
 
         internal bool RemoveItem(PortifolioData galleryData) {
-            bool hasItem = DataBase.portifolioDataList.ContainsValue(galleryData);
             string key = string.Empty;
             foreach(string k in DataBase.portifolioDataList.Keys) {
                 if (DataBase.portifolioDataList[k].Equals(galleryData)) {
@@ -206,16 +205,16 @@ namespace Rallavio.UI.Gallery.Data {
         }
 
         internal void RemoveUploadData(UploadData uploadData) {
-            int gcount = DataBase.portifolioDataList.Count;
-            string[] gkeys = new string[gcount];
-            DataBase.portifolioDataList.Keys.CopyTo(gkeys, 0);
-            PortifolioData g;
-            for(int i = 0; i < gcount; i++) {
-                g = DataBase.portifolioDataList[gkeys[i]];
-                if(g.uploadData != null && g.uploadData != null) {
-                    if(g.uploadData.UploadId ==  uploadData.UploadId ) {
-                        Debug.LogFormat("Removing Upload Data: key: {0}, uploadId: {1} ", gkeys[i], uploadData.UploadId);
-                        g.uploadData = null;
+            int count = DataBase.portifolioDataList.Count;
+            string[] keys = new string[count];
+            DataBase.portifolioDataList.Keys.CopyTo(keys, 0);
+            PortifolioData portData;
+            for(int i = 0; i < count; i++) {
+                portData = DataBase.portifolioDataList[keys[i]];
+                if(portData.uploadData != null) {
+                    if(portData.uploadData.UploadId ==  uploadData.UploadId ) {
+                        Debug.LogFormat("Removing Upload Data: key: {0}, uploadId: {1} ", keys[i], uploadData.UploadId);
+                        portData.uploadData = null;
                     }
                 }
             }
@@ -247,14 +246,14 @@ namespace Rallavio.UI.Gallery.Data {
     }
 
     [System.Serializable]
-    public class GSD {
+    public class GallerySaveData {
         [SerializeField]
         public Dictionary<string, PortifolioData> portifolioDataList;
 
         [SerializeField]
         public List<UploadLogData> logDataList;
 
-        public GSD() { }
+        public GallerySaveData() { }
     }
 
     [System.Serializable]
@@ -294,14 +293,14 @@ namespace Rallavio.UI.Gallery.Data {
             this.model = model;
             this.ticks = System.DateTime.Now.Ticks;
         }
-        internal System.DateTime dt { get => new System.DateTime(ticks); }
-        internal System.TimeSpan ElapsedTime { get => System.DateTime.Now - dt; }
+        internal System.DateTime Date { get => new System.DateTime(ticks); }
+        internal System.TimeSpan ElapsedTime { get => System.DateTime.Now - Date; }
         internal bool IsFromToday {
             get {
                 if (BuildConfig.UploadLimitMode24hWindow) {
                     return ElapsedTime.Days < 1;
                 }else {
-                    int thisDay = (int)System.Math.Floor(dt.ToOADate());
+                    int thisDay = (int)System.Math.Floor(Date.ToOADate());
                     int today = (int)System.Math.Floor(System.DateTime.Now.ToOADate());
                     return thisDay == today;
                 }
