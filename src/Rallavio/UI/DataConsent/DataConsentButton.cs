@@ -19,9 +19,9 @@ namespace Rallavio.UI.DataConsent
 		private bool adjustSize = false;
 		private DataConsentPanel dataConsent;
 
-		internal void Setup(DataConsentPanel dcp, bool adjustImageSize=false)
+		internal void Setup(DataConsentPanel panel, bool adjustImageSize=false)
 		{
-			dataConsent = dcp;
+			dataConsent = panel;
 			adjustSize = adjustImageSize;
 			Show(false, false);
 		}

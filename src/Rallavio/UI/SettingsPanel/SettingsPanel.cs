@@ -88,8 +88,8 @@ namespace Rallavio.UI.SettingsPanel
 			}
 			TweenCallback tweenCallback = delegate
 			{
-				base.gameObject.SetActive(SettingsPanel.Visible);
-				if (!SettingsPanel.Visible)
+				this.gameObject.SetActive(Visible);
+				if (!Visible)
 				{
                     this.uiManager.OnHideSettings();
 				}
@@ -97,16 +97,16 @@ namespace Rallavio.UI.SettingsPanel
 				{
 					callback();
 				}
-				this.lockPanel.gameObject.SetActive(show);
+				this.lockPanel.SetActive(show);
 			};
-			this.lockPanel.gameObject.SetActive(true);
+			this.lockPanel.SetActive(true);
             this.imgToggleParentalGate.gameObject.SetActive(BuildConfig.StoreEnabled);
-			SettingsPanel.Visible = show;
-			base.gameObject.SetActive(true);
-			float duration = ((!show) ? 0.5f : 0.8f);
+			Visible = show;
+			this.gameObject.SetActive(true);
+			float duration = show ? 0.8f : 0.5f;
 			Ease ease = Ease.InOutQuad;
-			this.rectTransform.DOAnchorPosY(((!show) ? ((float)this.panelHeight) : 0f), duration, false).SetEase(ease).OnComplete(tweenCallback);
-			this.rtScreen.DOAnchorPosY((!show) ? 0f : ((float)(-(float)this.panelHeight)), duration, false).SetEase(ease);
+			this.rectTransform.DOAnchorPosY(show ? 0f : this.panelHeight, duration, false).SetEase(ease).OnComplete(tweenCallback);
+			this.rtScreen.DOAnchorPosY(show ? -(float)this.panelHeight : 0f, duration, false).SetEase(ease);
 			this.UpdateDisplay();
 		}
 
