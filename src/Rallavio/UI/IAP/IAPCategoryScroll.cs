@@ -53,21 +53,21 @@ namespace Rallavio.UI.IAP
 
         internal void SelectItem(string cat)
         {
-            IAPCategoryButton iAPCategoryButton = catButtons.Find((IAPCategoryButton btn) => btn.Category == cat);
-            if (iAPCategoryButton != null)
+            IAPCategoryButton catBtn = catButtons.Find((IAPCategoryButton btn) => btn.Category == cat);
+            if (catBtn != null)
             {
-                iAPCategoryButton.OnClick();
+                catBtn.OnClick();
             }
         }
 
         private IAPCategoryButton CreateCatButton(string cat)
         {
-            IAPCategoryButton iAPCategoryButton = UnityEngine.Object.Instantiate(categoryBtnPrefab);
-            iAPCategoryButton.transform.SetParent(categoryBtnPrefab.transform.parent);
-            iAPCategoryButton.transform.localScale = Vector3.one;
-            iAPCategoryButton.Setup(this, cat);
-            iAPCategoryButton.gameObject.SetActive(true);
-            return iAPCategoryButton;
+            IAPCategoryButton catBtn = Instantiate(categoryBtnPrefab);
+            catBtn.transform.SetParent(categoryBtnPrefab.transform.parent);
+            catBtn.transform.localScale = Vector3.one;
+            catBtn.Setup(this, cat);
+            catBtn.gameObject.SetActive(true);
+            return catBtn;
         }
 
         internal void SelectFirstCategory()
@@ -105,7 +105,7 @@ namespace Rallavio.UI.IAP
             currentIndex = catButtons.IndexOf(catBtn);
             catButtons.ForEach(delegate(IAPCategoryButton btn)
             {
-                if (((object)btn).Equals((object)catBtn))
+                if (btn.Equals(catBtn))
                 {
                     btn.SetSelection(visible: true);
                     listener.OnCategoryClick(btn.Category);
@@ -141,31 +141,31 @@ namespace Rallavio.UI.IAP
             {
                 return;
             }
-            List<int> list = new List<int>();
+            List<int> activeIndices = new List<int>();
             for (int i = 0; i < catButtons.Count; i++)
             {
                 if (catButtons[i].gameObject.activeSelf)
                 {
-                    list.Add(i);
+                    activeIndices.Add(i);
                 }
             }
-            if (idx < list[0])
+            if (idx < activeIndices[0])
             {
-                idx = list[list.Count - 1];
+                idx = activeIndices[activeIndices.Count - 1];
             }
-            else if (idx > list[list.Count - 1])
+            else if (idx > activeIndices[activeIndices.Count - 1])
             {
-                idx = list[0];
+                idx = activeIndices[0];
             }
             if (listener is GalleryView || idx != currentIndex)
             {
                 currentIndex = idx;
-                IAPCategoryButton iAPCategoryButton = catButtons[currentIndex];
-                if (iAPCategoryButton.gameObject.activeSelf && listener.GetCategoryItemsCount(iAPCategoryButton.Category) > 0)
+                IAPCategoryButton catBtn = catButtons[currentIndex];
+                if (catBtn.gameObject.activeSelf && listener.GetCategoryItemsCount(catBtn.Category) > 0)
                 {
-                    OnCategoryClick(iAPCategoryButton);
+                    OnCategoryClick(catBtn);
                 }
-                else if (direction != 0 && list.Exists((int i) => listener.GetCategoryItemsCount(catButtons[i].Category) > 0))
+                else if (direction != 0 && activeIndices.Exists((int i) => listener.GetCategoryItemsCount(catButtons[i].Category) > 0))
                 {
                     UpdateCategorySelection(idx + direction, direction);
                 }
@@ -201,25 +201,25 @@ namespace Rallavio.UI.IAP
                 {
                     scrollCategories.enabled = true;
                 }
-                Vector2 anchoredPosition = scrollItems.content.anchoredPosition;
-                Vector2 anchoredPosition2 = scrollCategories.content.anchoredPosition;
+                Vector2 itemsContentPos = scrollItems.content.anchoredPosition;
+                Vector2 catContentPos = scrollCategories.content.anchoredPosition;
                 if (Input.GetMouseButtonDown(0))
                 {
                     firstTouch = Input.mousePosition;
-                    posItems = anchoredPosition;
-                    posCat = anchoredPosition2;
+                    posItems = itemsContentPos;
+                    posCat = catContentPos;
                 }
                 else if (firstTouch.x > 0f)
                 {
                     if (!Input.GetMouseButton(0))
                     {
-                        float num = Mathf.Abs(firstTouch.y - Input.mousePosition.y);
-                        float num2 = firstTouch.x - Input.mousePosition.x;
-                        float num3 = Vector2.Distance(posItems, anchoredPosition);
-                        float num4 = Vector2.Distance(posCat, anchoredPosition2);
-                        if (Mathf.Abs(num2) > Mathf.Abs(num) && Mathf.Abs(num2) >= 100f && num3 <= 100f && num4 <= 100f)
+                        float swipeY = Mathf.Abs(firstTouch.y - Input.mousePosition.y);
+                        float swipeX = firstTouch.x - Input.mousePosition.x;
+                        float itemsScrolled = Vector2.Distance(posItems, itemsContentPos);
+                        float catScrolled = Vector2.Distance(posCat, catContentPos);
+                        if (Mathf.Abs(swipeX) > Mathf.Abs(swipeY) && Mathf.Abs(swipeX) >= 100f && itemsScrolled <= 100f && catScrolled <= 100f)
                         {
-                            if (num2 > 0f)
+                            if (swipeX > 0f)
                             {
                                 NextCategory();
                             }
@@ -366,20 +366,20 @@ namespace Rallavio.UI.IAP
 
         internal float GetItemWidth(string cat)
         {
-            IAPCategoryButton iAPCategoryButton = catButtons.Find((IAPCategoryButton btn) => btn.Category == cat);
-            if (iAPCategoryButton != null)
+            IAPCategoryButton catBtn = catButtons.Find((IAPCategoryButton btn) => btn.Category == cat);
+            if (catBtn != null)
             {
-                return (iAPCategoryButton.transform as RectTransform).GetWidth();
+                return (catBtn.transform as RectTransform).GetWidth();
             }
             return 0f;
         }
 
         internal float GetItemsSpacing()
         {
-            HorizontalLayoutGroup component = scrollCategories.content.GetComponent<HorizontalLayoutGroup>();
-            if (component != null)
+            HorizontalLayoutGroup layoutGroup = scrollCategories.content.GetComponent<HorizontalLayoutGroup>();
+            if (layoutGroup != null)
             {
-                return component.spacing;
+                return layoutGroup.spacing;
             }
             return 0f;
         }
