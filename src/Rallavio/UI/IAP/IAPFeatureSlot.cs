@@ -25,7 +25,7 @@ namespace Rallavio.UI.IAP
 
 		public void FadeOut(float delay = 0f)
 		{
-			image.DOFade(0f, FADE_OUT_TIME).SetDelay(delay).OnUpdate(UpdateImageAlpha).OnComplete(new DG.Tweening.TweenCallback(Disable));
+			image.DOFade(0f, FADE_OUT_TIME).SetDelay(delay).OnUpdate(UpdateImageAlpha).OnComplete(Disable);
 		}
 
 		internal override void UpdateDisplay()

@@ -313,8 +313,7 @@ namespace Rallavio.UI.IAP {
             LoadingLogo.SetState("init_models_list_loaded");
 
             Dictionary<string, List<string>> dict =
-                JsonHelper.Deserialize<Dictionary<string, List<string>>>(strCat) as
-                Dictionary<string, List<string>>;
+                JsonHelper.Deserialize<Dictionary<string, List<string>>>(strCat);
 
             List<string> galleryCategories = new List<string>();
 
@@ -330,8 +329,7 @@ namespace Rallavio.UI.IAP {
 
             categoriesData.Add(CAT_FEATURES, new List<string>());
             iapItemsData =
-                JsonHelper.Deserialize<List<IAPItemData>>(strJson) as
-                List<IAPItemData>;
+                JsonHelper.Deserialize<List<IAPItemData>>(strJson);
 
             IAPManager.Instance.Initialize(iapItemsData, OnGetProducts, OnInitIAP, OnPurchaseResult);
             galleryView.Initialize(galleryCategories);
@@ -684,7 +682,7 @@ namespace Rallavio.UI.IAP {
                 yield return StartCoroutine(LoadBundle());
             }
             float startTime = Time.realtimeSinceStartup;
-            bool timeOut = false; ;
+            bool timeOut = false;
             while (bundleRequest != null && !bundleRequest.isDone && !timeOut) {
                 yield return new WaitForEndOfFrame();
                 timeOut = Time.realtimeSinceStartup - startTime >= 2;
@@ -980,9 +978,7 @@ namespace Rallavio.UI.IAP {
             Settings.IsPreview = isPreview;
             Settings.IsPlayingWithAds = BuildConfig.AdsEnabled;
 
-            bool hasFiles = false;
-
-            hasFiles = (FileUtils.HasBasicFiles(modelSerial) && (isPreview || storeItem.iapItemData.ModelFilesUpToDate));
+            bool hasFiles = FileUtils.HasBasicFiles(modelSerial) && (isPreview || storeItem.iapItemData.ModelFilesUpToDate);
             if (hasFiles) {
                 Ready = false;
                 StartCoroutine(LoadShelvesCoroutine(storeItem));

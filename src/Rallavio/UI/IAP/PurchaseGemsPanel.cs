@@ -163,14 +163,14 @@ namespace Rallavio.UI.IAP {
         }
 
         public void OnClickOpenShop () {
-            Action a = delegate {
+            Action openStore = delegate {
                 Application.OpenURL("http://play.google.com/store/apps/details?id=com.example.paintapp");
             };
 
             if (Settings.ParentalGateValidated) {
-                a();
+                openStore();
             } else {
-                PopupManager.Instance.ShowParentalGate(a, string.Empty, true);
+                PopupManager.Instance.ShowParentalGate(openStore, string.Empty, true);
             }
         }
     }
