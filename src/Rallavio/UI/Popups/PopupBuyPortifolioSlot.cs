@@ -23,7 +23,7 @@ namespace Rallavio.UI.Popups
         {
             callbackClose = callback;
             GemsManager.Instance.Show(true, true, true);
-            txtPriceGems.text = 5.ToString();
+            txtPriceGems.text = GemsManager.PRICE_PORTIFOLIO_SLOT.ToString();
             txtPriceIAP.text = IAPManager.Instance.GetProductPrice(IAPManager.EXTRA_PORTIFOLIO_SLOT_PID);
         }
 

@@ -1,5 +1,4 @@
 using System;
-using Rallavio.UI.Popups;
 
 namespace Rallavio.UI.Popups
 {

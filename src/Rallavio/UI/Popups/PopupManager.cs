@@ -13,7 +13,6 @@ using Rallavio.UI.Gallery.Resource;
 using Rallavio.UI.Gallery.Serialization.Resource;
 using Rallavio.UI.Gems;
 using Rallavio.UI.IAP;
-using Rallavio.UI.Popups;
 using UnityEngine;
 using UnityEngine.UI;
 
